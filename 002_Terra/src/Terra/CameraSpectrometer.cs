@@ -339,6 +339,17 @@ namespace Terra
             return float.Parse(((_temp * 256 + readBuff[0]) * TEC_ADC_gradient + TEC_ADC_intercept).ToString("F"));
         }
 
+        /// <summary>
+        /// In the layout of the USB devices' state: [0] 1 below zero, [1] whole degrees, [2]
+        /// tenths.
+        /// </summary>
+        public override byte[] getCCDTECState()
+        {
+            float temp = getCCDTECTemperature();
+            int tenths = (int)Math.Round(Math.Abs(temp) * 10);
+            return new byte[] { (byte)(temp < 0 ? 1 : 0), (byte)(tenths / 10), (byte)(tenths % 10) };
+        }
+
         public override bool isCCDTECSuccess()
         {
             float temp = getCCDTECTemperature();

@@ -58,6 +58,7 @@ namespace Terra
 
         protected bool ae = false;
         protected bool isSaturated = false;
+        private int frameBufferNumber = 1;
 
         /// <summary>
         /// Callbacks registered through startListenSpectrum; subclasses add and remove entries
@@ -241,11 +242,38 @@ namespace Terra
         public abstract byte[] universalDataRead();
         public abstract bool universalDataWrite(byte[] data);
 
-        public abstract bool setFrameBufferNumber(int number);
-        public abstract void clearFrameBuffer();
-        public abstract int[] checkFrameBuffer();
-        public abstract double[][] getSpectraFromFrameBuffer(bool autoCheck);
-        public abstract List<Dictionary<string,string>> getSpectraInfoFromFrameBuffer(bool autoCheck);
+        /// <summary>
+        /// A device without a hardware frame buffer only keeps the count, and a read takes that
+        /// many spectra one after another; WifiDevice overrides these five members.
+        /// </summary>
+        public virtual bool setFrameBufferNumber(int number)
+        {
+            frameBufferNumber = number;
+            return true;
+        }
+
+        public virtual void clearFrameBuffer() { }
+
+        /// <summary>
+        /// {status, count}, the status 0x11 when the device is ready, as WifiDevice reports it.
+        /// </summary>
+        public virtual int[] checkFrameBuffer()
+        {
+            return new int[] { checkReadyForSpectrum() ? 0x11 : 0, frameBufferNumber };
+        }
+
+        public virtual double[][] getSpectraFromFrameBuffer(bool autoCheck)
+        {
+            double[][] spectra = new double[frameBufferNumber][];
+            for (int i = 0; i < spectra.Length; i++)
+                spectra[i] = getSpectrum();
+            return spectra;
+        }
+
+        public virtual List<Dictionary<string,string>> getSpectraInfoFromFrameBuffer(bool autoCheck)
+        {
+            return null;
+        }
 
         public abstract void close();
 

@@ -578,11 +578,11 @@ namespace Terra
             return false;
         }
 
-        public override void startListenSpectrum(ListenSpectrum ls)
+        public override void startListenSpectrum(DeviceWrapper.ListenSpectrum ls)
         {
             listenSpectrums.Add(ls);
         }
-        public override void stopListenSpectrum(ListenSpectrum ls)
+        public override void stopListenSpectrum(DeviceWrapper.ListenSpectrum ls)
         {
             listenSpectrums.Remove(ls);
         }
@@ -591,6 +591,11 @@ namespace Terra
         {
             return null;
 
+        }
+
+        public override double[] getSpectrum(bool isFlu, bool isSmooth)
+        {
+            return null;
         }
 
         public override double[] getResetSpectrum() {
