@@ -421,7 +421,7 @@ namespace Terra
                                     wavelengthCalicoeffs[2] * index * index + wavelengthCalicoeffs[3] * index * index * index;
                 // Raman shift in cm⁻¹ from nm: 1e7/λex − 1e7/λ. For example, λex=785 and λ=850
                 // give about 12738.9 − 11764.7 = 974.2.
-                wavenumber = 10000000 / device.excitedWaveLength - 10000000 / wavelength;
+                wavenumber = 10000000.0 / device.excitedWaveLength - 10000000 / wavelength;
             }
 
             // Rounds to two decimals.

@@ -43,8 +43,7 @@ namespace wrench
         }
 
         /// <summary>
-        /// Uses n, the coefficient count, where the number of points would normally go, so this
-        /// equals the Pearson r only when n equals the point count.
+        /// Pearson correlation coefficient of the points.
         /// </summary>
         public double getR()
         {
@@ -59,7 +58,7 @@ namespace wrench
             }
             double temp6 = Math.Pow(temp2, 2);
             double temp7 = Math.Pow(temp3, 2);
-            return (n * temp5 - temp2 * temp3) / (Math.Sqrt(n * temp1 - temp6) * Math.Sqrt(n * temp4 - temp7));
+            return (y.Length * temp5 - temp2 * temp3) / (Math.Sqrt(y.Length * temp1 - temp6) * Math.Sqrt(y.Length * temp4 - temp7));
         }
         /**
          * @return double[]

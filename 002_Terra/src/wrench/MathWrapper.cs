@@ -1152,7 +1152,7 @@ namespace wrench
                 // no edge is found, it stays at index 0.
                 for (int ii = maxPeakWavelengthIndex; ii < wavelength.Length - 1; ii++)
                 {
-                    if (spectrum[ii] >= spectrum[ii + 1])
+                    if (spectrum[ii] <= spectrum[ii + 1])
                     {
                         rightIndex = ii;
                         break;
