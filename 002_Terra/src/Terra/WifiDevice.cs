@@ -108,9 +108,9 @@ namespace Terra
         /// </summary>
         public bool connect()
         {
-            // The device is addressed at a fixed IP and port, and replies are received on local
-            // port 8625, which must be free.
-            IPAddress devippAddress = IPAddress.Parse("192.168.1.10");
+            // The device is addressed at 192.168.1.10 unless TERRA_WIFI_ADDRESS names another, on
+            // port 5001, and replies are received on local port 8625, which must be free.
+            IPAddress devippAddress = IPAddress.Parse(Environment.GetEnvironmentVariable("TERRA_WIFI_ADDRESS") ?? "192.168.1.10");
             remoteEndPoint = new IPEndPoint(devippAddress, 5001);
             serverEndPoint = new IPEndPoint(IPAddress.Any, 8625);
             udpClient = new UdpClient(serverEndPoint);
@@ -120,7 +120,10 @@ namespace Terra
             serialNumber = getSerialNumber();
             Console.WriteLine("connect serialNumber = " + serialNumber);
             if (string.IsNullOrEmpty(serialNumber))
+            {
+                udpClient.Close();
                 return false;
+            }
             setFrameBufferNumber(frameBufferNumber);
             isConnected = true;
             return true;
@@ -1406,6 +1409,7 @@ namespace Terra
             for (int i = 0; i < WavelengthCalicoeff.Length; i++)
             {
                 buffer[1] = (byte)(i + 1);
+                Array.Clear(buffer, 2, 16);
                 byte[] bytes = Encoding.ASCII.GetBytes(Utils.formatLength(WavelengthCalicoeff[i]));
                 for (int j = 0; j < bytes.Length; j++)
                     buffer[j + 2] = bytes[j];
@@ -1413,8 +1417,8 @@ namespace Terra
                 SendCommand(buffer);
             }
             // The caches are cleared before rebuilding, because the getters return cached arrays
-            // when present. The coefficient cache is not cleared, so the rebuild uses the
-            // previously read coefficients.
+            // when present; the coefficients are then read back from the device.
+            this.WavelengthCalicoeff = null;
             waveLength = null;
             waveNumber = null;
             getWavelengths();
@@ -1429,6 +1433,7 @@ namespace Terra
             for (int i = 0; i < YCaliCoeff.Length; i++)
             {
                 buffer[1] = (byte)(i + 0x15);
+                Array.Clear(buffer, 2, 16);
                 byte[] bytes = Encoding.ASCII.GetBytes(Utils.formatLength(YCaliCoeff[i]));
                 for (int j = 0; j < bytes.Length; j++)
                     buffer[j + 2] = bytes[j];
@@ -1444,11 +1449,14 @@ namespace Terra
             for (int i = 0; i < yjCoeff.Length; i++)
             {
                 buffer[1] = (byte)(i + 0x1b);
+                Array.Clear(buffer, 2, 16);
                 byte[] bytes = Encoding.ASCII.GetBytes(Utils.formatLength(yjCoeff[i]));
                 for (int j = 0; j < bytes.Length; j++)
                     buffer[j + 2] = bytes[j];
                 SendCommand(buffer);
             }
+            YJCalicoeff = null;
+            getYJCalicoeff();
             waveLength = null;
             waveNumber = null;
             getWavelengths();
