@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Simulation;
+using Xunit;
+
+namespace Terra.Tests
+{
+    [Collection("devices")]
+    public class CameraTests
+    {
+        public CameraTests(OpenDevices open)
+        {
+        }
+
+        [Fact]
+        public void ReadsTheWifiSpectrometer()
+        {
+            List<Device> devices;
+            using (new WifiSpectrometer())
+            {
+                devices = Bench.Open();
+                int i = devices.Count - 1;
+                Assert.Equal(4, devices.Count);
+                Assert.StartsWith("QCAM", DeviceWrapper.getSerialNumber(i));
+                Assert.Equal(1, DeviceWrapper.getType(i));
+                Assert.Equal(512, DeviceWrapper.getNumberOfPixels(i));
+                try
+                {
+                    DeviceWrapper.setIntegrationTime(i, 100);
+                    double[] at100 = DeviceWrapper.getSpectrum(i);
+                    DeviceWrapper.setIntegrationTime(i, 200);
+                    double[] at200 = DeviceWrapper.getSpectrum(i);
+                    Assert.Equal(512, at100.Length);
+                    Assert.True(at200.Max() > 1.8 * at100.Max());
+
+                    Assert.True(devices[i].setFrameBufferNumber(3));
+                    double[][] frames = devices[i].getSpectraFromFrameBuffer(true);
+                    Assert.Equal(3, frames.Length);
+                    Assert.Equal(3, frames.Select(f => f.Max()).Distinct().Count());
+
+                    // A shorter value after a longer one keeps none of the longer one's tail, and
+                    // the axis follows at once.
+                    Assert.True(DeviceWrapper.setWavelengthCalicoeff(i, new[] { "790", "0.5", "-6.054067479E-05", "1.028597139E-08" }));
+                    Assert.Equal(new[] { 790, 0.5, -6.054067479E-05, 1.028597139E-08 }, DeviceWrapper.getWavelengthCalicoeff(i));
+                    Assert.Equal(790.5 - 6.054067479E-05 + 1.028597139E-08, DeviceWrapper.getWavelengths(i)[1], 9);
+                }
+                finally
+                {
+                    devices[i].close();
+                }
+            }
+        }
+
+        [Fact]
+        public void ReadsTheFtdiCamera()
+        {
+            int i = Bench.Camera;
+            Assert.Equal("10069", Bench.Open()[i].serialNumber);
+            DeviceWrapper.setIntegrationTime(i, 100);
+            Assert.Equal(100, DeviceWrapper.getIntegrationTime(i));
+            double[] at100 = DeviceWrapper.getSpectrum(i);
+            DeviceWrapper.setIntegrationTime(i, 200);
+            double[] at200 = DeviceWrapper.getSpectrum(i);
+            Assert.Equal(2048, at100.Length);
+            Assert.InRange(at200.Max() / at100.Max(), 1.8, 2.0);
+            Assert.Equal(792.624609693095, DeviceWrapper.getWavelengths(i)[0], 9);
+
+            Assert.Equal(25f, DeviceWrapper.getCCDTECTemperature(i));
+            Assert.True(DeviceWrapper.setCCDTECEnable(i));
+            Assert.True(DeviceWrapper.setCCDTECTemperature(i, -10));
+            Assert.Equal(new byte[] { 1, 10, 0 }, DeviceWrapper.getCCDTECState(i));
+            Assert.True(DeviceWrapper.isCCDTECSuccess(i));
+            Assert.True(DeviceWrapper.setCCDTECUnable(i));
+            Assert.Equal(25f, DeviceWrapper.getCCDTECTemperature(i));
+        }
+
+        [Fact]
+        public void FailedWifiConnectFreesItsPort()
+        {
+            Assert.Equal("10069", Bench.Open()[Bench.Camera].serialNumber);
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+                socket.Bind(new IPEndPoint(IPAddress.Any, 8625));
+        }
+    }
+}
