@@ -71,7 +71,10 @@ namespace Terra.Tests
     /// </summary>
     public class OpenDevices
     {
-        public readonly List<Device> Devices = Bench.Open();
+        public OpenDevices()
+        {
+            Bench.Open();
+        }
     }
 
     [CollectionDefinition("devices")]

@@ -10,10 +10,6 @@ namespace Terra.Tests
     [Collection("devices")]
     public class CameraTests
     {
-        public CameraTests(OpenDevices open)
-        {
-        }
-
         [Fact]
         public void ReadsTheWifiSpectrometer()
         {
@@ -51,6 +47,7 @@ namespace Terra.Tests
                     devices[i].close();
                 }
             }
+            Assert.Equal("10069", Bench.Open()[Bench.Camera].serialNumber);
         }
 
         [Fact]

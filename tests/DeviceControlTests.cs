@@ -6,10 +6,6 @@ namespace Terra.Tests
     [Collection("devices")]
     public class DeviceControlTests
     {
-        public DeviceControlTests(OpenDevices open)
-        {
-        }
-
         [Fact]
         public void ControlsTheLaser()
         {

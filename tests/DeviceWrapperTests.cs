@@ -9,17 +9,11 @@ namespace Terra.Tests
     [Collection("devices")]
     public class DeviceWrapperTests
     {
-        private readonly List<Device> devices;
-
-        public DeviceWrapperTests(OpenDevices open)
-        {
-            devices = open.Devices;
-        }
-
         [Fact]
         public void OpensAndIdentifiesEveryDevice()
         {
-            Assert.Equal(new[] { "V7BP210001", "RAPC210002", "TB78210003", "10069" }, devices.Select(d => d.serialNumber));
+            Assert.Equal(4, DeviceWrapper.openAllDevices());
+            Assert.Equal(new[] { "V7BP210001", "RAPC210002", "TB78210003", "10069" }, Enumerable.Range(0, 4).Select(DeviceWrapper.getSerialNumber));
             Assert.Equal(new[] { "Raman", "Spectrometer", "Laser" }, new[] { 0, 1, 2 }.Select(DeviceWrapper.getName));
             Assert.Equal(2, DeviceWrapper.getType(Bench.Raman));
             Assert.Equal("RAPC210002", DeviceWrapper.getSerialNumber(Bench.Spectrometer));

@@ -10,7 +10,7 @@ namespace Terra.Tests
         private readonly ModuleWrapper module;
         private readonly double[] grid;
 
-        public ModuleWrapperTests(OpenDevices open)
+        public ModuleWrapperTests()
         {
             module = new ModuleWrapper(DeviceWrapper.getDevice(Bench.Raman));
             grid = module.getRamanWavenumbersByInterpolation(false);

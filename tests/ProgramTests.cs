@@ -27,7 +27,7 @@ namespace Terra.Tests
             {
                 try
                 {
-                    Bench.Open();
+                    Bench.Plug(Bench.DefaultList);
                     using (MianForm form = new MianForm())
                     {
                         form.Show();
@@ -35,7 +35,7 @@ namespace Terra.Tests
                         Func<string, Control> find = name => form.Controls.Find(name, true)[0];
                         AxTChart chart = (AxTChart)find("spectraChart");
                         string[] serials = { "V7BP210001", "RAPC210002", "TB78210003", "10069" };
-                        Assert.Equal(serials.Select(sn => sn + ", "), find("txtSNs").Text.Split(new[] { ", " }, 0).Where(t => t != "").Select(t => t + ", "));
+                        Assert.Equal(string.Concat(serials.Select(sn => sn + ", ")), find("txtSNs").Text);
                         Assert.Equal(serials, Enumerable.Range(0, 4).Select(i => chart.Series(i).Title));
 
                         ((Button)find("btnSignalDetect")).PerformClick();
