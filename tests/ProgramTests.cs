@@ -83,7 +83,7 @@ namespace Terra.Tests
                 {
                     string line;
                     int values = 0;
-                    while (values < 3 && (line = console.StandardOutput.ReadLine()) != null)
+                    for (int read = 0; values < 3 && read < 1000 && (line = console.StandardOutput.ReadLine()) != null; read++)
                         if (line.StartsWith("spectra = 1, ") && double.Parse(line.Substring(13)) > 0)
                             values++;
                     Assert.Equal(3, values);
