@@ -16,8 +16,7 @@ namespace Terra.Tests
             Assert.Equal(new[] { "V7BP210001", "RAPC210002", "TB78210003", "10069" }, Enumerable.Range(0, 4).Select(DeviceWrapper.getSerialNumber));
             Assert.Equal(new[] { "Raman", "Spectrometer", "Laser" }, new[] { 0, 1, 2 }.Select(DeviceWrapper.getName));
             Assert.Equal(2, DeviceWrapper.getType(Bench.Raman));
-            Assert.Equal("RAPC210002", DeviceWrapper.getSerialNumber(Bench.Spectrometer));
-            Assert.Equal(new[] { 18008, 48 }, new[] { DeviceWrapper.getVid(1), DeviceWrapper.getPid(1) });
+            Assert.Equal(new[] { 18008, 48 }, new[] { DeviceWrapper.getVid(Bench.Spectrometer), DeviceWrapper.getPid(Bench.Spectrometer) });
             Assert.Equal("RAPC210002", DeviceWrapper.getSerialString(Bench.Spectrometer));
             Assert.NotEmpty(DeviceWrapper.getManufactureString(Bench.Spectrometer));
             Assert.NotEmpty(DeviceWrapper.getProductString(Bench.Spectrometer));
@@ -67,7 +66,7 @@ namespace Terra.Tests
             Assert.True(DeviceWrapper.getSpectrum(i).Max() < at200.Max());
             DeviceWrapper.setBoxcarWidth(i, 0);
             DeviceWrapper.setReverseSpectrum(i);
-            // Pixel 0 is a bad point, repaired before the spectrum is turned round and after.
+            // Bad point 0 is repaired at index 0 in either order, so the two ends differ.
             Assert.Equal(at200.Skip(1).Take(2046), DeviceWrapper.getSpectrum(i).Reverse().Skip(1).Take(2046));
             DeviceWrapper.setReverseSpectrum(i);
             double[] smoothed = DeviceWrapper.getDevice(i).getSpectrum(false, true);
