@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using LibUsbDotNet.DeviceNotify;
 using LibUsbDotNet.Info;
 using LibUsbDotNet.Main;
 using Simulation;
