@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace Simulation
@@ -13,7 +14,7 @@ namespace Simulation
     {
         private static readonly Dictionary<string, SimulatedUsbDevice> devices = new Dictionary<string, SimulatedUsbDevice>();
 
-        private readonly byte[][] store = new byte[256][];
+        private readonly byte[][] store;
         private readonly Queue<byte[]> replies = new Queue<byte[]>();
         // Last command of each group and sub-command (02, 04, 07, 08, 0A ...), kept as state.
         private readonly Dictionary<int, byte[]> settings = new Dictionary<int, byte[]>();
@@ -26,11 +27,7 @@ namespace Simulation
         private SimulatedUsbDevice(string serial)
         {
             Serial = serial;
-            string[] text = { serial, "780", "0.15", "0", "0", "785", "1", "0", "0", "0", "0", "0", "0", "0" };
-            for (int slot = 0; slot < 256; slot++)
-                store[slot] = new byte[16];
-            for (int slot = 0; slot < text.Length; slot++)
-                Encoding.ASCII.GetBytes(text[slot]).CopyTo(store[slot], 0);
+            store = NewStore(serial, "780", "0.15", "0", "0");
             Encoding.ASCII.GetBytes("SLIT25").CopyTo(store[0x10], 0);
             Encoding.ASCII.GetBytes("2.7.0-1.5.6").CopyTo(store[0x11], 0);
             store[0x14][0] = 0xA0;
@@ -38,6 +35,21 @@ namespace Simulation
         }
 
         public string Serial { get; private set; }
+
+        /// <summary>
+        /// 256 slots of 16 bytes: 00 the serial, 01-04 the wavelength calibration, 05 "785", 06
+        /// "1" and 07-0D "0" (an identity non-linear correction); the rest empty.
+        /// </summary>
+        public static byte[][] NewStore(string serial, params string[] calibration)
+        {
+            string[] text = new[] { serial }.Concat(calibration).Concat(new[] { "785", "1", "0", "0", "0", "0", "0", "0", "0" }).ToArray();
+            byte[][] slots = new byte[256][];
+            for (int slot = 0; slot < 256; slot++)
+                slots[slot] = new byte[16];
+            for (int slot = 0; slot < text.Length; slot++)
+                Encoding.ASCII.GetBytes(text[slot]).CopyTo(slots[slot], 0);
+            return slots;
+        }
 
         public static SimulatedUsbDevice Get(string serial)
         {
@@ -64,7 +76,7 @@ namespace Simulation
                 switch (cmd[0])
                 {
                     case 0x02:
-                        integrationCount = bigEndian(cmd, 1);
+                        integrationCount = BigEndian(cmd, 1);
                         break;
                     case 0x03:
                         switchCommand(cmd);
@@ -196,7 +208,7 @@ namespace Simulation
             }
         }
 
-        private static int bigEndian(byte[] data, int start)
+        public static int BigEndian(byte[] data, int start)
         {
             int value = 0;
             for (int i = start; i < start + 4 && i < data.Length; i++)

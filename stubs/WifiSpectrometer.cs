@@ -15,7 +15,7 @@ namespace Simulation
     public class WifiSpectrometer : IDisposable
     {
         private readonly UdpClient socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5001));
-        private readonly byte[][] store = new byte[256][];
+        private readonly byte[][] store = SimulatedUsbDevice.NewStore("QCAM210004", "780", "0.6", "-1E-05", "1E-09");
         private int integrationCount = 50000, frameCount = 1, triggerDelayCount;
 
         public static void Main()
@@ -29,11 +29,6 @@ namespace Simulation
 
         public WifiSpectrometer()
         {
-            string[] text = { "QCAM210004", "780", "0.6", "-1E-05", "1E-09", "785", "1", "0", "0", "0", "0", "0", "0", "0" };
-            for (int slot = 0; slot < 256; slot++)
-                store[slot] = new byte[16];
-            for (int slot = 0; slot < text.Length; slot++)
-                Encoding.ASCII.GetBytes(text[slot]).CopyTo(store[slot], 0);
             Encoding.ASCII.GetBytes("2.5.1-1.5.4").CopyTo(store[0x11], 0);
             new Thread(serve) { IsBackground = true }.Start();
         }
@@ -59,7 +54,7 @@ namespace Simulation
             switch (cmd[0])
             {
                 case 0x02:
-                    integrationCount = cmd[1] << 24 | cmd[2] << 16 | cmd[3] << 8 | cmd[4];
+                    integrationCount = SimulatedUsbDevice.BigEndian(cmd, 1);
                     return null;
                 case 0x03:
                     return cmd[2] == 0x63 ? SimulatedUsbDevice.CoolerState(25) : null;
@@ -71,13 +66,13 @@ namespace Simulation
                     return null;
                 case 0x08:
                     if (cmd[1] == 0x02)
-                        triggerDelayCount = cmd[2] << 24 | cmd[3] << 16 | cmd[4] << 8 | cmd[5];
+                        triggerDelayCount = SimulatedUsbDevice.BigEndian(cmd, 2);
                     return cmd[1] == 0x52 ? Encoding.ASCII.GetBytes((triggerDelayCount / 48.0).ToString(CultureInfo.InvariantCulture)) : null;
                 case 0x09:
                     return frames(cmd[1] << 8 | cmd[2], cmd[3] << 8 | cmd[4]);
                 case 0x0B:
                     if (cmd[1] == 0x02)
-                        frameCount = cmd[2] << 24 | cmd[3] << 16 | cmd[4] << 8 | cmd[5];
+                        frameCount = SimulatedUsbDevice.BigEndian(cmd, 2);
                     return cmd[1] == 0x03 ? new byte[] { 0x0B, 0x03, 0x11, (byte)(frameCount >> 8), (byte)frameCount } : null;
                 default:
                     return null;
