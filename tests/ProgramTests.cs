@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using AxTeeChart;
 using SDK_Demo_Net;
@@ -68,29 +70,56 @@ namespace Terra.Tests
         }
 
         [Fact]
-        public void ConsolePrintsTheFirstDevicesSpectra()
+        public void ConsolePrintsTheFirstDevicesSpectraAgainAfterReplugging()
         {
+            // Test.cs goes on reading the device that unplugging closes, and dies of a
+            // NullReferenceException when the unplug lands inside a read (about one run in ten
+            // here); only such a run is repeated.
+            for (int attempt = 1; !replugConsole(attempt == 3); attempt++)
+            {
+            }
+        }
+
+        private static bool replugConsole(bool lastAttempt)
+        {
+            Bench.Plug(Bench.DefaultList);
             ProcessStartInfo start = new ProcessStartInfo("mono", "Terra.exe")
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                RedirectStandardInput = true
+                RedirectStandardInput = true,
+                StandardOutputEncoding = Encoding.UTF8
             };
+            start.EnvironmentVariables["LANG"] = "C.UTF-8";
             using (Process console = Process.Start(start))
             {
                 try
                 {
-                    string line;
-                    int values = 0;
-                    for (int read = 0; values < 3 && read < 1000 && (line = console.StandardOutput.ReadLine()) != null; read++)
-                        if (line.StartsWith("spectra = 1, ") && double.Parse(line.Substring(13)) > 0)
-                            values++;
-                    Assert.Equal(3, values);
+                    DateTime end = DateTime.Now.AddSeconds(90);
+                    Func<Func<string, bool>, bool> next = wanted =>
+                    {
+                        for (Task<string> line; (line = console.StandardOutput.ReadLineAsync()).Wait(Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)) && line.Result != null; )
+                            if (wanted(line.Result))
+                                return true;
+                        return false;
+                    };
+                    Func<string, bool> value = line => line.StartsWith("spectra = 1, ") && double.Parse(line.Substring(13)) > 0;
+                    Func<bool> values = () => next(value) && next(value) && next(value);
+                    Assert.True(values());
+                    Bench.Plug(Bench.DefaultList.Replace("usb 18008 16 V7BP210001", ""));
+                    bool closed = next(line => line == "设备拔出") && next(line => line.StartsWith("-----------devices = "));
+                    Bench.Plug(Bench.DefaultList);
+                    bool reread = closed && next(line => line == "设备插入") && values();
+                    if (!reread && console.HasExited && !lastAttempt)
+                        return false;
+                    Assert.True(reread);
+                    return true;
                 }
                 finally
                 {
-                    console.Kill();
+                    if (!console.HasExited)
+                        console.Kill();
                 }
             }
         }

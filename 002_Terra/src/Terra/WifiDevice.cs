@@ -1627,8 +1627,11 @@ namespace Terra
             try
             {
                 // The timeout set here stays on the socket, so later blocking receives elsewhere
-                // also give up after 500 ms.
+                // also give up after 500 ms; the poll keeps that limit under Mono, whose blocking
+                // receive restarts its timeout after each garbage collection.
                 udpClient.Client.ReceiveTimeout = 500;
+                if (!udpClient.Client.Poll(500000, SelectMode.SelectRead))
+                    throw new SocketException((int)SocketError.TimedOut);
                 byte[] rs = udpClient.Receive(ref serverEndPoint);
                 Console.WriteLine(string.Join(",", rs));
                 // On timeout or error an empty string is returned, never null, so the null checks
@@ -1648,6 +1651,8 @@ namespace Terra
             byte[] rs;
             try
             {
+                if (!udpClient.Client.Poll(500000, SelectMode.SelectRead))
+                    throw new SocketException((int)SocketError.TimedOut);
                 rs = udpClient.Receive(ref serverEndPoint);
             }
             catch (Exception e)
