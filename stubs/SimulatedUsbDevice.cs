@@ -119,7 +119,7 @@ namespace Simulation
         /// <summary>
         /// [0] 1 below zero, [1] whole degrees, [2] tenths.
         /// </summary>
-        public static byte[] CoolerState(double celsius)
+        private static byte[] CoolerState(double celsius)
         {
             int tenths = (int)Math.Round(Math.Abs(celsius) * 10);
             byte[] reply = new byte[16];

@@ -17,6 +17,8 @@ namespace Simulation
         private readonly UdpClient socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5001));
         private readonly byte[][] store = SimulatedUsbDevice.NewStore("QCAM210004", "780", "0.6", "-1E-05", "1E-09");
         private int integrationCount = 50000, frameCount = 1, triggerDelayCount;
+        // The 03 00 xx switches (cooler, laser, board line) behave as on the USB devices.
+        private readonly SimulatedUsbDevice switches = SimulatedUsbDevice.Get("QCAM210004");
 
         public static void Main()
         {
@@ -57,7 +59,8 @@ namespace Simulation
                     integrationCount = SimulatedUsbDevice.BigEndian(cmd, 1);
                     return null;
                 case 0x03:
-                    return cmd[2] == 0x63 ? SimulatedUsbDevice.CoolerState(25) : null;
+                    switches.Write(cmd);
+                    return cmd[2] == 0x63 ? switches.ReadReply() : null;
                 case 0x05:
                     bool raw = cmd[1] == 0x14 || cmd[1] >= 0xE0;
                     return raw ? store[cmd[1]] : store[cmd[1]].TakeWhile(b => b != 0).ToArray();

@@ -41,6 +41,22 @@ namespace Terra.Tests
                     Assert.True(DeviceWrapper.setWavelengthCalicoeff(i, new[] { "790", "0.5", "-6.054067479E-05", "1.028597139E-08" }));
                     Assert.Equal(new[] { 790, 0.5, -6.054067479E-05, 1.028597139E-08 }, DeviceWrapper.getWavelengthCalicoeff(i));
                     Assert.Equal(790.5 - 6.054067479E-05 + 1.028597139E-08, DeviceWrapper.getWavelengths(i)[1], 9);
+                    foreach (string first in new[] { "1", "2" })
+                    {
+                        string[] coefficients = { first, "0", "0", "0", "0", "0", "0", "0" };
+                        Assert.True(DeviceWrapper.setNonLinearCalicoeff(i, coefficients));
+                        Assert.True(DeviceWrapper.setYCaliCoeff(i, coefficients.Take(6).ToArray()));
+                        Assert.Equal(coefficients.Select(double.Parse), DeviceWrapper.getNonLinearCalicoeff(i));
+                        Assert.Equal(coefficients.Take(6).Select(double.Parse), DeviceWrapper.getYCaliCoeff(i));
+                    }
+
+                    Assert.True(DeviceWrapper.setCCDTECPowerOn(i));
+                    Assert.True(DeviceWrapper.setCCDTECEnable(i));
+                    Assert.True(DeviceWrapper.setCCDTECTemperature(i, -10));
+                    Assert.Equal(-10f, DeviceWrapper.getCCDTECTemperature(i));
+                    Assert.True(DeviceWrapper.isCCDTECSuccess(i));
+                    Assert.True(DeviceWrapper.setCCDTECPowerOff(i));
+                    Assert.False(DeviceWrapper.isCCDTECSuccess(i));
                 }
                 finally
                 {
@@ -55,6 +71,8 @@ namespace Terra.Tests
         {
             int i = Bench.Camera;
             Assert.Equal("10069", Bench.Open()[i].serialNumber);
+            double shift = DeviceWrapper.getWavenumberAtIndex(i, 100);
+            Assert.Equal(1e7 / 785 - 1e7 / DeviceWrapper.getWavelengths(i)[100], shift, 2);
             DeviceWrapper.setIntegrationTime(i, 100);
             Assert.Equal(100, DeviceWrapper.getIntegrationTime(i));
             double[] at100 = DeviceWrapper.getSpectrum(i);
@@ -62,6 +80,10 @@ namespace Terra.Tests
             double[] at200 = DeviceWrapper.getSpectrum(i);
             Assert.Equal(2048, at100.Length);
             Assert.InRange(at200.Max() / at100.Max(), 1.8, 2.0);
+            Assert.False(DeviceWrapper.isSaturatedForCurrentSpectrum(i));
+            DeviceWrapper.setIntegrationTime(i, 2000);
+            Assert.Equal(65535, DeviceWrapper.getSpectrum(i).Max());
+            Assert.True(DeviceWrapper.isSaturatedForCurrentSpectrum(i));
             Assert.Equal(792.624609693095, DeviceWrapper.getWavelengths(i)[0], 9);
 
             Assert.Equal(25f, DeviceWrapper.getCCDTECTemperature(i));

@@ -35,6 +35,7 @@ namespace Terra.Tests
         {
             int i = Bench.Spectrometer;
             Assert.False(DeviceWrapper.isSupportCCDTEC(i));
+            Assert.True(DeviceWrapper.setTECTemperature(i, 25));
             Assert.True(DeviceWrapper.setCCDTECPowerOn(i));
             Assert.True(DeviceWrapper.setCCDTECEnable(i));
             Assert.True(DeviceWrapper.setCCDTECTemperature(i, -10));
@@ -59,7 +60,11 @@ namespace Terra.Tests
 
             Assert.True(DeviceWrapper.isMBOn(i));
             Assert.True(DeviceWrapper.setMBOff(i));
+            Assert.False(DeviceWrapper.isMBOn(i));
             Assert.True(DeviceWrapper.setMBOn(i));
+            Assert.True(DeviceWrapper.isMBOn(i));
+            Assert.True(DeviceWrapper.setMBOn(Bench.Laser));
+            Assert.True(DeviceWrapper.isMBOn(Bench.Laser));
             Assert.True(DeviceWrapper.isSupportedBoarderControl(i));
             Assert.True(DeviceWrapper.setIsSupportedBoarderControl(i, false));
             Assert.False(DeviceWrapper.isSupportedBoarderControl(i));
@@ -113,6 +118,7 @@ namespace Terra.Tests
             DeviceWrapper.closeAllDevices();
             Assert.False(DeviceWrapper.isUsbConnected(Bench.Raman));
             Assert.False(DeviceWrapper.isUsbConnected(Bench.Spectrometer));
+            Assert.False(DeviceWrapper.isUsbConnected(Bench.Laser));
             Assert.Null(DeviceWrapper.getSpectrum(Bench.Raman));
         }
     }

@@ -121,6 +121,8 @@ namespace Terra
             TxPacket(this.i2cWriteReg("FA", addr), 10);
             TxPacket(this.i2cWriteReg("FB", data), 0);
 
+            // The coefficients are loaded on opening, as the other devices load theirs.
+            getWavelengths();
             isConnected = true;
             return FtdiDeviceCount;
         }
@@ -409,6 +411,7 @@ namespace Terra
         public override double[] getSpectrum()
         {
             double[] spectrum = getFrame();
+            isSaturated = Utils.isSaturated(spectrum, maxIntensity);
             if (isRemoveBaseLine)
                 spectrum = Terra.utils.Utils.removeBaseline(spectrum);
             return spectrum;

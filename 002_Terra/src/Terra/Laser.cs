@@ -1193,7 +1193,6 @@ namespace Terra
         /// <summary>
         /// Only acts when border control is supported. It switches MB off first and waits 100 ms,
         /// then switches it on and waits 500 ms, then polls readiness every 100 ms for up to 10 s.
-        /// It does not set MBStatus.
         /// </summary>
         public override bool setMBOn()
         {
@@ -1228,7 +1227,7 @@ namespace Terra
                             return false;
                         }
                     }
-                    return true;
+                    return MBStatus = true;
                 }
             }
             return false;
@@ -1257,7 +1256,9 @@ namespace Terra
             data[0] = 0x03;
             data[1] = 0x00;
             data[2] = 0x10;
-            return cmd.EP1Write(data, true);
+            if (!cmd.EP1Write(data, true)) return false;
+            MBStatus = false;
+            return true;
         }
 
         public override bool setIsSupportedBoarderControl(bool flag)
@@ -1560,6 +1561,7 @@ namespace Terra
         public override void close() {
             if (isMBOn()) setMBOff();
             cmd.close();
+            isConnected = false;
         }
 
         public override bool isUsbConnected()

@@ -1570,7 +1570,6 @@ namespace Terra
                 Temperature = -20;
             else if (Temperature > 60)
                 Temperature = 60;
-            targetTemperature = Temperature;
             byte[] b = new byte[4];
             b[0] = 4;
             b[1] = 4;
@@ -1613,8 +1612,8 @@ namespace Terra
         public override bool isCCDTECSuccess()
         {
             float diff = getCCDTECTemperature();
-            // Compares against the last setpoint sent with setTECTemperature, not
-            // setCCDTECTemperature; the field starts at -10.
+            // Compares against the last setpoint sent with setCCDTECTemperature; the field starts
+            // at -10.
             return Math.Abs((float)this.targetTemperature - diff) < 1;
         }
 
@@ -1648,7 +1647,7 @@ namespace Terra
                 if (checkReadyD1(resp))    //如果已经开启直接返回成功
                 {
                     Utils.log("setMBOn is on");
-                    return true;
+                    return MBStatus = true;
                 }
                 Utils.log("setMBOn is off");
 
@@ -1697,7 +1696,7 @@ namespace Terra
                         timeD++;
                         Thread.Sleep(100);
                     }
-                    return true;
+                    return MBStatus = true;
                 }
             }
             return false;
@@ -1742,7 +1741,9 @@ namespace Terra
             b[0] = 3;
             b[1] = 0;
             b[2] = 0x10;
-            return cmd.EP1Write(b, true);
+            if (!cmd.EP1Write(b, true)) return false;
+            MBStatus = false;
+            return true;
         }
         public override bool setIsSupportedBoarderControl(bool flag)
         {
@@ -1832,6 +1833,7 @@ namespace Terra
                 Temperature = -30;
             else if (Temperature > 60)
                 Temperature = 60;
+            targetTemperature = Temperature;
             byte[] b = new byte[5];
             b[0] = 3;
             b[1] = 0;
@@ -2080,8 +2082,6 @@ namespace Terra
         }
         public override void close()
         {
-            // MBStatus is only read in this class, never set, so this depends on what sets it
-            // elsewhere.
             if (isMBOn())
                 setMBOff();
             cmd.close();

@@ -1660,9 +1660,6 @@ namespace Terra
                 Temperature = -20;
             else if (Temperature > 60)
                 Temperature = 60;
-            // Remembered for isCCDTECSuccess, but that method compares against the CCD reading,
-            // not this laser TEC value.
-            targetTemperature = Temperature;
             byte[] buf = new byte[4];
             buf[0] = 0x04;
             buf[1] = 4;
@@ -1728,7 +1725,7 @@ namespace Terra
         public override Boolean setMBOn()
         {
             if (!isSupportedBoarderControl())
-                return true;
+                return MBStatus = true;
 
             byte[] response = new byte[16];
             if (checkReadyD1(response))
@@ -1807,7 +1804,7 @@ namespace Terra
             }
 
             // A retry that exceeds 3000 ms reports failure.
-            return sumTime < 3000;
+            return MBStatus = sumTime < 3000;
         }
 
         private bool checkReadyEF()
@@ -1847,7 +1844,9 @@ namespace Terra
             buf[0] = 0x03;
             buf[1] = 0x00;
             buf[2] = 0x10;
-            return cmd.EP1Write(buf,true);
+            if (!cmd.EP1Write(buf,true)) return false;
+            MBStatus = false;
+            return true;
         }
 
 
@@ -1948,6 +1947,7 @@ namespace Terra
                 Temperature = -30;
             else if (Temperature > 60)
                 Temperature = 60;
+            targetTemperature = Temperature;
             byte[] buf = new byte[5];
             buf[0] = 0x03;
             buf[1] = 0x00;

@@ -244,7 +244,17 @@ namespace Terra
         private int detectFrameCount = 1;
         public override float getCCDTECTemperature()
         {
-            return 0;
+            try
+            {
+                // Sign byte, whole degrees and tenth, as on the USB devices; e.g. 1, 10, 5 give -10.5.
+                byte[] states = getCCDTECState();
+                return Single.Parse(Math.Pow(-1, states[0]) * states[1] + "." + states[2]);
+            }
+            catch (Exception)
+            {
+                // -273 marks a state that could not be read.
+                return -273;
+            }
         }
 
 
@@ -1260,13 +1270,14 @@ namespace Terra
         public override bool setMBOff()
         {
             byte[] buffer = new byte[3] { 3, 0, 0x10 };
+            MBStatus = false;
             return SendCommand(buffer);
         }
 
         public override bool setMBOn()
         {
             byte[] buffer = new byte[3] { 3, 0, 0x12 };
-            return SendCommand(buffer);
+            return MBStatus = SendCommand(buffer);
         }
 
         public override bool setNonLinearCalicoeff(string[] NonLinearCalicoeff)
@@ -1285,7 +1296,9 @@ namespace Terra
                     buffer[j + 2] = bytes[j];
                 SendCommand(buffer);
             }
-
+            // Spectra are corrected with the cached coefficients, so they are read back at once.
+            NonlinearCoeff = null;
+            getNonLinearCalicoeff();
             return true;
         }
 
@@ -1439,6 +1452,7 @@ namespace Terra
                     buffer[j + 2] = bytes[j];
                 SendCommand(buffer);
             }
+            YCalicoeff = null;
             return true;
         }
 
