@@ -37,6 +37,11 @@ namespace Simulation
         public string Serial { get; private set; }
 
         /// <summary>
+        /// Frames sent so far, as a logic analyser on the bus would count them.
+        /// </summary>
+        public int FramesSent { get; private set; }
+
+        /// <summary>
         /// 256 slots of 16 bytes: 00 the serial, 01-04 the wavelength calibration, 05 "785", 06
         /// "1" and 07-0D "0" (an identity non-linear correction); the rest empty.
         /// </summary>
@@ -193,6 +198,7 @@ namespace Simulation
                 if (!framePending)
                     return null;
                 framePending = false;
+                FramesSent++;
                 double[] c = new double[5];
                 for (int slot = 1; slot <= 5; slot++)
                     double.TryParse(Encoding.ASCII.GetString(store[slot]).TrimEnd('\0'), NumberStyles.Float, CultureInfo.InvariantCulture, out c[slot - 1]);

@@ -85,7 +85,7 @@ namespace Terra.Tests
         [Fact]
         public void RepairsAndTransformsArrays()
         {
-            Assert.Equal(new double[] { 2, 2, 6, 6 }, MathWrapper.badPointHandle(new double[] { 9, 2, 0, 10 }, new[] { 0, 2, 3 }));
+            Assert.Equal(new double[] { 4.5, 4.5, 7.25, 7.25 }, MathWrapper.badPointHandle(new double[] { 9, 2, 0, 10 }, new[] { 1, 0, 2, 3 }));
             Assert.Equal(new double[] { 3, 5, 7 }, MathWrapper.derivation(new double[] { 1, 4, 9, 16 }, 1));
             Assert.Equal(new double[] { 2, 2 }, MathWrapper.derivation(new double[] { 1, 4, 9, 16 }, 2));
             Assert.Throws<ArgumentException>(() => MathWrapper.derivation(new double[] { 1, 2 }, 0));

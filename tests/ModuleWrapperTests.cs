@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Simulation;
 using Xunit;
 
 namespace Terra.Tests
@@ -54,6 +55,48 @@ namespace Terra.Tests
             Assert.InRange(peakShift(treated, grid, 900, 1100), 996, 1006);
             Assert.True(treated.Min() >= 0);
             Assert.True(treated.Max() > 1000);
+
+            // The drift search takes its frames at its own exposure, measures on every call, and
+            // leaves the sample frame the averaging that detectPrepare set.
+            ModuleWrapper fresh = new ModuleWrapper(DeviceWrapper.getDevice(Bench.Raman));
+            fresh.detectPrepare(100, 200, 4, false, false);
+            Assert.InRange(fresh.getDriftPeak()[1], 33, 33.7);
+            SimulatedUsbDevice device = SimulatedUsbDevice.Get("V7BP210001");
+            int frames = device.FramesSent;
+            fresh.getRamanSpectrumHR(background, 0);
+            Assert.Equal(4, device.FramesSent - frames);
+            try
+            {
+                foreach (string laser in new[] { "786", "785", "786", "785", "786", "785" })
+                {
+                    Assert.True(DeviceWrapper.setLaserWavelength(Bench.Raman, laser));
+                    Assert.InRange(fresh.getDriftPeak()[1], laser == "785" ? 33 : 39.5, laser == "785" ? 33.7 : 40.5);
+                }
+            }
+            finally
+            {
+                DeviceWrapper.setLaserWavelength(Bench.Raman, "785");
+            }
+        }
+
+        [Fact]
+        public void CorrectsIntensityAtEachGridPointsOwnShift()
+        {
+            Assert.True(DeviceWrapper.setYCaliCoeff(Bench.Raman, new[] { "1", "0.001", "1E-30", "1E-30", "1E-30", "1E-30" }));
+            try
+            {
+                ModuleWrapper corrected = new ModuleWrapper(DeviceWrapper.getDevice(Bench.Raman));
+                corrected.detectPrepare(100, 100, 1, false, false);
+                double[] plain = corrected.getRamanSpectrumNoYCorrect(), scaled = corrected.getRamanSpectrum();
+                foreach (int band in new[] { 1002, 1602, 2900 })
+                    Assert.Equal(plain[(band - 200) / 2] * (1 + 0.001 * band), scaled[(band - 200) / 2], 6);
+                double[] hr = corrected.getRamanSpectrumHR();
+                Assert.InRange(peakShift(hr, corrected.getRamanWavenumbersByInterpolation(true), 2800, 3000), 2896, 2904);
+            }
+            finally
+            {
+                DeviceWrapper.setYCaliCoeff(Bench.Raman, new[] { "0", "0", "0", "0", "0", "0" });
+            }
         }
 
         [Fact]

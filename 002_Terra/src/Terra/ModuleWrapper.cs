@@ -56,6 +56,7 @@ namespace Terra
         private double[] yAxisRatioData;
 
         private int rayleigCount;
+        private int scansToAverage = 1;
 
         /// <summary>
         /// Cleared by getRamanSpectrumNoYCorrect for one acquisition only; requestSampleSpectrum
@@ -95,6 +96,7 @@ namespace Terra
             device.setIntegrationTime(integrationTime);
             device.setScansToAverage(averagetimes);
 
+            scansToAverage = averagetimes;
             this.integrationTime = integrationTime;
             this.isSmooth = isSmooth;
             this.isFlu = isFlu;
@@ -226,9 +228,8 @@ namespace Terra
 
             if (zerocount > 0) return spectrum;
 
-            // The ratio table is computed once and cached; later calls with a different
-            // waveNumbers array reuse the first table.
-            if (yAxisRatioData == null) yAxisRatioData = Utils.getRatioData(yAxisCalicoeff, waveNumbers);
+            // The ratio table is computed once for each grid length and cached.
+            if (yAxisRatioData == null || yAxisRatioData.Length != waveNumbers.Length) yAxisRatioData = Utils.getRatioData(yAxisCalicoeff, waveNumbers);
 
             return Utils.YAxisCorrect(spectrum, yAxisRatioData);
         }
@@ -255,7 +256,10 @@ namespace Terra
             if (intTime == -1) return;
             device.setIntegrationTime(intTime);
             device.setScansToAverage(1);
-            double[] spectrum = requestSampleSpectrumRaw();
+            double[] spectrum = requestSampleSpectrumRaw(intTime);
+            // The module's exposure and averaging are restored for the frames that follow.
+            device.setIntegrationTime(integrationTime);
+            device.setScansToAverage(scansToAverage);
             getDrift(spectrum, intTime);
         }
 
@@ -264,8 +268,8 @@ namespace Terra
             if (spectrum == null)
                 return;
 
-            // Caps the search at five attempts. The counter resets only on this path, so a
-            // successful attempt leaves it where it was for the next call.
+            // Caps the search at five attempts; the counter is reset here and after a successful
+            // attempt.
             if (rayleigCount > 4)
             {
                 rayleigCount = 0;
@@ -280,6 +284,7 @@ namespace Terra
                 return;
             }
             
+            rayleigCount = 0;
             rayleighGap = getRayleighGap(rayleighInfo[0]);
             rayleighPeak = rayleighInfo[0];
             // Shifts larger than 10 in magnitude are treated as unreliable and discarded.
@@ -325,8 +330,8 @@ namespace Terra
         private void requestSampleSpectrum()
         {
             Utils.log("requestSampleSpectrum-isRayleighSupport = " + isRayleighSupport);
-            // Drift detection changes integrationTime on the device; requestSampleSpectrumRaw sets
-            // it back from the field.
+            // Drift detection takes its frames at its own exposure with no averaging, then restores
+            // the module's.
             if (isRayleighSupport)
                 getDrift(25);
             Utils.log("requestSampleSpectrum-isRayleigh = " + isRayleigh + ", integrationTime=" + integrationTime);
@@ -335,7 +340,7 @@ namespace Terra
             // subtraction path.
             bool isNoBgSpectrum = bgSpectrum == null;
 
-            double[] sampleSpectrumRaw = requestSampleSpectrumRaw();
+            double[] sampleSpectrumRaw = requestSampleSpectrumRaw(integrationTime);
             if (sampleSpectrumRaw == null)
             {
                 Utils.log("sampleSpectrumRaw == null");
@@ -382,7 +387,7 @@ namespace Terra
             }
 
             if (isYCorrect)
-                accumulatedSpectrum = yAxisCorrect(accumulatedSpectrum, waveNumbers);
+                accumulatedSpectrum = yAxisCorrect(accumulatedSpectrum, getRamanWavenumbersByInterpolation(isHR));
             
             isYCorrect = true;
 
@@ -445,11 +450,11 @@ namespace Terra
                 integrationTime = 1;
         }
 
-        private double[] requestSampleSpectrumRaw()
+        private double[] requestSampleSpectrumRaw(double intTime)
         {
             // The laser is on only while this frame is read, and off before returning.
             device.setLDOn();
-            device.setIntegrationTime(integrationTime);
+            device.setIntegrationTime(intTime);
             double[] rawSpectrum = device.getResetSpectrum();
             device.setLDOff();
             return rawSpectrum;

@@ -44,7 +44,7 @@ namespace wrench
                         // The last pixel has no right neighbour, so it copies the pixel before it.
                         spectrum[point] = spectrum[point - 1];
                     }
-                    else if (1 < point && point < spectrum.Length - 1)
+                    else if (0 < point && point < spectrum.Length - 1)
                     {
                         // Interior pixels take the mean of both neighbours. Because points are
                         // repaired in list order, a repaired value can feed the next repair when
