@@ -254,7 +254,6 @@ namespace Terra
         private void getDrift(double intTime)
         {
             if (intTime == -1) return;
-            device.setIntegrationTime(intTime);
             device.setScansToAverage(1);
             double[] spectrum = requestSampleSpectrumRaw(intTime);
             // The module's exposure and averaging are restored for the frames that follow.
