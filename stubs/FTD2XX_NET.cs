@@ -74,6 +74,13 @@ namespace FTD2XX_NET
             return DeviceList.IsPlugged("ftdi", camera.Serial) ? FT_STATUS.FT_OK : FT_STATUS.FT_IO_ERROR;
         }
 
+        public FT_STATUS Close()
+        {
+            FT_STATUS result = status();
+            camera = null;
+            return result;
+        }
+
         public FT_STATUS Purge(uint purgemask)
         {
             if (status() == FT_STATUS.FT_OK && (purgemask & (uint)FT_PURGE.FT_PURGE_RX) != 0)

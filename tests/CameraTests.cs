@@ -48,6 +48,8 @@ namespace Terra.Tests
                         Assert.True(DeviceWrapper.setYCaliCoeff(i, coefficients.Take(6).ToArray()));
                         Assert.Equal(coefficients.Select(double.Parse), DeviceWrapper.getNonLinearCalicoeff(i));
                         Assert.Equal(coefficients.Take(6).Select(double.Parse), DeviceWrapper.getYCaliCoeff(i));
+                        Assert.True(DeviceWrapper.setYJCalicoeff(i, new[] { first, "1", "0", "0", "0" }));
+                        Assert.Equal(double.Parse(first) + 100, DeviceWrapper.getWavenumbers(i)[100]);
                     }
 
                     Assert.True(DeviceWrapper.setCCDTECPowerOn(i));
@@ -85,6 +87,10 @@ namespace Terra.Tests
             Assert.Equal(65535, DeviceWrapper.getSpectrum(i).Max());
             Assert.True(DeviceWrapper.isSaturatedForCurrentSpectrum(i));
             Assert.Equal(792.624609693095, DeviceWrapper.getWavelengths(i)[0], 9);
+            // A longer list and then a shorter one each stand alone.
+            Assert.True(DeviceWrapper.setWavelengthCalicoeff(i, "790,0.2,0,0,1"));
+            Assert.True(DeviceWrapper.setWavelengthCalicoeff(i, "790,0.2,0,0"));
+            Assert.Equal(new[] { 790, 0.2, 0, 0 }, DeviceWrapper.getWavelengthCalicoeff(i));
 
             Assert.Equal(25f, DeviceWrapper.getCCDTECTemperature(i));
             Assert.True(DeviceWrapper.setCCDTECEnable(i));

@@ -91,6 +91,7 @@ namespace Terra.Tests
                 Assert.False(DeviceWrapper.isUsbConnected(Bench.Spectrometer));
                 Assert.True(DeviceWrapper.isUsbConnected(Bench.Raman));
                 Assert.Null(DeviceWrapper.getSpectrum(Bench.Spectrometer));
+                Assert.Null(DeviceWrapper.getDevice(Bench.Spectrometer).getSpectrum(true, true));
 
                 Bench.Plug(Bench.DefaultList);
                 Assert.True(Bench.WaitFor(() => arrived == 1));
@@ -120,6 +121,7 @@ namespace Terra.Tests
             Assert.False(DeviceWrapper.isUsbConnected(Bench.Spectrometer));
             Assert.False(DeviceWrapper.isUsbConnected(Bench.Laser));
             Assert.Null(DeviceWrapper.getSpectrum(Bench.Raman));
+            Assert.Null(DeviceWrapper.getDevice(Bench.Raman).getSpectrum(true, true));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -26,6 +27,21 @@ namespace Terra.Tests
             Assert.Equal(0.0225f, DeviceWrapper.getMinIntegrationTime(Bench.Raman));
             Assert.Equal(12000000f, DeviceWrapper.getMaxIntegrationTime(Bench.Raman));
             Assert.Equal(500, DeviceWrapper.getMaxLaserPower(Bench.Laser));
+
+            // Every model of the tables is recognised by its serial.
+            Bench.Plug(Bench.DefaultList + "usb 18008 16 B7AP210005\nusb 18008 48 RAPN210006\n");
+            try
+            {
+                Assert.Equal(6, DeviceWrapper.openAllDevices());
+                Assert.Equal(new[] { "B7AP210005", "RAPN210006" }, new[] { 3, 4 }.Select(DeviceWrapper.getSerialNumber));
+                Assert.Equal("Raman", DeviceWrapper.getName(3));
+                Assert.Equal(512, DeviceWrapper.getNumberOfPixels(4));
+            }
+            finally
+            {
+                Bench.Plug(Bench.DefaultList);
+                Bench.Open();
+            }
         }
 
         [Fact]
@@ -41,7 +57,8 @@ namespace Terra.Tests
             Assert.Equal(785, DeviceWrapper.getLaserWavelength(99));
             Assert.Equal(500, DeviceWrapper.getMaxLaserPower(99));
             Assert.False(DeviceWrapper.setLaserAllOn(99));
-            Assert.Throws<NullReferenceException>(() => DeviceWrapper.getSlit(99));
+            Assert.Null(DeviceWrapper.getSlit(99));
+            Assert.False(DeviceWrapper.setSlit(99, "SLIT25"));
         }
 
         [Fact]
@@ -117,6 +134,14 @@ namespace Terra.Tests
             DeviceWrapper.ListenEvent += count;
             DeviceWrapper.startListenSpectrumLabView(Bench.Spectrometer);
             Assert.True(Bench.WaitFor(() => events >= 2));
+            // Each device streams on its own: stopping another leaves this one running, and a
+            // stop followed at once by a start goes on streaming.
+            DeviceWrapper.startListenSpectrumLabView(Bench.Raman);
+            DeviceWrapper.stopListenSpectrumLabView(Bench.Raman);
+            DeviceWrapper.stopListenSpectrumLabView(Bench.Spectrometer);
+            DeviceWrapper.startListenSpectrumLabView(Bench.Spectrometer);
+            int seen = events;
+            Assert.True(Bench.WaitFor(() => events >= seen + 3));
             DeviceWrapper.stopListenSpectrumLabView(Bench.Spectrometer);
             DeviceWrapper.ListenEvent -= count;
         }
@@ -161,6 +186,20 @@ namespace Terra.Tests
             Assert.Equal(new[] { 100, 200 }, reread.getBadPoint());
             Assert.Equal(532, reread.getLaserWavelength());
             Assert.StartsWith("SLIT50", reread.getSlit());
+
+            // A locale with a decimal comma reads the same numbers.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                reread = Bench.Open()[i];
+                Assert.Equal(795, reread.getWavelengths()[100], 6);
+                Assert.Equal(new[] { 1, 0.001, 0, 0, 0, 0, 0, 0 }, reread.getNonLinearCalicoeff());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             DeviceWrapper.setNonLinearCalicoeff(i, new[] { "1", "0", "0", "0", "0", "0", "0", "0" });
             DeviceWrapper.setYJCalicoeff(i, new[] { "0", "0", "0", "0", "0" });

@@ -40,6 +40,7 @@ namespace Terra.Tests
             Assert.InRange(flat[500], 0, 5);
             Assert.InRange(flat[300], 4500, 5000);
             Assert.InRange(MathWrapper.getFluorescence(s, 35)[500], 195, 200);
+            Assert.Equal(s[0], MathWrapper.getFluorescence(s, 35)[0]);
 
             double fwhm = 2 * Math.Sqrt(2 * Math.Log(2)) * 6 * 0.25;
             Assert.Equal(475, MathWrapper.getPeakWavelength(s, wavelengths), 1);
@@ -52,6 +53,15 @@ namespace Terra.Tests
 
             Assert.True(MathWrapper.snr(0, s) > 100);
             Assert.Equal(301, MathWrapper.baseIndex(pixels, 300));
+        }
+
+        [Fact]
+        public void PeakAtTheFirstWavelengthIsMeasured()
+        {
+            double[] edge = pixels.Select(i => 100 + 5000 * gauss(i, 0, 6)).ToArray();
+            MathWrapper.getCenterWavelength(edge, wavelengths);
+            Assert.InRange(MathWrapper.getCentroidWavelength(edge, wavelengths), 400, 402);
+            Assert.True(MathWrapper.getFWHM(edge, wavelengths) > 0);
         }
 
         [Fact]

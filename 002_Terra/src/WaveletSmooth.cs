@@ -8,6 +8,6 @@ public class WaveletSmooth
     /// length argument.
     /// </summary>
     [DllImport("wavelet.dll", EntryPoint = "smooth", CallingConvention = CallingConvention.Cdecl)]
-    public static extern void smooth(double[] sample, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)]
+    public static extern void smooth(double[] sample, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)]
                                                                          double[] result, int lenght);
 }

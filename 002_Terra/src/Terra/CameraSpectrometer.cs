@@ -5,6 +5,7 @@ using System.Threading;
 using FTD2XX_NET;
 using Terra.utils;
 using wrench;
+using System.Globalization;
 
 namespace Terra
 {
@@ -123,7 +124,7 @@ namespace Terra
 
             // The coefficients are loaded on opening, as the other devices load theirs.
             getWavelengths();
-            isConnected = true;
+            isConnected = isGot1A && isGot1B;
             return FtdiDeviceCount;
         }
 
@@ -420,6 +421,8 @@ namespace Terra
         public override double[] getSpectrum(bool isFlu, bool isSmooth)
         {
             double[] spectrum = getFrame();
+            if (spectrum == null)
+                return null;
             if (isFlu)
                 spectrum = MathWrapper.removeFluorescence(spectrum, 15);
             if (isSmooth)
@@ -429,7 +432,7 @@ namespace Terra
                 {
                     WaveletSmooth.smooth(spectrum, dest, spectrum.Length);
                 }
-                catch (Exception e) { }
+                catch (Exception e) { dest = spectrum; }
                 spectrum = dest;
             }
             return spectrum;
@@ -539,9 +542,8 @@ namespace Terra
 
         public override bool setIntegrationTime(double integrationTime)
         {
-            // The cast applies to integrationTime before the multiply, so fractional times are
-            // truncated; for example 2.7 gives 2 * 40000 = 80000.
-            Int64 expCnt = (Int64)integrationTime * 40000;
+            // 40000 counts a millisecond; for example 2.7 gives 108000.
+            Int64 expCnt = (Int64)(integrationTime * 40000);
             Console.WriteLine("integrationTime = " + integrationTime.ToString() + ", expCnt = " + expCnt.ToString());
             String txData;
             String txCmd = "ED";
@@ -567,9 +569,9 @@ namespace Terra
             txData = i2cWriteReg(txCmd, values.ToString("X").PadLeft(2, '0'));
             TxPacket(txData, 0);
 
-            // The FIFO read timeout comes from the raw count, not the time in milliseconds, plus
-            // the readout terms; getSingleFrame uses it for each FIFO read.
-            timeout = (int)this.calcMaxDelayPerFrameMs((uint)expCnt, (uint)0);
+            // The FIFO read timeout is the exposure in milliseconds plus the readout terms;
+            // getSingleFrame uses it for each FIFO read.
+            timeout = (int)this.calcMaxDelayPerFrameMs((uint)Math.Ceiling(integrationTime), (uint)0);
             return true;
         }
 
@@ -617,12 +619,9 @@ namespace Terra
 
         public override bool setNonLinearCalicoeff(string[] NonLinearCalicoeff)
         {
-            // The array is sized only on first use; a later call with more entries than the first
-            // would overrun it.
-            if (this.NonlinearCoeff == null)
-                this.NonlinearCoeff = new double[NonLinearCalicoeff.Length];
+            this.NonlinearCoeff = new double[NonLinearCalicoeff.Length];
             for (int i = 0; i < NonLinearCalicoeff.Length; i++)
-                this.NonlinearCoeff[i] = double.Parse(NonLinearCalicoeff[i]);
+                this.NonlinearCoeff[i] = double.Parse(NonLinearCalicoeff[i], CultureInfo.InvariantCulture);
             return true;
         }
 
@@ -658,12 +657,9 @@ namespace Terra
 
         public override bool setWavelengthCalicoeff(string[] WavelengthCalicoeff)
         {
-            // Sized only on first use, like the nonlinear coefficients; a longer list in a later
-            // call would overrun it.
-            if (this.WavelengthCalicoeff == null)
-                this.WavelengthCalicoeff = new double[WavelengthCalicoeff.Length];
+            this.WavelengthCalicoeff = new double[WavelengthCalicoeff.Length];
             for (int i = 0; i < WavelengthCalicoeff.Length; i++)
-                this.WavelengthCalicoeff[i] = double.Parse(WavelengthCalicoeff[i]);
+                this.WavelengthCalicoeff[i] = double.Parse(WavelengthCalicoeff[i], CultureInfo.InvariantCulture);
             return true;
         }
 
@@ -693,13 +689,10 @@ namespace Terra
         {
             listenSpectrums.Remove(ls);
             Utils.log("listenSpectrums.Count = " + listenSpectrums.Count.ToString());
-            // The loop is flagged to stop and the thread is also aborted once the last listener
-            // leaves.
+            // The loop is flagged to stop once the last listener leaves, and ends after its
+            // current read.
             if (listenSpectrums.Count == 0)
-            {
                 spectrumHandlerStop = true;
-                spectrumHandler.Abort();
-            }
         }
 
         private void Handler()
@@ -947,11 +940,10 @@ namespace Terra
 
         public double[] getFrame()
         {
-            // When a capture is already running, the flag is cleared and null is returned instead
-            // of starting a second read on the same FIFO.
+            // When a capture is already running, null is returned instead of starting a second
+            // read on the same FIFO.
             if (isAcquireFrame)
             {
-                isAcquireFrame = false;
                 return null;//prefer return null instead of returning the former frame
             }
             isAcquireFrame = true;
@@ -1033,7 +1025,7 @@ namespace Terra
                 magicNum += Convert.ToUInt32(bytesread);
                 // Pairs are formed from bytes within this read only. The toggle carries across
                 // reads, so an odd byte count in one read shifts the pairing in the next.
-                for (int i = 0; i < expectedBytes && CCDframe < frame.Length; i++)
+                for (int i = 0; i < bytesread && CCDframe < frame.Length; i++)
                 {
                     msbLSB = !msbLSB;
                     if (i >= 1 && !msbLSB)
@@ -1049,7 +1041,13 @@ namespace Terra
             return frame;
         }
 
-        public override void close() { }
+        public override void close()
+        {
+            spectrumHandlerStop = true;
+            FtdiUART.Close();
+            FtdiFIFO.Close();
+            isConnected = false;
+        }
 
         public override bool isUsbConnected() { return this.isConnected; }
         public override bool isSaturatedForCurrentSpectrum()

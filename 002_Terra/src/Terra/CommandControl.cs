@@ -51,6 +51,8 @@ namespace Terra
             cmd[1] = 0;
 
 
+            // The write and its reply are taken under one lock, so no other command comes between.
+            lock (this)
             try
             {
                 if (EP1Write(cmd, true))

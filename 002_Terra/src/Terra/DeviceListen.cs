@@ -14,12 +14,11 @@ namespace Terra
         public int ListenFlag { 
             get { return listenFlag; }
             set {
-                // The event fires before the field is stored, and the handler resets the flag to 0
-                // first; the assignment of 1 that follows therefore leaves the field at 1.
+                // The field is stored before the event fires, so the handler's reset to 0 holds.
+                listenFlag = value; 
                 if (value == 1) {
                     whenDeviceNumberChange();
                 }
-                listenFlag = value; 
             } 
         }
 

@@ -28,10 +28,11 @@ namespace Terra
         //光谱监听线程
         private static Thread spectrumHandler = null;
         /// <summary>
-        /// Polled by the LabView streaming loop; stopListenSpectrumLabView sets it to true so the
-        /// loop exits after its current read.
+        /// The indexes whose LabView streaming loop runs, one loop a device. A loop exits after its
+        /// current read once its device has no markers left, and takes its index out under the
+        /// same lock.
         /// </summary>
-        private static bool spectrumHandlerStop = false;
+        private static HashSet<int> spectrumHandlers = new HashSet<int>();
 
         /// <summary>
         /// 控制打开摄像头功能，如果没有摄像头，可以关闭该功能
@@ -120,8 +121,8 @@ namespace Terra
 
 
         /// <summary>
-        /// Empty handler that handlerLabView attaches to ListenEvent so the event is never null
-        /// when the loop raises it.
+        /// Empty handler attached once to ListenEvent so the event is never null when the loop
+        /// raises it.
         /// </summary>
         public class SubscriberDemo
         {
@@ -153,7 +154,7 @@ namespace Terra
         public MyEntrust myEntrust;
 
         //定义事件
-        public static event MyEntrust ListenEvent;
+        public static event MyEntrust ListenEvent = new SubscriberDemo().printf;
 
         /// <summary>
         /// 返回所有打开设备的序列号
@@ -478,9 +479,9 @@ namespace Terra
         /// <returns></returns>
         public static String getSlit(int DeivceIndex)
         {
-            // Calls getSlit on the result of getDevice without a null check, so a bad index throws
-            // NullReferenceException instead of returning a fallback.
-            return usbWrapper.getDevice(DeivceIndex).getSlit();
+            if (getDevice(DeivceIndex) != null)
+                return usbWrapper.getDevice(DeivceIndex).getSlit();
+            return null;
         }
 
         /// <summary>
@@ -489,9 +490,9 @@ namespace Terra
         /// <returns></returns>
         public static bool setSlit(int DeivceIndex, String Slit)
         {
-            // Calls setSlit on the result of getDevice without a null check, so a bad index throws
-            // NullReferenceException.
-            return usbWrapper.getDevice(DeivceIndex).setSlit(Slit);
+            if (getDevice(DeivceIndex) != null)
+                return usbWrapper.getDevice(DeivceIndex).setSlit(Slit);
+            return false;
         }
 
 
@@ -656,23 +657,22 @@ namespace Terra
             // A missing device does nothing; no thread is started.
             if (getDevice(DeviceIndex) != null)
             {
-                // 先把所有的添加进来
-                getDevice(DeviceIndex).listenSpectrumsLabView.Add(0);
-                // Reset before the thread check so that a second start after a stop runs the loop
-                // again.
-                spectrumHandlerStop = false;
-                // Only one streaming thread exists for the whole class; while it is alive, a start
-                // for another index only adds a marker to that device's list and does not read
-                // from it.
-                if (spectrumHandler == null || spectrumHandler.IsAlive == false)
+                lock (spectrumHandlers)
                 {
-                    // The thread receives DeviceIndex as a boxed object, and handlerLabView casts
-                    // it back to int.
-                    spectrumHandler = new Thread(new ParameterizedThreadStart(handlerLabView));
-                    // Background, so the streaming thread does not keep the process alive after
-                    // the main thread exits.
-                    spectrumHandler.IsBackground = true;
-                    spectrumHandler.Start(DeviceIndex);
+                    // 先把所有的添加进来
+                    getDevice(DeviceIndex).listenSpectrumsLabView.Add(0);
+                    // Each device has its own streaming thread; a start while it runs only adds a
+                    // marker, which keeps it running.
+                    if (spectrumHandlers.Add(DeviceIndex))
+                    {
+                        // The thread receives DeviceIndex as a boxed object, and handlerLabView casts
+                        // it back to int.
+                        spectrumHandler = new Thread(new ParameterizedThreadStart(handlerLabView));
+                        // Background, so the streaming thread does not keep the process alive after
+                        // the main thread exits.
+                        spectrumHandler.IsBackground = true;
+                        spectrumHandler.Start(DeviceIndex);
+                    }
                 }
             }
         }
@@ -682,25 +682,13 @@ namespace Terra
         /// </summary>
         public static void stopListenSpectrumLabView(int DeviceIndex)
         {
-            // A missing device does nothing; the flag and the thread are left unchanged.
+            // A missing device does nothing.
             if (getDevice(DeviceIndex) != null)
             {
-                // Removes one 0 marker per call; the thread is stopped only once no markers
-                // remain.
-                getDevice(DeviceIndex).listenSpectrumsLabView.Remove(0);
-                // Only the last matching stop ends the stream, so starts and stops have to be
-                // paired.
-                if (getDevice(DeviceIndex).listenSpectrumsLabView.Count==0)
-                {
-                    // Set before Abort so the loop also sees the stop request.
-                    spectrumHandlerStop = true;
-                    if (spectrumHandler != null)
-                    {
-                        // Thread.Abort raises ThreadAbortException inside the thread, which can
-                        // land in the middle of a getSpectrum read.
-                        spectrumHandler.Abort();
-                    }
-                }
+                // Removes one 0 marker per call; the device's loop ends after its current read
+                // once no markers remain, so starts and stops have to be paired.
+                lock (spectrumHandlers)
+                    getDevice(DeviceIndex).listenSpectrumsLabView.Remove(0);
             }
         }
 
@@ -716,13 +704,16 @@ namespace Terra
             // A missing device makes the thread return at once without reading.
             if (getDevice(DeviceIndex) != null)
             {
-                // Adds a new handler on every thread start, so after several restarts ListenEvent
-                // holds several copies of the empty printf handler.
-                ListenEvent += new SubscriberDemo().printf;
                 // Reads with no delay between iterations, so the rate is set by how long
                 // getSpectrum blocks.
-                while (!spectrumHandlerStop)
+                while (true)
                 {
+                    lock (spectrumHandlers)
+                        if (getDevice(DeviceIndex).listenSpectrumsLabView.Count == 0)
+                        {
+                            spectrumHandlers.Remove(DeviceIndex);
+                            return;
+                        }
                     // Blocks until the device delivers a spectrum, so each pass waits for one full
                     // acquisition.
                     double[] spectrum = getDevice(DeviceIndex).getSpectrum();

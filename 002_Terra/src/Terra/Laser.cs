@@ -7,6 +7,7 @@ using System.Threading;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
 using Terra.utils;
+using System.Globalization;
 
 namespace Terra
 {
@@ -394,12 +395,11 @@ namespace Terra
                 var level = Utils.calculateLevelByElectricity(coeff, power, this.maxLaserPower);
                 Utils.log("setLaserPower-coeff=" + String.Join(",", coeff) + ", power=" + level.ToString() + ", power=" + level.ToString() + ", maxLaserPower=" + this.maxLaserPower.ToString());
                 // On "TB" serials whose characters 4 and 5 read 23 or lower, the level is sent as
-                // current instead. data[1] then stays 0, so the trailing write also sends 0x04
-                // 0x00 0x00 0x00. The serial must be at least 6 characters and numeric at 4..5, or
-                // this throws.
+                // current instead. The serial must be at least 6 characters and numeric at 4..5,
+                // or this throws.
                 if (serialNumber.Contains("TB") && Convert.ToInt32(serialNumber.Substring(4, 2)) <= 23)
                 {
-                    setLaserCurrent(level);
+                    return setLaserCurrent(level);
                 }else{
                     data[1] = 0x06;
                     data[2] = Convert.ToByte(level / 256);
@@ -733,8 +733,7 @@ namespace Terra
 
         /// <summary>
         /// Each coefficient goes out in its own frame, and the sub-command goes up by one per entry
-        /// sent (0x06, 0x07, ...). Skipped entries do not use up a sub-command, so later entries
-        /// move down into lower slots.
+        /// (0x06, 0x07, ...); a skipped entry keeps its slot.
         /// </summary>
         public override bool setNonLinearCalicoeff(string[] NonLinearCalicoeff)
         {
@@ -748,7 +747,7 @@ namespace Terra
             for (int i = 0; i < NonLinearCalicoeff.Length; i++)
             {
                 if (NonLinearCalicoeff[i] == null ||
-                    NonLinearCalicoeff[i].Length == 0 || NonLinearCalicoeff[i].Contains('*')) continue;
+                    NonLinearCalicoeff[i].Length == 0 || NonLinearCalicoeff[i].Contains('*')) { data[1]++; continue; }
 
                 index = 0;
                 data_temp = Encoding.ASCII.GetBytes(NonLinearCalicoeff[i]);
@@ -772,12 +771,10 @@ namespace Terra
             // the local cache stays as it was, even though the other entries were written.
             if (succeed == NonLinearCalicoeff.Length)
             {
-                // An existing array is reused, so a longer input than the first one throws on
-                // index.
-                if (this.NonlinearCoeff == null) this.NonlinearCoeff = new double[succeed];
+                this.NonlinearCoeff = new double[succeed];
                 for (int i = 0; i < succeed; i++)
                 {
-                    NonlinearCoeff[i] = double.Parse(NonLinearCalicoeff[i]);
+                    NonlinearCoeff[i] = double.Parse(NonLinearCalicoeff[i], CultureInfo.InvariantCulture);
                 }
                 return true;
             }
@@ -800,7 +797,7 @@ namespace Terra
             for (int i = 0; i < YCaliCoeff.Length; i++)
             {
                 if (YCaliCoeff[i] == null ||
-                    YCaliCoeff[i].Length == 0 || YCaliCoeff[i].Contains('*')) continue;
+                    YCaliCoeff[i].Length == 0 || YCaliCoeff[i].Contains('*')) { data[1]++; continue; }
 
                 index = 0;
                 data_temp = Encoding.ASCII.GetBytes(Utils.formatLength(YCaliCoeff[i]));
@@ -823,10 +820,10 @@ namespace Terra
             }
             if (succeed == YCaliCoeff.Length)
             {
-                if (this.YCalicoeff == null) this.YCalicoeff = new double[succeed];
+                this.YCalicoeff = new double[succeed];
                 for (int i = 0; i < succeed; i++)
                 {
-                    YCalicoeff[i] = double.Parse(YCaliCoeff[i]);
+                    YCalicoeff[i] = double.Parse(YCaliCoeff[i], CultureInfo.InvariantCulture);
                 }
                 Utils.log("YCalicoeff==="+String.Join(",", YCalicoeff));
                 return true;
@@ -848,7 +845,7 @@ namespace Terra
             for (int i = 0; i < WavelengthCalicoeff.Length; i++)
             {
                 if (WavelengthCalicoeff[i] == null ||
-                    WavelengthCalicoeff[i].Length == 0 || WavelengthCalicoeff[i].Contains('*')) continue;
+                    WavelengthCalicoeff[i].Length == 0 || WavelengthCalicoeff[i].Contains('*')) { data[1]++; continue; }
 
                 index = 0;
                 data_temp = Encoding.ASCII.GetBytes(Utils.formatLength(WavelengthCalicoeff[i]));
@@ -870,10 +867,10 @@ namespace Terra
             }
             if (succeed == WavelengthCalicoeff.Length)
             {
-                if (this.WavelengthCalicoeff == null) this.WavelengthCalicoeff = new double[succeed];
+                this.WavelengthCalicoeff = new double[succeed];
                 for (int i = 0; i < succeed; i++)
                 {
-                    this.WavelengthCalicoeff[i] = double.Parse(WavelengthCalicoeff[i]);
+                    this.WavelengthCalicoeff[i] = double.Parse(WavelengthCalicoeff[i], CultureInfo.InvariantCulture);
                 }
                 waveLength = null;
                 waveNumber = null;
@@ -898,7 +895,7 @@ namespace Terra
             for (int i = 0; i < yjCoeff.Length; i++)
             {
                 if (yjCoeff[i] == null ||
-                    yjCoeff[i].Length == 0 || yjCoeff[i].Contains('*')) continue;
+                    yjCoeff[i].Length == 0 || yjCoeff[i].Contains('*')) { data[1]++; continue; }
 
                 index = 0;
                 data_temp = Encoding.ASCII.GetBytes(Utils.formatLength(yjCoeff[i]));
@@ -921,10 +918,10 @@ namespace Terra
             Utils.log("setYJCalicoeff = "+succeed.ToString());
             if (succeed == yjCoeff.Length)
             {
-                if (this.YJCalicoeff == null) this.YJCalicoeff = new double[5];
+                this.YJCalicoeff = new double[5];
                 for (int i = 0; i < succeed; i++)
                 {
-                    this.YJCalicoeff[i] = double.Parse(yjCoeff[i]);
+                    this.YJCalicoeff[i] = double.Parse(yjCoeff[i], CultureInfo.InvariantCulture);
                 }
                 waveLength = null;
                 waveNumber = null;
@@ -1019,9 +1016,9 @@ namespace Terra
             data[0] = 0x06;
             data[1] = 0x0f;
             byte[] data_temp = new byte[16];
-            // Here both parts must be met; getPowerCalicoeff also accepts a major version of 270
-            // or higher alone. "0" is widened to the all-zero form of the chosen format.
-            bool isNewAPI= firmwareVersions[0] >= 251 && (firmwareVersions[1] >= 156);
+            // The same test as getPowerCalicoeff's. "0" is widened to the all-zero form of the
+            // chosen format.
+            bool isNewAPI= (firmwareVersions[0] >= 251 && firmwareVersions[1] >= 156) || firmwareVersions[0] >= 270;
             if (PowerCalicoeff.Equals("0"))
             {
                 PowerCalicoeff = isNewAPI?"0000000000000000":"A000000000";
@@ -1233,8 +1230,7 @@ namespace Terra
             return false;
         }
         /// <summary>
-        /// Ready when byte 4 of the EP0 0xD1 reply is 0xAA. A null or short reply throws, which the
-        /// caller's catch does not cover, because the call sits in the loop condition.
+        /// Ready when byte 4 of the EP0 0xD1 reply is 0xAA; a failed request counts as not ready.
         /// </summary>
         private bool checkReadyD1( byte[] response)
         {
@@ -1247,7 +1243,7 @@ namespace Terra
             int readLength = 10;
             byte[] result = cmd.GetEP0Data(setp, readLength);
 
-            return result[4] == 0xAA;
+            return result != null && result[4] == 0xAA;
         }
 
         public override bool setMBOff()
@@ -1293,7 +1289,7 @@ namespace Terra
                 {
                     // Double.Parse uses the current culture, so in locales with a comma decimal
                     // separator "2.4" may fail to parse and leave 0.
-                    fmVersion = Double.Parse(firmwareVersion.Substring(0, 3));
+                    fmVersion = Double.Parse(firmwareVersion.Substring(0, 3), CultureInfo.InvariantCulture);
                 }
                 catch { }
             }

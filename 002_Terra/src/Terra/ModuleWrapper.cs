@@ -157,6 +157,7 @@ namespace Terra
             isRayleighSupport = true;
             bgSpectrum = null;
             requestBgSpectrum();
+            isYCorrect = true;
             return accumulatedSpectrum;
         }
 
@@ -174,11 +175,12 @@ namespace Terra
         /// <summary>
         /// Recurses with halved exposure while the dark frame saturates, then hands off to
         /// requestSampleSpectrum. A null frame ends the acquisition and leaves accumulatedSpectrum
-        /// unchanged.
+        /// null.
         /// </summary>
         private void requestBgSpectrum()
         {
             Utils.log("BgSpectrum");
+            accumulatedSpectrum = null;
             device.setLDOff();
             backgroundSpectrum = device.getSpectrum();
             if (backgroundSpectrum == null) return;
@@ -329,6 +331,8 @@ namespace Terra
         private void requestSampleSpectrum()
         {
             Utils.log("requestSampleSpectrum-isRayleighSupport = " + isRayleighSupport);
+            // An acquisition that ends without a spectrum leaves null, not the previous result.
+            accumulatedSpectrum = null;
             // Drift detection takes its frames at its own exposure with no averaging, then restores
             // the module's.
             if (isRayleighSupport)
@@ -399,9 +403,9 @@ namespace Terra
                 }
                 catch (System.Exception)
                 {
+                    // If smoothing throws, the spectrum stays unsmoothed.
+                    smoothspectrum = accumulatedSpectrum;
                 }
-                // If smoothing throws, the output is the zero-filled buffer rather than the
-                // unsmoothed input.
                 accumulatedSpectrum = smoothspectrum;
             }
 
@@ -466,7 +470,7 @@ namespace Terra
             Utils.log("getRayleighPeak -libpeaks" );
             double[] rayleighpx = MathWrapper.splinePeak(libpeaks, Constance.X_INDEX, rawSpectrum);
             Utils.log("getRayleighPeak -libpeaks= " + string.Join(",", rayleighpx));
-            double peakValue = 0;
+            double peakValue = -1;
             double maxValue = 0;
             foreach (double peak in rayleighpx)
             {

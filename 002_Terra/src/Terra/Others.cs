@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Terra.utils;
+using System.Globalization;
 
 namespace Terra
 {
@@ -31,9 +32,9 @@ namespace Terra
             this.serialNumber = filed[2];
             this.excitedWaveLength = Convert.ToInt32(filed[3]);
             this.numberOfPixels = 2048;
-            this.integrationRatio = Double.Parse(filed[4]);
-            this.minIntegrationTime = float.Parse(filed[5]);
-            this.minReadDataTime = float.Parse(filed[6]);
+            this.integrationRatio = Double.Parse(filed[4], CultureInfo.InvariantCulture);
+            this.minIntegrationTime = float.Parse(filed[5], CultureInfo.InvariantCulture);
+            this.minReadDataTime = float.Parse(filed[6], CultureInfo.InvariantCulture);
             this.Vid = Convert.ToInt32(filed[7]);
             this.Pid = Convert.ToInt32(filed[8]);
             // The version must be read before the calibration reads below, since getPowerCalicoeff
@@ -696,9 +697,9 @@ namespace Terra
             Utils.log("listenSpectrums.Count = " + listenSpectrums.Count);
             if (listenSpectrums.Count == 0)
             {
-                // The loop is stopped only when the last listener is removed.
+                // The loop is stopped only when the last listener is removed, after its current
+                // read.
                 spectrumHandlerStop = true;
-                spectrumHandler.Abort();
             }
         }
 
@@ -739,6 +740,7 @@ namespace Terra
                     if (oneScan == null)
                     {
                         this.spectrumvalid_flag = false;
+                        isDetecting = false;
                         return null;
                     }
                     names.Add(oneScan);
@@ -755,6 +757,12 @@ namespace Terra
                     newData[i] = Math.Round(newData[i], 4);
                 }
                 data = newData;
+            }
+            if (data == null)
+            {
+                this.spectrumvalid_flag = false;
+                isDetecting = false;
+                return null;
             }
             // Bad pixels are removed before the saturation check so a stuck pixel does not count
             // as saturated.
@@ -778,8 +786,6 @@ namespace Terra
             }
             if (hasInvaildData)
                 this.spectrumvalid_flag = false;
-            // isDetecting is not reset on the early return above, so checkReadyForSpectrum keeps
-            // returning the stale flag after a failed average.
             isDetecting = false;
             return data;
         }
@@ -793,6 +799,8 @@ namespace Terra
         {
 
             double[] data = getSpectrum();
+            if (data == null)
+                return null;
             if (isFlu)
                 //数值越大曲线越平缓
                 data = wrench.MathWrapper.removeFluorescence(data, 15);
@@ -805,8 +813,9 @@ namespace Terra
                 }
                 catch (Exception)
                 {
+                    // If smoothing throws, the data stay unsmoothed.
+                    filtered = data;
                 }
-                // If smoothing throws, filtered is still all zeros and that is what is returned.
                 data = filtered;
             }
             return data;
@@ -885,7 +894,7 @@ namespace Terra
                 {
                     if (strC[i] == null)
                         return null;
-                    values[i] = Convert.ToDouble(strC[i]);
+                    values[i] = Convert.ToDouble(strC[i], CultureInfo.InvariantCulture);
                 }
                 WavelengthCalicoeff = values;
                 return WavelengthCalicoeff;
@@ -943,7 +952,7 @@ namespace Terra
                 {
                     if (strC[i] == null)
                         return null;
-                    values[i] = Convert.ToDouble(strC[i]);
+                    values[i] = Convert.ToDouble(strC[i], CultureInfo.InvariantCulture);
                     if (values[i] == 0)
                         lastZeroCount++;
                 }
@@ -1021,7 +1030,7 @@ namespace Terra
                 {
                     if (strC[i] == null)
                         return null;
-                    values[i] = double.Parse(strC[i]);
+                    values[i] = double.Parse(strC[i], CultureInfo.InvariantCulture);
                 }
                 NonlinearCoeff = values;
                 return NonlinearCoeff;
@@ -1076,7 +1085,7 @@ namespace Terra
                 {
                     if (strC[i] == null)
                         return null;
-                    values[i] = double.Parse(strC[i]);
+                    values[i] = double.Parse(strC[i], CultureInfo.InvariantCulture);
                 }
                 YCalicoeff = values;
                 return YCalicoeff;
@@ -1172,15 +1181,17 @@ namespace Terra
             byte[] name = new byte[16];
             b[0] = 6;
             b[1] = 0x06;
-            // Coefficients go to consecutive device slots starting at the first subcommand; b[1]
-            // only advances after a non-skipped entry, so a skipped entry shifts later ones down a
-            // slot.
+            // Coefficients go to consecutive device slots starting at the first subcommand; a
+            // skipped entry keeps its slot.
             for (int j = 0; j < NonLinearCalicoeff.Length; j++)
             {
                 // Null, empty or asterisk-marked entries are skipped, which also means the count
                 // check below fails.
                 if (NonLinearCalicoeff[j] == null || NonLinearCalicoeff[j].Length == 0 || NonLinearCalicoeff[j].Contains('*'))
+                {
+                    ++b[1];
                     continue;
+                }
                 int k = 0;
                 name = System.Text.Encoding.ASCII.GetBytes(NonLinearCalicoeff[j]);
                 int count = name.Length;
@@ -1197,10 +1208,9 @@ namespace Terra
             // leaves it unchanged and returns false.
             if (i == NonLinearCalicoeff.Length)
             {
-                if (NonlinearCoeff == null)
-                    NonlinearCoeff = new double[i];
+                NonlinearCoeff = new double[i];
                 for (int n = 0; n < i; n++)
-                    NonlinearCoeff[n] = double.Parse(NonLinearCalicoeff[n]);
+                    NonlinearCoeff[n] = double.Parse(NonLinearCalicoeff[n], CultureInfo.InvariantCulture);
 
                 return true;
             }
@@ -1217,7 +1227,10 @@ namespace Terra
             for (int j = 0; j < YCaliCoeff.Length; j++)
             {
                 if (YCaliCoeff[j] == null || YCaliCoeff[j].Length == 0 || YCaliCoeff[j].Contains('*'))
+                {
+                    ++b[1];
                     continue;
+                }
                 int k = 0;
                 // formatLength is applied before encoding, so the length copied is that of the
                 // formatted text.
@@ -1235,10 +1248,9 @@ namespace Terra
             }
             if (i == YCaliCoeff.Length)
             {
-                if (YCalicoeff == null)
-                    YCalicoeff = new double[i];
+                YCalicoeff = new double[i];
                 for (int n = 0; n < i; n++)
-                    YCalicoeff[n] = double.Parse(YCaliCoeff[n]);
+                    YCalicoeff[n] = double.Parse(YCaliCoeff[n], CultureInfo.InvariantCulture);
                 Utils.log("YCalicoeff===" + String.Join(",", YCalicoeff));
                 return true;
             }
@@ -1254,7 +1266,10 @@ namespace Terra
             for (int j = 0; j < WavelengthCalicoeff.Length; j++)
             {
                 if (WavelengthCalicoeff[j] == null || WavelengthCalicoeff[j].Length == 0 || WavelengthCalicoeff[j].Contains('*'))
+                {
+                    ++b[1];
                     continue;
+                }
                 int k = 0;
                 name = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(WavelengthCalicoeff[j]));
                 int count = name.Length;
@@ -1269,10 +1284,9 @@ namespace Terra
             }
             if (i == WavelengthCalicoeff.Length)
             {
-                if (this.WavelengthCalicoeff == null)
-                    this.WavelengthCalicoeff = new double[i];
+                this.WavelengthCalicoeff = new double[i];
                 for (int n = 0; n < i; n++)
-                    this.WavelengthCalicoeff[n] = double.Parse(WavelengthCalicoeff[n]);
+                    this.WavelengthCalicoeff[n] = double.Parse(WavelengthCalicoeff[n], CultureInfo.InvariantCulture);
                 // Both caches are cleared before recomputing, since getWavelengths and
                 // getWavenumbers return any non-empty cache unchanged.
                 waveLength = null;
@@ -1295,7 +1309,10 @@ namespace Terra
             for (int j = 0; j < yjCoeff.Length; j++)
             {
                 if (yjCoeff[j] == null || yjCoeff[j].Length == 0 || yjCoeff[j].Contains('*'))
+                {
+                    ++b[1];
                     continue;
+                }
                 int k = 0;
                 name = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(yjCoeff[j]));
                 int count = name.Length;
@@ -1311,10 +1328,9 @@ namespace Terra
             Utils.log("setYJCalicoeff = " + i);
             if (i == yjCoeff.Length)
             {
-                if (this.YJCalicoeff == null)
-                    this.YJCalicoeff = new double[5];
+                this.YJCalicoeff = new double[5];
                 for (int n = 0; n < i; n++)
-                    this.YJCalicoeff[n] = double.Parse(yjCoeff[n]);
+                    this.YJCalicoeff[n] = double.Parse(yjCoeff[n], CultureInfo.InvariantCulture);
                 waveLength = null;
                 waveNumber = null;
                 getWavelengths();
@@ -1587,6 +1603,9 @@ namespace Terra
         public override float getCCDTECTemperature()
         {
             byte[] st = getCCDTECState();
+            // -273 marks a reading that could not be taken.
+            if (st == null || st.Length < 3)
+                return -273f;
             // Byte 0 is the sign (odd means negative), byte 1 the whole degrees and byte 2 the
             // fraction digits. For example 1, 12, 5 gives "-12.5". A zero whole part with sign 1
             // gives "0.5", losing the sign.
@@ -1596,7 +1615,7 @@ namespace Terra
             String ab = intS + dot + m;
             try
             {
-                return float.Parse(ab);
+                return float.Parse(ab, CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -1727,9 +1746,9 @@ namespace Terra
             setupPack.Index = 0;
             setupPack.Value = 0;
             int length = 10;
-            // The reply is indexed directly, so a null reply throws; the response argument is not
-            // filled.
-            return cmd.GetEP0Data(setupPack, length)[4] == (byte)0xAA;
+            // A failed request counts as not ready; the response argument is not filled.
+            byte[] reply = cmd.GetEP0Data(setupPack, length);
+            return reply != null && reply[4] == (byte)0xAA;
         }
         /// <summary>
         /// 设置光谱检测关闭
@@ -1773,7 +1792,7 @@ namespace Terra
             {
                 try
                 {
-                    firm = double.Parse(firmwareVersion.Substring(0, 3));
+                    firm = double.Parse(firmwareVersion.Substring(0, 3), CultureInfo.InvariantCulture);
                 }
                 catch { }
             }

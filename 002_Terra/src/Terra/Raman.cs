@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Terra.utils;
+using System.Globalization;
 
 namespace Terra
 {
@@ -44,10 +45,10 @@ namespace Terra
 
             excitedWaveLength = Convert.ToInt32(filed[3]);
             numberOfPixels = Convert.ToInt32(filed[4]);
-            integrationRatio = Double.Parse(filed[5]);
-            minIntegrationTime = Single.Parse(filed[6]);
-            maxIntegrationTime = Single.Parse(filed[7]);
-            minReadDataTime = Single.Parse(filed[8]);
+            integrationRatio = Double.Parse(filed[5], CultureInfo.InvariantCulture);
+            minIntegrationTime = Single.Parse(filed[6], CultureInfo.InvariantCulture);
+            maxIntegrationTime = Single.Parse(filed[7], CultureInfo.InvariantCulture);
+            minReadDataTime = Single.Parse(filed[8], CultureInfo.InvariantCulture);
             maxIntensity = Convert.ToInt32(filed[9]);
 
             Vid = Convert.ToInt32(filed[10]);
@@ -630,9 +631,8 @@ namespace Terra
             byte[] activeResult = cmd.GetEP0Data(pkt, length);
             if (activeResult==null)
             {
-                // A failed control transfer clears any pending stop request and reports not ready,
-                // so the caller keeps polling.
-                stopSpectrumFlag = false;
+                // A failed control transfer reports not ready, so the caller keeps polling; a
+                // pending stop request stays.
                 return false;
             }
             // The device signals a finished frame with 0x11 in the first byte. The result is
@@ -779,10 +779,8 @@ namespace Terra
             //当没有侦听者的时候终止侦听
             if (listenSpectrums.Count == 0)
             {
+                // With no listeners left the flag is set, so the loop ends after its current read.
                 spectrumHandlerStop = true;
-                // With no listeners left the flag is set and the thread aborted, so the loop
-                // cannot start another acquisition.
-                spectrumHandler.Abort();
             }
         }
 
@@ -826,6 +824,7 @@ namespace Terra
                     if (tmp == null)
                     {
                         spectrumvalid_flag = false;
+                        isDetecting = false;
                         return null;
                     }
                     list.Add(tmp);
@@ -850,11 +849,10 @@ namespace Terra
                 spectrum = getSingleSpectrum();
             }
 
-            // isDetecting stays true on this early return, so checkReadyForSpectrum keeps serving
-            // the cached checkReady value until a later call completes.
             if (spectrum == null)
             {
                 spectrumvalid_flag = false;
+                isDetecting = false;
                 return null;
             } 
 
@@ -895,6 +893,8 @@ namespace Terra
         public override double[] getSpectrum(bool isFlu, bool isSmooth)
         {
             double[] data = getSpectrum();
+            if (data == null)
+                return null;
 
             if (isFlu)
             {
@@ -913,9 +913,9 @@ namespace Terra
                 }
                 catch (Exception)
                 {
-
+                    // If smoothing throws, the data stay unsmoothed.
+                    output = data;
                 }
-                // If smoothing throws, output stays all zeros and replaces the data.
                 data = output;
             }
 
@@ -1006,7 +1006,7 @@ namespace Terra
                 Utils.logToTxt(serialNumber + ": WavelengthCalicoeff=" + string.Join(",", WavelengthCalicoeffstring));
                 var calicoeff = new double[WavelengthCalicoeffstring.Length];
                 for (int i = 0; i < WavelengthCalicoeffstring.Length; i++)
-                    calicoeff[i] = Convert.ToDouble(WavelengthCalicoeffstring[i]);
+                    calicoeff[i] = Convert.ToDouble(WavelengthCalicoeffstring[i], CultureInfo.InvariantCulture);
                 WavelengthCalicoeff = calicoeff;              
                 return WavelengthCalicoeff;
             }
@@ -1054,7 +1054,7 @@ namespace Terra
                 {
                     if (YJCalicoeffstring[i] == null)
                         return null;   
-                    calicoeff[i] = Convert.ToDouble(YJCalicoeffstring[i]);
+                    calicoeff[i] = Convert.ToDouble(YJCalicoeffstring[i], CultureInfo.InvariantCulture);
                     if (calicoeff[i] == 0)
                         zeroCount++;
                     
@@ -1133,7 +1133,7 @@ namespace Terra
                 {
                     if (nonLinearCoeffstring[i] == null)
                         return null;
-                    calicoeff[i] = double.Parse(nonLinearCoeffstring[i]);
+                    calicoeff[i] = double.Parse(nonLinearCoeffstring[i], CultureInfo.InvariantCulture);
                 }
                 NonlinearCoeff = calicoeff;
                 return NonlinearCoeff;
@@ -1192,7 +1192,7 @@ namespace Terra
                 {
                     if (YCalicoeffstring[i] == null)
                         return null;
-                    calicoeff[i] = double.Parse(YCalicoeffstring[i]);
+                    calicoeff[i] = double.Parse(YCalicoeffstring[i], CultureInfo.InvariantCulture);
                 }
                 YCalicoeff = calicoeff;
                 return YCalicoeff;
@@ -1291,9 +1291,8 @@ namespace Terra
             byte[] buf2 = new byte[16];
             buf[0] = 6;
             buf[1] = 6;
-            // Each usable entry is written to consecutive sub-commands, starting at 6. Entries
-            // that are null, empty or contain '*' are skipped without advancing the sub-command,
-            // so later entries shift down.
+            // Each entry has its own sub-command, starting at 6. Entries that are null, empty or
+            // contain '*' are skipped and keep their sub-command.
             for (int j = 0; j < NonLinearCalicoeff.Length; j++)
                 if (NonLinearCalicoeff[j] != null && NonLinearCalicoeff[j].Length != 0 && !NonLinearCalicoeff[j].Contains('*'))
                 {
@@ -1309,14 +1308,14 @@ namespace Terra
                         i++;
                     buf[1]++;
                 }
-            // Local coefficients are updated only if every entry was written. An existing array
-            // keeps its original length.
+                else
+                    buf[1]++;
+            // Local coefficients are updated only if every entry was written.
             if (i == NonLinearCalicoeff.Length)
             {
-                if (NonlinearCoeff == null)
-                    NonlinearCoeff = new double[i];
+                NonlinearCoeff = new double[i];
                 for (int j = 0; j < i; j++)
-                    NonlinearCoeff[j] = double.Parse(NonLinearCalicoeff[j]);
+                    NonlinearCoeff[j] = double.Parse(NonLinearCalicoeff[j], CultureInfo.InvariantCulture);
                 return true;
             }
             else
@@ -1349,12 +1348,13 @@ namespace Terra
                     buf[1]++;
                     Utils.log("YCalicoeff=order==" + buf[1]);
                 }
+                else
+                    buf[1]++;
             if (i == YCaliCoeff.Length)
             {
-                if (YCalicoeff == null)
-                    YCalicoeff = new double[i];
+                YCalicoeff = new double[i];
                 for (int j = 0; j < i; j++)
-                    YCalicoeff[j] = double.Parse(YCaliCoeff[j]);
+                    YCalicoeff[j] = double.Parse(YCaliCoeff[j], CultureInfo.InvariantCulture);
                 Utils.log("YCalicoeff===" + string.Join(",", YCalicoeff));
                 return true;
             }
@@ -1384,12 +1384,13 @@ namespace Terra
                         i++;
                     buf[1]++;
                 }
+                else
+                    buf[1]++;
             if (i == WavelengthCalicoeff.Length)
             {
-                if (this.WavelengthCalicoeff == null)
-                    this.WavelengthCalicoeff = new double[i];
+                this.WavelengthCalicoeff = new double[i];
                 for (int j = 0; j < i; j++)
-                    this.WavelengthCalicoeff[j] = double.Parse(WavelengthCalicoeff[j]);
+                    this.WavelengthCalicoeff[j] = double.Parse(WavelengthCalicoeff[j], CultureInfo.InvariantCulture);
                 // Cached axes are cleared and rebuilt so they reflect the new coefficients.
                 waveLength = null;
                 waveNumber = null;
@@ -1428,15 +1429,16 @@ namespace Terra
                         i++;
                     buf[1]++;
                 }
+                else
+                    buf[1]++;
             }
             Utils.log("setYJCalicoeff = " + i);
             if (i == yjCoeff.Length)
             {
                 // Allocated with 5 slots; more than 5 input entries would overflow it.
-                if (YJCalicoeff == null)
-                    YJCalicoeff = new double[5];
+                YJCalicoeff = new double[5];
                 for (int j = 0; j < i; j++)
-                    YJCalicoeff[j] = double.Parse(yjCoeff[j]);
+                    YJCalicoeff[j] = double.Parse(yjCoeff[j], CultureInfo.InvariantCulture);
                 waveLength = null;
                 waveNumber = null;
                 getWavelengths();
@@ -1675,6 +1677,9 @@ namespace Terra
         public override float getCCDTECTemperature()
         {
             byte[] states = getCCDTECState();
+            // -273 marks a temperature that could not be read.
+            if (states == null || states.Length < 3)
+                return -273;
             // The state is sign byte, integer part and decimal digit; e.g. 1, 10, 5 give "-10.5".
             // A decimal byte of 25 would read as .25.
             var fo = Math.Pow(-1, Convert.ToDouble(states[0])) * Convert.ToInt32(states[1]);
@@ -1684,7 +1689,7 @@ namespace Terra
             float result;
             try
             {
-                result = Single.Parse(temp);
+                result = Single.Parse(temp, CultureInfo.InvariantCulture);
             }
             catch (Exception )
             {
@@ -1833,8 +1838,9 @@ namespace Terra
             pkt.Value = 0; //wValue
             int length = 10;
             byte[] activeResult = cmd.GetEP0Data(pkt, length);
-            // Ready means 0xAA in byte 4 of the response; the response parameter is not used.
-            return activeResult[4] == 0xaa;
+            // Ready means 0xAA in byte 4 of the response, and a failed request not ready; the
+            // response parameter is not used.
+            return activeResult != null && activeResult[4] == 0xaa;
         }
 
         public override Boolean setMBOff()
@@ -1889,7 +1895,7 @@ namespace Terra
             {
                 try
                 {
-                    firmwareVersion = double.Parse(this.firmwareVersion.Substring(0, 3));
+                    firmwareVersion = double.Parse(this.firmwareVersion.Substring(0, 3), CultureInfo.InvariantCulture);
                 }
                 catch
                 {

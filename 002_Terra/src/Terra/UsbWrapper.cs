@@ -258,12 +258,14 @@ namespace Terra
                 var device = temp;
                 new System.Threading.Thread(() =>
                 {
-                    double[] spectrum = device.getSpectrum();
+                    // A read that throws counts as a failed read, null, so the count still comes.
+                    double[] spectrum = null;
+                    try { spectrum = device.getSpectrum(); } catch (Exception) { }
                     lock (spectra)
                     {
-                        // Spectra are keyed by serial number, so the result holds one entry per
-                        // device that reports a distinct serial.
-                        spectra.Add(device.serialNumber, spectrum);
+                        // Spectra are keyed by serial number, so devices sharing a serial leave
+                        // one entry.
+                        spectra[device.serialNumber] = spectrum;
                         deviceCount++;
                     }
                 }).Start();

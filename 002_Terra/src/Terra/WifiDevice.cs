@@ -6,6 +6,7 @@ using System.Threading;
 using Terra.utils;
 using System.Net;
 using System.Net.Sockets;
+using System.Globalization;
 
 namespace Terra
 {
@@ -46,10 +47,10 @@ namespace Terra
             serialNumber = detectDevice[2];
             excitedWaveLength = 785;
             numberOfPixels = Convert.ToInt32(detectDevice[3]);
-            integrationRatio = double.Parse(detectDevice[4]);
-            minIntegrationTime = float.Parse(detectDevice[5]);
-            maxIntegrationTime = float.Parse(detectDevice[6]);
-            minReadDataTime = float.Parse(detectDevice[7]);
+            integrationRatio = double.Parse(detectDevice[4], CultureInfo.InvariantCulture);
+            minIntegrationTime = float.Parse(detectDevice[5], CultureInfo.InvariantCulture);
+            maxIntegrationTime = float.Parse(detectDevice[6], CultureInfo.InvariantCulture);
+            minReadDataTime = float.Parse(detectDevice[7], CultureInfo.InvariantCulture);
             maxIntensity = Convert.ToInt32(detectDevice[8]);
             Vid = Convert.ToInt32(detectDevice[9]);
             Pid = Convert.ToInt32(detectDevice[10]);
@@ -113,6 +114,9 @@ namespace Terra
             IPAddress devippAddress = IPAddress.Parse(Environment.GetEnvironmentVariable("TERRA_WIFI_ADDRESS") ?? "192.168.1.10");
             remoteEndPoint = new IPEndPoint(devippAddress, 5001);
             serverEndPoint = new IPEndPoint(IPAddress.Any, 8625);
+            // A second connect releases the port that the first one bound.
+            if (udpClient != null)
+                udpClient.Close();
             udpClient = new UdpClient(serverEndPoint);
             
             // An empty serial-number reply, for example after a receive timeout, counts as no
@@ -135,7 +139,7 @@ namespace Terra
         private bool isDetecting = false;
         private bool checkReady;
         protected bool isReversedSpectrum;
-        public bool isConnected = true;
+        public bool isConnected = false;
 
         public override int[] checkFrameBuffer()
         {
@@ -184,6 +188,7 @@ namespace Terra
         /// </summary>
         public override void close()
         {
+            isConnected = false;
             try
             {
                 udpClient.Close();
@@ -248,7 +253,7 @@ namespace Terra
             {
                 // Sign byte, whole degrees and tenth, as on the USB devices; e.g. 1, 10, 5 give -10.5.
                 byte[] states = getCCDTECState();
-                return Single.Parse(Math.Pow(-1, states[0]) * states[1] + "." + states[2]);
+                return Single.Parse(Math.Pow(-1, states[0]) * states[1] + "." + states[2], CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -360,7 +365,7 @@ namespace Terra
                 double[] NonLinearCalicoeff = new double[8];
                 for (int i = 0; i < param.Length; i++)
                 {
-                    NonLinearCalicoeff[i] = double.Parse(param[i]);
+                    NonLinearCalicoeff[i] = double.Parse(param[i], CultureInfo.InvariantCulture);
                 }
                 NonlinearCoeff = NonLinearCalicoeff;
             }
@@ -494,9 +499,9 @@ namespace Terra
             byte[][] listData = readSpectrum();
             //读取完，清除frame buffer
             clearFrameBuffer();
-            // readSpectrum always returns detectFrameCount slots, so this length check only
-            // catches a zero frame count; slots left null by a short read fail later.
-            if (listData.Length == 0) return null;
+            // readSpectrum always returns detectFrameCount slots; a short read leaves the last
+            // ones null and fails the read.
+            if (listData.Length == 0 || listData[listData.Length - 1] == null) return null;
             double[][] listCurValueLine = new double[listData.Length][];
             for (int k = 0; k < listData.Length; k++)
             {
@@ -606,10 +611,11 @@ namespace Terra
             // big-endian value.
             byte[] com = new byte[] { 9, Convert.ToByte(startIndex / 256 % 256), Convert.ToByte(startIndex % 256), Convert.ToByte(frameCount / 256 % 256), Convert.ToByte(frameCount % 256) };
             List<byte> spectraList = new List<byte>();
-            // Resends the request until a whole reply arrives; only a socket backlog exactly equal
-            // to the expected byte count is kept, anything else is drained and discarded. There is
-            // no timeout, so a device that never answers keeps this looping.
-            while (spectraList.Count < BeiYinCount)
+            // Resends the request until a whole reply arrives, for 500 ms at most, as a receive
+            // waits; only a socket backlog exactly equal to the expected byte count is kept,
+            // anything else is drained and discarded.
+            DateTime end = DateTime.Now.AddMilliseconds(500);
+            while (spectraList.Count < BeiYinCount && DateTime.Now < end)
             {
                 udpClient.Send(com, com.Length, remoteEndPoint);
                 Thread.Sleep(1);
@@ -671,10 +677,10 @@ namespace Terra
             else
             {
                 double[][] spectra = getSpectraFromFrameBuffer(true);
-                double[] columnArr = new double[length];
+                double[] columnArr = spectra == null ? null : new double[length];
                 // Averages the already-averaged frames; the result is rounded to 4 places before
                 // post-processing.
-                for (int i = 0; i < length; i++)
+                for (int i = 0; spectra != null && i < length; i++)
                 {
                     for (int j = 0; j < spectra.Length; j++)
                         columnArr[i] += spectra[j][i] / spectra.Length;
@@ -686,6 +692,7 @@ namespace Terra
             if (buffer == null)
             {
                 spectrumvalid_flag = false;
+                isDetecting = false;
                 return null;
             }
    
@@ -731,8 +738,9 @@ namespace Terra
         private double[] getSingleSpectrum()
         {
             stopSpectrumFlag = false;
-            // Index 0 of the result is used; a null from an empty read throws here.
-            return getSpectraFromFrameBuffer(true)[0];
+            // Index 0 of the result is used; a failed read gives null.
+            double[][] spectra = getSpectraFromFrameBuffer(true);
+            return spectra == null ? null : spectra[0];
         }
 
 
@@ -749,7 +757,9 @@ namespace Terra
         public override double getTriggerDelayTime()
         {
             byte[] buffer = new byte[2] { 0x08, 0x52 };
-            return Convert.ToDouble(readByEP1(buffer));
+            // No reply within the receive timeout gives 0.
+            string reply = readByEP1(buffer);
+            return reply.Length == 0 ? 0 : Convert.ToDouble(reply, CultureInfo.InvariantCulture);
         }
 
         public override double[] getWavelengthCalicoeff()
@@ -774,7 +784,7 @@ namespace Terra
                 double[] WavelengthCalicoeff = new double[param.Length];
                 for (int i = 0; i < param.Length; i++)
                 {
-                    WavelengthCalicoeff[i] = Convert.ToDouble(param[i]);
+                    WavelengthCalicoeff[i] = Convert.ToDouble(param[i], CultureInfo.InvariantCulture);
                 }
                 this.WavelengthCalicoeff = WavelengthCalicoeff;
             }
@@ -829,6 +839,8 @@ namespace Terra
             else
             {
                 double[] waveLengths = getWavelengths();
+                if (waveLengths == null)
+                    return null;
                 double[] waveNumber = new double[waveLengths.Length];
                 for (int i = 0; i < waveLengths.Length; i++)
                     waveNumber[i] = waveLengths[i] == 0 ? 0 : Math.Round(((1e7 / excitedWaveLength) - (1e7 / waveLengths[i])) * 100) / 100;
@@ -862,7 +874,7 @@ namespace Terra
                 double[] YCalicoeff = new double[6];
                 for (int i = 0; i < param.Length; i++)
                 {
-                    YCalicoeff[i] = double.Parse(param[i]);
+                    YCalicoeff[i] = double.Parse(param[i], CultureInfo.InvariantCulture);
                 }
                 this.YCalicoeff = YCalicoeff;
             }
@@ -896,7 +908,7 @@ namespace Terra
                 double[] YJCalicoeff = new double[count];
                 for (int i = 0; i < param.Length; i++)
                 {
-                    YJCalicoeff[i] = Convert.ToDouble(param[i]);
+                    YJCalicoeff[i] = Convert.ToDouble(param[i], CultureInfo.InvariantCulture);
                 }
                 this.YJCalicoeff = YJCalicoeff;
             }
@@ -957,7 +969,7 @@ namespace Terra
                     {
                         // Leading "x.y" of the version string is parsed as a number, so
                         // "2.5.251-154" reads as 2.5.
-                        version_tmp = double.Parse(version.Substring(0, 3));
+                        version_tmp = double.Parse(version.Substring(0, 3), CultureInfo.InvariantCulture);
                     }
                     catch { }
                 }
@@ -1039,13 +1051,8 @@ namespace Terra
         public override bool setExcitedWaveLength(int excitedWaveLength)
         {
             this.excitedWaveLength = excitedWaveLength;
-            byte[] buffer = new byte[18];
-            buffer[0] = 6;
-            buffer[1] = 5;
-            // Sent as two big-endian bytes, which limits the value to 65535.
-            buffer[2] = Convert.ToByte(excitedWaveLength / 256);
-            buffer[3] = Convert.ToByte(excitedWaveLength % 256);
-            return SendCommand(buffer);
+            // Stored as text, the form getLaserWavelength reads back.
+            return setLaserWavelength(excitedWaveLength.ToString());
         }
 
         public override bool setFirmwareVersion(string FirmwareVersion)
@@ -1512,9 +1519,8 @@ namespace Terra
             listenSpectrums.Remove(ls);
             if (listenSpectrums.Count == 0)
             {
+                // The loop ends after its current read.
                 spectrumHandlerStop = true;
-                // Abort ends the loop at once, even in the middle of a device read.
-                spectrumHandler.Abort();
             }
         }
 
@@ -1628,10 +1634,9 @@ namespace Terra
                 catch (Exception ex)
                 {
                     Console.WriteLine("SendCommand-error: " + ex.ToString());
+                    return false;
                 }
             }
-            // Always returns true, even when Send threw, so callers cannot detect a failed send
-            // from this value.
             return true;
         }
 

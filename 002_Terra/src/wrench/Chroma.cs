@@ -35,10 +35,10 @@ namespace wrench {
 			this.waveLengthRaw = waveLengthRaw;
 			this.spectrumRaw = new double[spectrumRaw.Length];
 			System.Array.Copy(spectrumRaw, 0, this.spectrumRaw, 0, spectrumRaw.Length);
-			// The range is clamped to 360..830 nm and to the measured range, rounded to whole
-			// nanometres.
-			this.startWaveLength = (int)Math.Round(Math.Max(360.0, waveLengthRaw[0]));
-			this.endWaveLength = (int)Math.Round(Math.Min(830.0, waveLengthRaw[waveLengthRaw.Length - 1]));
+			// The range is clamped to 360..830 nm and to the measured range, rounded inwards to
+			// whole nanometres.
+			this.startWaveLength = (int)Math.Ceiling(Math.Max(360.0, waveLengthRaw[0]));
+			this.endWaveLength = (int)Math.Floor(Math.Min(830.0, waveLengthRaw[waveLengthRaw.Length - 1]));
 		}
 		
 		/// <summary>

@@ -47,7 +47,7 @@ namespace wrench
             // Each call smooths again, starting from the already smoothed baseline rather than
             // from the raw data.
             doIterativeSmooth();
-            return iterationFluorescence;
+            return getCopyOf(spectrumFluorescence);
         }
         private void doIterativeSmooth()
         {

@@ -176,6 +176,9 @@ namespace wrench
                 row++;
             }
             double[] y = calcLinearEquation(matrix, vect);
+            // A singular system has no solution, and so none is returned.
+            if (y == null)
+                return null;
             double o = b[p];
             row = 0;
             for (int i = 0; i <= n; i++)

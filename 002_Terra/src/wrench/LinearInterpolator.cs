@@ -212,7 +212,7 @@ namespace wrench
                     /** Check to make sure no two x-values are identical. */
                     if (diffx == 0.0)
                     {
-                        return xPoints[0];
+                        return yPoints[0];
                     }
                     double num = (c[i + 1] - d[i]) / diffx;
                     c[i] = ho * num;

@@ -1058,7 +1058,7 @@ namespace wrench
                         break;
                     }
                 }
-                int maxPeakWavelengthIndex = (spectrum[peakWavelengthIndex] > spectrum[peakWavelengthIndex - 1]) ? peakWavelengthIndex : peakWavelengthIndex - 1;
+                int maxPeakWavelengthIndex = (peakWavelengthIndex == 0 || spectrum[peakWavelengthIndex] > spectrum[peakWavelengthIndex - 1]) ? peakWavelengthIndex : peakWavelengthIndex - 1;
 
                 double iLeftWavelength = 0;
                 double iRightWavelength = 0;
@@ -1136,7 +1136,7 @@ namespace wrench
                         break;
                     }
                 }
-                int maxPeakWavelengthIndex = (spectrum[peakWavelengthIndex] > spectrum[peakWavelengthIndex - 1]) ? peakWavelengthIndex : peakWavelengthIndex - 1;
+                int maxPeakWavelengthIndex = (peakWavelengthIndex == 0 || spectrum[peakWavelengthIndex] > spectrum[peakWavelengthIndex - 1]) ? peakWavelengthIndex : peakWavelengthIndex - 1;
 
                 // The left edge is the first point going left where the curve stops rising.
                 for (int ii = maxPeakWavelengthIndex; ii > 0; ii--)
@@ -1234,7 +1234,7 @@ namespace wrench
                         break;
                     }
                 }
-                int maxPeakWavelengthIndex = (spectrum[peakWavelengthIndex] > spectrum[peakWavelengthIndex - 1]) ? peakWavelengthIndex : peakWavelengthIndex - 1;
+                int maxPeakWavelengthIndex = (peakWavelengthIndex == 0 || spectrum[peakWavelengthIndex] > spectrum[peakWavelengthIndex - 1]) ? peakWavelengthIndex : peakWavelengthIndex - 1;
 
                 double iLeftWavelength = 0;
                 double iRightWavelength = 0;

@@ -5,6 +5,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using wrench;
+using System.Globalization;
 
 namespace Terra.utils
 {
@@ -426,7 +427,7 @@ namespace Terra.utils
                 {
                     // An entry that cannot be parsed becomes 0 instead of failing the whole array.
                     // Parsing uses the current culture.
-                    result[i] = Convert.ToDouble(temp[i].Trim());
+                    result[i] = Convert.ToDouble(temp[i].Trim(), CultureInfo.InvariantCulture);
                 }
                 catch (FormatException)
                 {
