@@ -107,6 +107,12 @@ namespace AxTeeChart
 
         public string Title { get; set; }
 
+        public void Clear()
+        {
+            Points.Clear();
+            chart.Invalidate();
+        }
+
         /// <summary>
         /// Adds count points, y and x given as double arrays.
         /// </summary>

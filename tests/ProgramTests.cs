@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using AxTeeChart;
 using SDK_Demo_Net;
+using Simulation;
 using Xunit;
 
 namespace Terra.Tests
@@ -43,15 +44,22 @@ namespace Terra.Tests
                         ((Button)find("btnSignalDetect")).PerformClick();
                         Assert.Equal(new[] { 2048, 2048, 0, 2048 }, Enumerable.Range(0, 4).Select(i => chart.Series(i).Points.Count));
 
+                        float single = chart.Series(0).Points.Max(p => p.Y);
+
+                        // Each reading replaces the last, and a second start leaves one timer a
+                        // device, which stop ends.
+                        find("txtIntegrationTime").Text = "30";
+                        ((Button)find("btnDetect")).PerformClick();
                         ((Button)find("btnDetect")).PerformClick();
                         pump(3000);
                         ((Button)find("btnStopDetect")).PerformClick();
                         pump(300);
-                        int plotted = chart.Series(0).Points.Count;
-                        Assert.True(plotted >= 3 * 2048);
+                        Assert.Equal(2048, chart.Series(0).Points.Count);
+                        Assert.InRange(chart.Series(0).Points.Max(p => p.Y) / single, 0.4, 0.6);
                         Assert.Contains("TB78210003: ", find("txtNullSpectrum").Text);
+                        int frames = SimulatedUsbDevice.Get("V7BP210001").FramesSent;
                         pump(500);
-                        Assert.Equal(plotted, chart.Series(0).Points.Count);
+                        Assert.Equal(frames, SimulatedUsbDevice.Get("V7BP210001").FramesSent);
 
                         form.Close();
                     }
@@ -72,19 +80,9 @@ namespace Terra.Tests
         [Fact]
         public void ConsolePrintsTheFirstDevicesSpectraAgainAfterReplugging()
         {
-            // Test.cs goes on reading the device that unplugging closes, and dies of a
-            // NullReferenceException when the unplug lands inside a read (about one run in five
-            // here), and runs in which the unplug went unreported have been seen. Only a run that
-            // does not close is repeated; the reopen is asserted in every run.
-            for (int attempt = 1; !replugConsole(attempt == 5); attempt++)
-            {
-            }
-        }
-
-        private static bool replugConsole(bool lastAttempt)
-        {
+            // The console waits for a key, which under Mono needs a terminal: script gives it one.
             Bench.Plug(Bench.DefaultList);
-            ProcessStartInfo start = new ProcessStartInfo("mono", "Terra.exe")
+            ProcessStartInfo start = new ProcessStartInfo("script", "-qfec \"mono Terra.exe\" /dev/null")
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = false,
@@ -93,11 +91,12 @@ namespace Terra.Tests
                 StandardOutputEncoding = Encoding.UTF8
             };
             start.EnvironmentVariables["LANG"] = "C.UTF-8";
+            start.EnvironmentVariables["TERM"] = "xterm";
             using (Process console = Process.Start(start))
             {
                 try
                 {
-                    DateTime end = DateTime.Now.AddSeconds(60);
+                    DateTime end = DateTime.Now;
                     Func<Func<string, bool>, bool> next = wanted =>
                     {
                         for (Task<string> line; (line = console.StandardOutput.ReadLineAsync()).Wait(Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)) && line.Result != null; )
@@ -107,20 +106,25 @@ namespace Terra.Tests
                     };
                     Func<string, bool> value = line => line.StartsWith("spectra = 1, ") && double.Parse(line.Substring(13)) > 0;
                     Func<bool> values = () => next(value) && next(value) && next(value);
-                    Assert.True(values());
-                    // A young process dies more often on an unplug, so the unplug waits a second,
-                    // reading on so that the console never blocks on a full pipe.
-                    DateTime unplug = DateTime.Now.AddSeconds(1);
-                    Assert.True(next(line => DateTime.Now > unplug));
-                    Bench.Plug(Bench.DefaultList.Replace("usb 18008 16 V7BP210001", ""));
-                    end = DateTime.Now.AddSeconds(20);
-                    bool closed = next(line => line == "设备拔出") && next(line => line.StartsWith("-----------devices = "));
-                    if (!closed && !lastAttempt)
-                        return false;
-                    Bench.Plug(Bench.DefaultList);
+                    Func<string, bool> closed = line => line.Contains("-----------devices = ");
                     end = DateTime.Now.AddSeconds(60);
-                    Assert.True(closed && next(line => line == "设备插入") && values());
-                    return true;
+                    Assert.True(values());
+                    // Unplugging closes the devices and plugging back reopens them, each time.
+                    for (int replug = 0; replug < 2; replug++)
+                    {
+                        Bench.Plug(Bench.DefaultList.Replace("usb 18008 16 V7BP210001", ""));
+                        end = DateTime.Now.AddSeconds(20);
+                        Assert.True(next(line => line.Contains("设备拔出")) && next(closed));
+                        Bench.Plug(Bench.DefaultList);
+                        end = DateTime.Now.AddSeconds(60);
+                        Assert.True(next(line => line.Contains("设备插入")) && values());
+                    }
+                    // A key closes the devices and ends the program.
+                    console.StandardInput.Write("x");
+                    console.StandardInput.Flush();
+                    end = DateTime.Now.AddSeconds(20);
+                    Assert.True(next(closed));
+                    Assert.True(console.WaitForExit(20000));
                 }
                 finally
                 {

@@ -138,9 +138,10 @@ namespace SDK_Demo_Net
         void refreshChart(double[] spectrum, int index)
         {
             // A spectrum is plotted only if its point count matches that device's wavelengths;
-            // otherwise it is dropped.
+            // otherwise it is dropped. It replaces the device's previous one.
             if (spectrum != null && index < wavelengths.Count && wavelengths[index].Length == spectrum.Length)
             {
+                spectraChart.Series(index).Clear();
                 spectraChart.Series(index).AddArray(wavelengths[index].Length, spectrum, wavelengths[index]);
             }
         }
@@ -160,15 +161,17 @@ namespace SDK_Demo_Net
 
         private void btnSignalDetect_Click(object sender, EventArgs e)
         {
-            if (devices == null)
+            double integrationTime;
+            int averageTimes;
+            // Text that is not a number starts no detection.
+            if (devices == null || !double.TryParse(txtIntegrationTime.Text, out integrationTime) || !int.TryParse(txtAverageTimes.Text, out averageTimes))
                 return;
 
             //分别获取每个光谱进行绘制
             for (int i = 0; i < devices.Count; i++)
             {
-                // Parse throws FormatException on non-numeric text, before that device reads.
-                devices[i].setIntegrationTime(double.Parse(txtIntegrationTime.Text));
-                devices[i].setScansToAverage(int.Parse(txtAverageTimes.Text));
+                devices[i].setIntegrationTime(integrationTime);
+                devices[i].setScansToAverage(averageTimes);
                 var spectrum = devices[i].getSpectrum();
                 refreshChart(spectrum, i);
             }
@@ -176,14 +179,18 @@ namespace SDK_Demo_Net
         #region 连续光谱
         private void btnDetect_Click(object sender, EventArgs e)
         {
-            if (devices == null)
+            double integrationTime;
+            int averageTimes;
+            if (devices == null || !double.TryParse(txtIntegrationTime.Text, out integrationTime) || !int.TryParse(txtAverageTimes.Text, out averageTimes))
                 return;
+            // Timers of an earlier start are stopped first.
+            btnStopDetect_Click(sender, e);
 
             for (int i = 0; i < devices.Count; i++)
             {
                 //设置设备的积分时间和平均次数
-                devices[i].setIntegrationTime(double.Parse(txtIntegrationTime.Text));
-                devices[i].setScansToAverage(int.Parse(txtAverageTimes.Text));
+                devices[i].setIntegrationTime(integrationTime);
+                devices[i].setScansToAverage(averageTimes);
             }
 
             //如果是多个光谱，为每个光谱设置一个定时器，分别获取光谱

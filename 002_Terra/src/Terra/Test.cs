@@ -20,8 +20,8 @@ namespace Terra
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // The listener needs a message loop, so acquisition and Application.Run share a
-            // dedicated STA thread.
+            // The listener needs a message loop, so it starts on a dedicated STA thread that runs
+            // Application.Run, and each acquisition loop has a thread of its own.
             Thread thread = new Thread(() =>
             {
                 deviceListen();
@@ -31,17 +31,17 @@ namespace Terra
                 Console.WriteLine("wl=" + (wavelengths==null));
                
                 if (mDevice != null)
-                    spectrumLopper(mDevice);
-                // Reached only if spectrumLopper returns, which happens after a hard acquisition
-                // error.
+                    new Thread(() => spectrumLopper(mDevice)) { IsBackground = true }.Start();
                 Application.Run();
             });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
 
             Console.WriteLine("按任意键退出");
             Console.ReadKey();
             if (listener != null) listener.Stop();
+            DeviceWrapper.closeAllDevices();
         }
         
         
@@ -64,13 +64,13 @@ namespace Terra
         private static void deviceListen()
         {
             listener = DeviceWrapper.deviceListener();
-            // Arrival events start another blocking loop on the event thread.
+            // Arrival events start another acquisition loop on a thread of its own.
             listener.DeviceArrived += delegate(Object s)
             {
                 Console.WriteLine("设备插入");
                 Device mDevice = initDevice();
                 if (mDevice != null)
-                spectrumLopper(mDevice);
+                    new Thread(() => spectrumLopper(mDevice)) { IsBackground = true }.Start();
             };
             listener.DeviceRemoved += delegate(Object s)
             {
@@ -89,7 +89,8 @@ namespace Terra
             {
                 double[][] spectra = device.getSpectraFromFrameBuffer(true);
                 Console.WriteLine("spectra is null = " + (spectra == null));
-                Console.WriteLine("spectra = " + spectra.Length + ", " + spectra[0][100]);
+                if (spectra != null && spectra.Length > 0 && spectra[0] != null)
+                    Console.WriteLine("spectra = " + spectra.Length + ", " + spectra[0][100]);
                 device.getSpectrum();
                 // On a valid spectrum nothing changes and the loop repeats; an invalid spectrum
                 // that is not saturated stops the loop and closes the devices.
