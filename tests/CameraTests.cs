@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Simulation;
 using Xunit;
 
@@ -14,7 +15,7 @@ namespace Terra.Tests
         public void ReadsTheWifiSpectrometer()
         {
             List<Device> devices;
-            using (new WifiSpectrometer())
+            using (WifiSpectrometer spectrometer = new WifiSpectrometer())
             {
                 devices = Bench.Open();
                 int i = devices.Count - 1;
@@ -59,6 +60,13 @@ namespace Terra.Tests
                     Assert.True(DeviceWrapper.isCCDTECSuccess(i));
                     Assert.True(DeviceWrapper.setCCDTECPowerOff(i));
                     Assert.False(DeviceWrapper.isCCDTECSuccess(i));
+
+                    // A spectrometer that stops answering gives a failed read, not a hang.
+                    DeviceWrapper.setIntegrationTime(i, 1);
+                    spectrometer.Dispose();
+                    Task<double[]> read = Task.Run(() => DeviceWrapper.getSpectrum(i));
+                    Assert.True(read.Wait(30000));
+                    Assert.Null(read.Result);
                 }
                 finally
                 {

@@ -138,9 +138,11 @@ namespace Terra.Tests
             // stop followed at once by a start goes on streaming.
             DeviceWrapper.startListenSpectrumLabView(Bench.Raman);
             DeviceWrapper.stopListenSpectrumLabView(Bench.Raman);
+            int seen = events;
+            Assert.True(Bench.WaitFor(() => events >= seen + 3));
             DeviceWrapper.stopListenSpectrumLabView(Bench.Spectrometer);
             DeviceWrapper.startListenSpectrumLabView(Bench.Spectrometer);
-            int seen = events;
+            seen = events;
             Assert.True(Bench.WaitFor(() => events >= seen + 3));
             DeviceWrapper.stopListenSpectrumLabView(Bench.Spectrometer);
             DeviceWrapper.ListenEvent -= count;

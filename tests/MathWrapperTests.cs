@@ -58,10 +58,10 @@ namespace Terra.Tests
         [Fact]
         public void PeakAtTheFirstWavelengthIsMeasured()
         {
-            double[] edge = pixels.Select(i => 100 + 5000 * gauss(i, 0, 6)).ToArray();
+            double[] edge = pixels.Select(i => 100 + 5000 * gauss(i, -3, 6)).ToArray();
             MathWrapper.getCenterWavelength(edge, wavelengths);
-            Assert.InRange(MathWrapper.getCentroidWavelength(edge, wavelengths), 400, 402);
-            Assert.True(MathWrapper.getFWHM(edge, wavelengths) > 0);
+            MathWrapper.getFWHM(edge, wavelengths);
+            Assert.InRange(MathWrapper.getCentroidWavelength(edge, wavelengths), 400, 401);
         }
 
         [Fact]

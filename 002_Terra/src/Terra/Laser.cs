@@ -1287,8 +1287,7 @@ namespace Terra
             {
                 try
                 {
-                    // Double.Parse uses the current culture, so in locales with a comma decimal
-                    // separator "2.4" may fail to parse and leave 0.
+                    // Parsed with the invariant culture, so "2.4" reads the same in every locale.
                     fmVersion = Double.Parse(firmwareVersion.Substring(0, 3), CultureInfo.InvariantCulture);
                 }
                 catch { }

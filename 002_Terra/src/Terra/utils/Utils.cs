@@ -426,7 +426,7 @@ namespace Terra.utils
                 try
                 {
                     // An entry that cannot be parsed becomes 0 instead of failing the whole array.
-                    // Parsing uses the current culture.
+                    // Parsing uses the invariant culture.
                     result[i] = Convert.ToDouble(temp[i].Trim(), CultureInfo.InvariantCulture);
                 }
                 catch (FormatException)
