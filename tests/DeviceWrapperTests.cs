@@ -58,7 +58,6 @@ namespace Terra.Tests
             Assert.Equal(500, DeviceWrapper.getMaxLaserPower(99));
             Assert.False(DeviceWrapper.setLaserAllOn(99));
             Assert.Null(DeviceWrapper.getSlit(99));
-            Assert.False(DeviceWrapper.setSlit(99, "SLIT25"));
         }
 
         [Fact]

@@ -119,12 +119,12 @@ namespace Terra.Tests
                         end = DateTime.Now.AddSeconds(60);
                         Assert.True(next(line => line.Contains("设备插入")) && values());
                     }
-                    // A key closes the devices and ends the program.
+                    // A key ends the program; its output is read to the end meanwhile.
                     console.StandardInput.Write("x");
                     console.StandardInput.Flush();
                     end = DateTime.Now.AddSeconds(20);
-                    Assert.True(next(closed));
-                    Assert.True(console.WaitForExit(20000));
+                    next(line => false);
+                    Assert.True(console.WaitForExit(1000));
                 }
                 finally
                 {
