@@ -96,7 +96,7 @@ namespace Terra.Tests
             {
                 try
                 {
-                    DateTime end = DateTime.Now;
+                    DateTime end = DateTime.Now.AddSeconds(60);
                     Func<Func<string, bool>, bool> next = wanted =>
                     {
                         for (Task<string> line; (line = console.StandardOutput.ReadLineAsync()).Wait(Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)) && line.Result != null; )
@@ -106,15 +106,13 @@ namespace Terra.Tests
                     };
                     Func<string, bool> value = line => line.StartsWith("spectra = 1, ") && double.Parse(line.Substring(13)) > 0;
                     Func<bool> values = () => next(value) && next(value) && next(value);
-                    Func<string, bool> closed = line => line.Contains("-----------devices = ");
-                    end = DateTime.Now.AddSeconds(60);
                     Assert.True(values());
                     // Unplugging closes the devices and plugging back reopens them, each time.
                     for (int replug = 0; replug < 2; replug++)
                     {
                         Bench.Plug(Bench.DefaultList.Replace("usb 18008 16 V7BP210001", ""));
                         end = DateTime.Now.AddSeconds(20);
-                        Assert.True(next(line => line.Contains("设备拔出")) && next(closed));
+                        Assert.True(next(line => line.Contains("设备拔出")) && next(line => line.Contains("-----------devices = ")));
                         Bench.Plug(Bench.DefaultList);
                         end = DateTime.Now.AddSeconds(60);
                         Assert.True(next(line => line.Contains("设备插入")) && values());

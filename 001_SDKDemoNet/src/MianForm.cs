@@ -159,12 +159,20 @@ namespace SDK_Demo_Net
             return (uint)((color.R << 0) | (color.G << 8) | (color.B << 16));
         }
 
+        /// <summary>
+        /// The integration time and averaging in the boxes; false with no devices or with text that
+        /// is not a number, which starts no detection.
+        /// </summary>
+        bool readSettings(out double integrationTime, out int averageTimes)
+        {
+            integrationTime = 0;
+            averageTimes = 0;
+            return devices != null && double.TryParse(txtIntegrationTime.Text, out integrationTime) && int.TryParse(txtAverageTimes.Text, out averageTimes);
+        }
+
         private void btnSignalDetect_Click(object sender, EventArgs e)
         {
-            double integrationTime;
-            int averageTimes;
-            // Text that is not a number starts no detection.
-            if (devices == null || !double.TryParse(txtIntegrationTime.Text, out integrationTime) || !int.TryParse(txtAverageTimes.Text, out averageTimes))
+            if (!readSettings(out double integrationTime, out int averageTimes))
                 return;
 
             //分别获取每个光谱进行绘制
@@ -179,9 +187,7 @@ namespace SDK_Demo_Net
         #region 连续光谱
         private void btnDetect_Click(object sender, EventArgs e)
         {
-            double integrationTime;
-            int averageTimes;
-            if (devices == null || !double.TryParse(txtIntegrationTime.Text, out integrationTime) || !int.TryParse(txtAverageTimes.Text, out averageTimes))
+            if (!readSettings(out double integrationTime, out int averageTimes))
                 return;
             // Timers of an earlier start are stopped first.
             btnStopDetect_Click(sender, e);

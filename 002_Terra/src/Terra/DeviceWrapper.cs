@@ -25,8 +25,6 @@ namespace Terra
         private static IUsbDeviceListener listener = new UsbDeviceListener();
         //设备对象
         private static UsbWrapper usbWrapper = new UsbWrapper();
-        //光谱监听线程
-        private static Thread spectrumHandler = null;
         /// <summary>
         /// The indexes whose LabView streaming loop runs, one loop a device. A loop exits after its
         /// current read once its device has no markers left, and takes its index out under the
@@ -667,7 +665,7 @@ namespace Terra
                     {
                         // The thread receives DeviceIndex as a boxed object, and handlerLabView casts
                         // it back to int.
-                        spectrumHandler = new Thread(new ParameterizedThreadStart(handlerLabView));
+                        Thread spectrumHandler = new Thread(new ParameterizedThreadStart(handlerLabView));
                         // Background, so the streaming thread does not keep the process alive after
                         // the main thread exits.
                         spectrumHandler.IsBackground = true;

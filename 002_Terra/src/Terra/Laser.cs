@@ -744,10 +744,10 @@ namespace Terra
             data[0] = 0x06;
             data[1] = 0x06;
 
-            for (int i = 0; i < NonLinearCalicoeff.Length; i++)
+            for (int i = 0; i < NonLinearCalicoeff.Length; i++, data[1]++)
             {
                 if (NonLinearCalicoeff[i] == null ||
-                    NonLinearCalicoeff[i].Length == 0 || NonLinearCalicoeff[i].Contains('*')) { data[1]++; continue; }
+                    NonLinearCalicoeff[i].Length == 0 || NonLinearCalicoeff[i].Contains('*')) continue;
 
                 index = 0;
                 data_temp = Encoding.ASCII.GetBytes(NonLinearCalicoeff[i]);
@@ -765,7 +765,6 @@ namespace Terra
                 {
                     succeed++;
                 }
-                data[1]++;
             }
             // Any skipped entry makes succeed smaller than Length, so the method returns false and
             // the local cache stays as it was, even though the other entries were written.
@@ -794,10 +793,10 @@ namespace Terra
             // Utils.formatLength before being sent, but the raw strings are what get parsed into
             // the cache.
             data[1] = 0x15;
-            for (int i = 0; i < YCaliCoeff.Length; i++)
+            for (int i = 0; i < YCaliCoeff.Length; i++, data[1]++)
             {
                 if (YCaliCoeff[i] == null ||
-                    YCaliCoeff[i].Length == 0 || YCaliCoeff[i].Contains('*')) { data[1]++; continue; }
+                    YCaliCoeff[i].Length == 0 || YCaliCoeff[i].Contains('*')) continue;
 
                 index = 0;
                 data_temp = Encoding.ASCII.GetBytes(Utils.formatLength(YCaliCoeff[i]));
@@ -815,7 +814,6 @@ namespace Terra
                 {
                     succeed++;
                 }
-                data[1]++;
                 Utils.log("YCalicoeff=order=="+data[1]);
             }
             if (succeed == YCaliCoeff.Length)
@@ -842,10 +840,10 @@ namespace Terra
             // Sub-commands start at 0x01 and go up per entry. On full success, the cached
             // wavelength and wavenumber arrays are cleared and rebuilt.
             data[1] = 0x01;
-            for (int i = 0; i < WavelengthCalicoeff.Length; i++)
+            for (int i = 0; i < WavelengthCalicoeff.Length; i++, data[1]++)
             {
                 if (WavelengthCalicoeff[i] == null ||
-                    WavelengthCalicoeff[i].Length == 0 || WavelengthCalicoeff[i].Contains('*')) { data[1]++; continue; }
+                    WavelengthCalicoeff[i].Length == 0 || WavelengthCalicoeff[i].Contains('*')) continue;
 
                 index = 0;
                 data_temp = Encoding.ASCII.GetBytes(Utils.formatLength(WavelengthCalicoeff[i]));
@@ -863,7 +861,6 @@ namespace Terra
                 {
                     succeed++;
                 }
-                data[1]++;
             }
             if (succeed == WavelengthCalicoeff.Length)
             {
@@ -892,10 +889,10 @@ namespace Terra
             // coefficients throw when they are parsed.
             data[1] = 0x1B;
             Utils.log("setYJCalicoeff = "+String.Join(",",yjCoeff));
-            for (int i = 0; i < yjCoeff.Length; i++)
+            for (int i = 0; i < yjCoeff.Length; i++, data[1]++)
             {
                 if (yjCoeff[i] == null ||
-                    yjCoeff[i].Length == 0 || yjCoeff[i].Contains('*')) { data[1]++; continue; }
+                    yjCoeff[i].Length == 0 || yjCoeff[i].Contains('*')) continue;
 
                 index = 0;
                 data_temp = Encoding.ASCII.GetBytes(Utils.formatLength(yjCoeff[i]));
@@ -913,7 +910,6 @@ namespace Terra
                 {
                     succeed++;
                 }
-                data[1]++;
             }
             Utils.log("setYJCalicoeff = "+succeed.ToString());
             if (succeed == yjCoeff.Length)

@@ -1183,15 +1183,12 @@ namespace Terra
             b[1] = 0x06;
             // Coefficients go to consecutive device slots starting at the first subcommand; a
             // skipped entry keeps its slot.
-            for (int j = 0; j < NonLinearCalicoeff.Length; j++)
+            for (int j = 0; j < NonLinearCalicoeff.Length; j++, b[1]++)
             {
                 // Null, empty or asterisk-marked entries are skipped, which also means the count
                 // check below fails.
                 if (NonLinearCalicoeff[j] == null || NonLinearCalicoeff[j].Length == 0 || NonLinearCalicoeff[j].Contains('*'))
-                {
-                    ++b[1];
                     continue;
-                }
                 int k = 0;
                 name = System.Text.Encoding.ASCII.GetBytes(NonLinearCalicoeff[j]);
                 int count = name.Length;
@@ -1202,7 +1199,6 @@ namespace Terra
                     b[k] = 0;
                 if (cmd.EP1Write(b, true))
                     ++i;
-                ++b[1];
             }
             // The cache is updated only when every entry was written; any skipped or failed entry
             // leaves it unchanged and returns false.
@@ -1224,13 +1220,10 @@ namespace Terra
             Utils.log("YCalicoeff===" + String.Join(",", YCaliCoeff));
             b[0] = 6;
             b[1] = 0x15;
-            for (int j = 0; j < YCaliCoeff.Length; j++)
+            for (int j = 0; j < YCaliCoeff.Length; j++, b[1]++)
             {
                 if (YCaliCoeff[j] == null || YCaliCoeff[j].Length == 0 || YCaliCoeff[j].Contains('*'))
-                {
-                    ++b[1];
                     continue;
-                }
                 int k = 0;
                 // formatLength is applied before encoding, so the length copied is that of the
                 // formatted text.
@@ -1243,7 +1236,6 @@ namespace Terra
                     b[k] = 0;
                 if (cmd.EP1Write(b, true))
                     ++i;
-                ++b[1];
                 Utils.log("YCalicoeff=order==" + b[1]);
             }
             if (i == YCaliCoeff.Length)
@@ -1263,13 +1255,10 @@ namespace Terra
             byte[] name = new byte[16];
             b[0] = 6;
             b[1] = 0x01;
-            for (int j = 0; j < WavelengthCalicoeff.Length; j++)
+            for (int j = 0; j < WavelengthCalicoeff.Length; j++, b[1]++)
             {
                 if (WavelengthCalicoeff[j] == null || WavelengthCalicoeff[j].Length == 0 || WavelengthCalicoeff[j].Contains('*'))
-                {
-                    ++b[1];
                     continue;
-                }
                 int k = 0;
                 name = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(WavelengthCalicoeff[j]));
                 int count = name.Length;
@@ -1280,7 +1269,6 @@ namespace Terra
                     b[k] = 0;
                 if (cmd.EP1Write(b, true))
                     ++i;
-                ++b[1];
             }
             if (i == WavelengthCalicoeff.Length)
             {
@@ -1306,13 +1294,10 @@ namespace Terra
             b[0] = 6;
             b[1] = 0x1B;
             Utils.log("setYJCalicoeff = " + String.Join(",", yjCoeff));
-            for (int j = 0; j < yjCoeff.Length; j++)
+            for (int j = 0; j < yjCoeff.Length; j++, b[1]++)
             {
                 if (yjCoeff[j] == null || yjCoeff[j].Length == 0 || yjCoeff[j].Contains('*'))
-                {
-                    ++b[1];
                     continue;
-                }
                 int k = 0;
                 name = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(yjCoeff[j]));
                 int count = name.Length;
@@ -1323,7 +1308,6 @@ namespace Terra
                     b[k] = 0;
                 if (cmd.EP1Write(b, true))
                     ++i;
-                ++b[1];
             }
             Utils.log("setYJCalicoeff = " + i);
             if (i == yjCoeff.Length)

@@ -1293,7 +1293,7 @@ namespace Terra
             buf[1] = 6;
             // Each entry has its own sub-command, starting at 6. Entries that are null, empty or
             // contain '*' are skipped and keep their sub-command.
-            for (int j = 0; j < NonLinearCalicoeff.Length; j++)
+            for (int j = 0; j < NonLinearCalicoeff.Length; j++, buf[1]++)
                 if (NonLinearCalicoeff[j] != null && NonLinearCalicoeff[j].Length != 0 && !NonLinearCalicoeff[j].Contains('*'))
                 {
                     var k = 0;
@@ -1306,10 +1306,7 @@ namespace Terra
                         buf[k] = 0x00;
                     if (cmd.EP1Write(buf,true))
                         i++;
-                    buf[1]++;
                 }
-                else
-                    buf[1]++;
             // Local coefficients are updated only if every entry was written.
             if (i == NonLinearCalicoeff.Length)
             {
@@ -1332,7 +1329,7 @@ namespace Terra
             Utils.log("YCalicoeff===" + string.Join(",", YCaliCoeff));
             buf[0] = 6;
             buf[1] = 21;
-            for (int j = 0; j < YCaliCoeff.Length; j++)
+            for (int j = 0; j < YCaliCoeff.Length; j++, buf[1]++)
                 if (YCaliCoeff[j] != null && YCaliCoeff[j].Length != 0 && !YCaliCoeff[j].Contains('*'))
                 {
                     var k = 0;
@@ -1345,11 +1342,8 @@ namespace Terra
                         buf[k] = 0x00;
                     if (cmd.EP1Write(buf,true))
                         i++;
-                    buf[1]++;
                     Utils.log("YCalicoeff=order==" + buf[1]);
                 }
-                else
-                    buf[1]++;
             if (i == YCaliCoeff.Length)
             {
                 YCalicoeff = new double[i];
@@ -1369,7 +1363,7 @@ namespace Terra
             byte[] buf2 = new byte[16];
             buf[0] = 6;
             buf[1] = 1;
-            for (int j = 0; j < WavelengthCalicoeff.Length; j++)
+            for (int j = 0; j < WavelengthCalicoeff.Length; j++, buf[1]++)
                 if (WavelengthCalicoeff[j] != null && WavelengthCalicoeff[j].Length != 0 && !WavelengthCalicoeff[j].Contains('*'))
                 {
                     var k = 0;
@@ -1382,10 +1376,7 @@ namespace Terra
                         buf[k] = 0x00;
                     if (cmd.EP1Write(buf,true))
                         i++;
-                    buf[1]++;
                 }
-                else
-                    buf[1]++;
             if (i == WavelengthCalicoeff.Length)
             {
                 this.WavelengthCalicoeff = new double[i];
@@ -1413,7 +1404,7 @@ namespace Terra
             buf[0] = 6;
             buf[1] = 27;
             Utils.log("setYJCalicoeff = " + string.Join(",", yjCoeff));
-            for (int j = 0; j < yjCoeff.Length; j++)
+            for (int j = 0; j < yjCoeff.Length; j++, buf[1]++)
             {
                 if (yjCoeff[j] != null && yjCoeff[j].Length != 0 && !yjCoeff[j].Contains('*'))
                 {
@@ -1427,10 +1418,7 @@ namespace Terra
                         buf[k] = 0x00;
                     if (cmd.EP1Write(buf, true))
                         i++;
-                    buf[1]++;
                 }
-                else
-                    buf[1]++;
             }
             Utils.log("setYJCalicoeff = " + i);
             if (i == yjCoeff.Length)
