@@ -629,7 +629,7 @@ namespace Terra
 
         public override bool setPowerCalicoeff(string PowerCalicoeff) { return true; }
 
-        public override void setScansToAverage(int averagetimes) { this.ad = averagetimes; }
+        public override void setScansToAverage(int averagetimes) { this.scansToAverage = averagetimes; }
 
         public override bool setSerialNumber(String sn)
         {
@@ -966,8 +966,9 @@ namespace Terra
                 for (int pj = frame.Length - 1, j = 0; pj >= 0 && j < xDim; pj--, j++)
                     spectrum[j] = frame[pj];
             }
-            // When ae is set, the spectrum is reversed again after the per-serial ordering.
-            if (ae)
+            // When reverseSpectrum is set, the spectrum is reversed again after the per-serial
+            // ordering.
+            if (reverseSpectrum)
             {
                 double[] temp = new double[spectrum.Length];
                 for (int j = spectrum.Length - 1, i = 0; j >= 0; j--, i++)

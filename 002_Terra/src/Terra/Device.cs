@@ -40,7 +40,7 @@ namespace Terra
         public int index;
         protected string slit;
         protected double integrationTime = 500;
-        protected int ad = 1;
+        protected int scansToAverage = 1;
 
         protected double[] waveLength;
         protected double[] waveNumber;
@@ -56,7 +56,7 @@ namespace Terra
         protected bool isFreeRunForTriggerMode = true, isRemoveBaseLine = false;
         protected bool spectrumvalid_flag = true;
 
-        protected bool ae = false;
+        protected bool reverseSpectrum = false;
         protected bool isSaturated = false;
         private int frameBufferNumber = 1;
 
@@ -133,7 +133,7 @@ namespace Terra
         /// Toggles rather than sets, so calling it twice restores the original orientation.
         /// </summary>
         public void setReverseSpectrum() {
-            ae = !ae;
+            reverseSpectrum = !reverseSpectrum;
         }
 
         //查看当前的设备是否是液氮制冷的CCD，目前识别的是串号

@@ -130,7 +130,7 @@ namespace Terra
         }
         public override void setScansToAverage(int averagetimes)
         {
-            this.ad = averagetimes;
+            this.scansToAverage = averagetimes;
         }
 
         /// <summary>

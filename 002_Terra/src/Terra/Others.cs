@@ -122,7 +122,7 @@ namespace Terra
         /// <param name="averagetimes"></param>
         public override void setScansToAverage(int averagetimes)
         {
-            this.ad = averagetimes;
+            this.scansToAverage = averagetimes;
         }
         /// <summary>
         /// 激光器电流
@@ -647,7 +647,7 @@ namespace Terra
                 name[j] = Convert.ToDouble(rets[2 * j]) + Convert.ToDouble(256 * rets[2 * j + 1]);
             }
             // Devices whose serial contains this marker report pixels in reverse order, so the
-            // array is flipped; when ae is also set the two reversals cancel.
+            // array is flipped; when reverseSpectrum is also set the two reversals cancel.
             if (serialNumber.Contains("LANLALOR"))
             {
                 double[] swapNames = new double[name.Length];
@@ -657,7 +657,7 @@ namespace Terra
                 }
                 name = swapNames;
             }
-            if (ae)
+            if (reverseSpectrum)
             {
                 double[] swapNames = new double[name.Length];
                 for (int i = name.Length - 1, j = 0; i >= 0; i--, j++)
@@ -727,13 +727,13 @@ namespace Terra
             int flagNumberOfPixels = getNumberOfPixels();
             List<double[]> names = new List<double[]>();
             double[] data;
-            // With ad at 1 or less a single scan is taken and may be null.
-            if (ad <= 1)
+            // With scansToAverage at 1 or less a single scan is taken and may be null.
+            if (scansToAverage <= 1)
                 data = getSingleSpectrum();
             else
             {
                 names.Clear();
-                while (names.Count < ad)
+                while (names.Count < scansToAverage)
                 {
                     double[] oneScan = getSingleSpectrum();
                     // One failed scan aborts the whole average and marks the spectrum invalid.

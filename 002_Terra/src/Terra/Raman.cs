@@ -150,7 +150,7 @@ namespace Terra
         }
         public override void setScansToAverage(Int32 averagetimes)
         {
-            ad = averagetimes;
+            scansToAverage = averagetimes;
         }
 
         public override Boolean setLaserCurrent(Int32 current)
@@ -735,9 +735,9 @@ namespace Terra
                 ret = retNew;
             }
 
-            // A set ae flag reverses the array again; combined with the serial-based reversal
-            // above, the two flips cancel out.
-            if (ae)
+            // A set reverseSpectrum flag reverses the array again; combined with the serial-based
+            // reversal above, the two flips cancel out.
+            if (reverseSpectrum)
             {
                 var retNew = new double[ret.Length];
                 for (int i = ret.Length - 1, j = 0; i >= 0; i--, j++)
@@ -812,11 +812,11 @@ namespace Terra
             double[] tmp;
             double[] spectrum;
             
-            if (ad > 1)
+            if (scansToAverage > 1)
             {
                 list.Clear();
                 // A single failed frame discards the whole average and returns null.
-                while (list.Count < ad)
+                while (list.Count < scansToAverage)
                 {
                     tmp = getSingleSpectrum();
 
