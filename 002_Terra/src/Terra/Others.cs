@@ -611,7 +611,7 @@ namespace Terra
             int length = 1;
             byte[] ep0Read = cmd.GetEP0Data(setupPack, length);
             // Ready means the first byte of the reply is 0x11; a null reply counts as not ready.
-            checkReady = (ep0Read != null && ep0Read[0] == (byte)0x11);
+            checkReady = (ep0Read != null && ep0Read[0] == 0x11);
             return checkReady;
         }
         //********************************读取数据***********************
@@ -624,7 +624,7 @@ namespace Terra
             // The stop flag is cleared first so a stop requested before this call does not cancel
             // it.
             stopSpectrumFlag = false;
-            int flagNumberOfPixels = getNumberOfPixels();
+            int numberOfPixel = getNumberOfPixels();
             // This loop polls with no delay or timeout; only stopSpectrumFlag, set from elsewhere,
             // ends it early.
             while (!SpectrumReadyToReadCheck())
@@ -635,38 +635,37 @@ namespace Terra
                     return null;
                 }
             }
-            double[] name = new double[flagNumberOfPixels];
+            double[] spectrum = new double[numberOfPixel];
             byte[] rets = getSingleSpectrumRaw(4096);
             if (rets == null)
                 return null;
-            for (int j = 0; j < flagNumberOfPixels; j++)
+            for (int j = 0; j < numberOfPixel; j++)
             {
-                // Each pixel is two bytes, low byte first: bytes 0x34,0x12 give 0x12 + 256*0x34?
-                // No: rets[2j]=0x34 plus 256*rets[2j+1]=0x12 gives 0x1234 = 4660. The 4096-byte
-                // read covers 2048 pixels at two bytes each.
-                name[j] = Convert.ToDouble(rets[2 * j]) + Convert.ToDouble(256 * rets[2 * j + 1]);
+                // Each pixel is two bytes, low byte first: bytes 0x34, 0x12 give 0x34 + 256*0x12 =
+                // 4660. The 4096-byte read covers 2048 pixels at two bytes each.
+                spectrum[j] = Convert.ToDouble(rets[2 * j]) + Convert.ToDouble(256 * rets[2 * j + 1]);
             }
             // Devices whose serial contains this marker report pixels in reverse order, so the
             // array is flipped; when reverseSpectrum is also set the two reversals cancel.
             if (serialNumber.Contains("LANLALOR"))
             {
-                double[] swapNames = new double[name.Length];
-                for (int i = name.Length - 1, j = 0; i >= 0; i--, j++)
+                double[] reversed = new double[spectrum.Length];
+                for (int i = spectrum.Length - 1, j = 0; i >= 0; i--, j++)
                 {
-                    swapNames[j] = name[i];
+                    reversed[j] = spectrum[i];
                 }
-                name = swapNames;
+                spectrum = reversed;
             }
             if (reverseSpectrum)
             {
-                double[] swapNames = new double[name.Length];
-                for (int i = name.Length - 1, j = 0; i >= 0; i--, j++)
+                double[] reversed = new double[spectrum.Length];
+                for (int i = spectrum.Length - 1, j = 0; i >= 0; i--, j++)
                 {
-                    swapNames[j] = name[i];
+                    reversed[j] = spectrum[i];
                 }
-                name = swapNames;
+                spectrum = reversed;
             }
-            return name;
+            return spectrum;
         }
 
         //获取测量值的接口
@@ -724,16 +723,16 @@ namespace Terra
         {
             this.spectrumvalid_flag = true;
             isDetecting = true;
-            int flagNumberOfPixels = getNumberOfPixels();
-            List<double[]> names = new List<double[]>();
+            int numberOfPixel = getNumberOfPixels();
+            List<double[]> scans = new List<double[]>();
             double[] data;
             // With scansToAverage at 1 or less a single scan is taken and may be null.
             if (scansToAverage <= 1)
                 data = getSingleSpectrum();
             else
             {
-                names.Clear();
-                while (names.Count < scansToAverage)
+                scans.Clear();
+                while (scans.Count < scansToAverage)
                 {
                     double[] oneScan = getSingleSpectrum();
                     // One failed scan aborts the whole average and marks the spectrum invalid.
@@ -743,16 +742,16 @@ namespace Terra
                         isDetecting = false;
                         return null;
                     }
-                    names.Add(oneScan);
+                    scans.Add(oneScan);
                 }
-                double[] newData = new double[flagNumberOfPixels];
-                for (int i = 0; i < flagNumberOfPixels; i++)
+                double[] newData = new double[numberOfPixel];
+                for (int i = 0; i < numberOfPixel; i++)
                 {
-                    for (int n = 0; n < names.Count; n++)
+                    for (int n = 0; n < scans.Count; n++)
                     {
                         // Each scan is divided by the count before adding, giving the mean; the
                         // result is rounded to four decimals.
-                        newData[i] += names[n][i] / names.Count;
+                        newData[i] += scans[n][i] / scans.Count;
                     }
                     newData[i] = Math.Round(newData[i], 4);
                 }
@@ -840,11 +839,11 @@ namespace Terra
             byte[] b = new byte[18];
             b[0] = 6;
             b[1] = 17;
-            byte[] name = new byte[16];
+            byte[] txt = new byte[16];
             int count = FirmwareVersion.Length;
-            name = System.Text.Encoding.ASCII.GetBytes(FirmwareVersion);
+            txt = System.Text.Encoding.ASCII.GetBytes(FirmwareVersion);
             for (i = 0; i < count; i++)
-                b[i + 2] = name[i];
+                b[i + 2] = txt[i];
             i += 2;
             for (; i < 18; i++)
                 b[i] = 0;
@@ -1102,11 +1101,11 @@ namespace Terra
             byte[] b = new byte[18];
             b[0] = 6;
             b[1] = 16;
-            byte[] name = new byte[16];
+            byte[] txt = new byte[16];
             int count = slit.Length;
-            name = System.Text.Encoding.ASCII.GetBytes(slit);
+            txt = System.Text.Encoding.ASCII.GetBytes(slit);
             for (i = 0; i < count; i++)
-                b[i + 2] = name[i];
+                b[i + 2] = txt[i];
             i += 2;
             for (; i < 18; i++)
                 b[i] = 0;
@@ -1127,11 +1126,11 @@ namespace Terra
             byte[] b = new byte[18];
             b[0] = 6;
             b[1] = 5;
-            byte[] name = new byte[16];
-            name = System.Text.Encoding.ASCII.GetBytes(Laserwavelength);
+            byte[] txt = new byte[16];
+            txt = System.Text.Encoding.ASCII.GetBytes(Laserwavelength);
             int count = Laserwavelength.Length;
             for (i = 0; i < count; i++)
-                b[i + 2] = name[i];
+                b[i + 2] = txt[i];
             i += 2;
             for (; i < 18; i++)
                 b[i] = 0;
@@ -1178,7 +1177,7 @@ namespace Terra
         {
             int i = 0;
             byte[] b = new byte[18];
-            byte[] name = new byte[16];
+            byte[] txt = new byte[16];
             b[0] = 6;
             b[1] = 0x06;
             // Coefficients go to consecutive device slots starting at the first subcommand; a
@@ -1190,10 +1189,10 @@ namespace Terra
                 if (NonLinearCalicoeff[j] == null || NonLinearCalicoeff[j].Length == 0 || NonLinearCalicoeff[j].Contains('*'))
                     continue;
                 int k = 0;
-                name = System.Text.Encoding.ASCII.GetBytes(NonLinearCalicoeff[j]);
-                int count = name.Length;
+                txt = System.Text.Encoding.ASCII.GetBytes(NonLinearCalicoeff[j]);
+                int count = txt.Length;
                 for (k = 0; k < count; k++)
-                    b[k + 2] = name[k];
+                    b[k + 2] = txt[k];
                 k += 2;
                 for (; k < 18; k++)
                     b[k] = 0;
@@ -1216,7 +1215,7 @@ namespace Terra
         {
             int i = 0;
             byte[] b = new byte[18];
-            byte[] name = new byte[16];
+            byte[] txt = new byte[16];
             Utils.log("YCalicoeff===" + String.Join(",", YCaliCoeff));
             b[0] = 6;
             b[1] = 0x15;
@@ -1227,10 +1226,10 @@ namespace Terra
                 int k = 0;
                 // formatLength is applied before encoding, so the length copied is that of the
                 // formatted text.
-                name = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(YCaliCoeff[j]));
-                int count = name.Length;
+                txt = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(YCaliCoeff[j]));
+                int count = txt.Length;
                 for (k = 0; k < count; k++)
-                    b[k + 2] = name[k];
+                    b[k + 2] = txt[k];
                 k += 2;
                 for (; k < 18; k++)
                     b[k] = 0;
@@ -1252,7 +1251,7 @@ namespace Terra
         {
             int i = 0;
             byte[] b = new byte[18];
-            byte[] name = new byte[16];
+            byte[] txt = new byte[16];
             b[0] = 6;
             b[1] = 0x01;
             for (int j = 0; j < WavelengthCalicoeff.Length; j++, b[1]++)
@@ -1260,10 +1259,10 @@ namespace Terra
                 if (WavelengthCalicoeff[j] == null || WavelengthCalicoeff[j].Length == 0 || WavelengthCalicoeff[j].Contains('*'))
                     continue;
                 int k = 0;
-                name = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(WavelengthCalicoeff[j]));
-                int count = name.Length;
+                txt = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(WavelengthCalicoeff[j]));
+                int count = txt.Length;
                 for (k = 0; k < count; k++)
-                    b[k + 2] = name[k];
+                    b[k + 2] = txt[k];
                 k += 2;
                 for (; k < 18; k++)
                     b[k] = 0;
@@ -1290,7 +1289,7 @@ namespace Terra
         {
             int i = 0;
             byte[] b = new byte[18];
-            byte[] name = new byte[16];
+            byte[] txt = new byte[16];
             b[0] = 6;
             b[1] = 0x1B;
             Utils.log("setYJCalicoeff = " + String.Join(",", yjCoeff));
@@ -1299,10 +1298,10 @@ namespace Terra
                 if (yjCoeff[j] == null || yjCoeff[j].Length == 0 || yjCoeff[j].Contains('*'))
                     continue;
                 int k = 0;
-                name = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(yjCoeff[j]));
-                int count = name.Length;
+                txt = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(yjCoeff[j]));
+                int count = txt.Length;
                 for (k = 0; k < count; k++)
-                    b[k + 2] = name[k];
+                    b[k + 2] = txt[k];
                 k += 2;
                 for (; k < 18; k++)
                     b[k] = 0;
@@ -1334,11 +1333,11 @@ namespace Terra
             byte[] b = new byte[18];
             b[0] = 6;
             b[1] = 0x0E;
-            byte[] name = new byte[16];
-            name = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(NonlinearOrder));
-            int count = name.Length;
+            byte[] txt = new byte[16];
+            txt = System.Text.Encoding.ASCII.GetBytes(Utils.formatLength(NonlinearOrder));
+            int count = txt.Length;
             for (i = 0; i < count; i++)
-                b[i + 2] = name[i];
+                b[i + 2] = txt[i];
             i += 2;
             for (; i < 18; i++)
                 b[i] = 0;
@@ -1362,11 +1361,11 @@ namespace Terra
             byte[] b = new byte[18];
             b[0] = 6;
             b[1] = 0x12;
-            byte[] name = new byte[16];
-            name = System.Text.Encoding.ASCII.GetBytes(BadPoint);
-            int count = name.Length;
+            byte[] txt = new byte[16];
+            txt = System.Text.Encoding.ASCII.GetBytes(BadPoint);
+            int count = txt.Length;
             for (i = 0; i < count; i++)
-                b[i + 2] = name[i];
+                b[i + 2] = txt[i];
             i += 2;
             for (; i < 18; i++)
                 b[i] = 0;
@@ -1376,7 +1375,7 @@ namespace Terra
                 // and each is parsed as a pixel number. int.Parse throws on a non-digit group,
                 // after the write has already succeeded.
                 int numberS = (int)Math.Ceiling((BadPoint.Length / 4.0));
-                int[] tb = new int[numberS];
+                int[] bad = new int[numberS];
                 for (i = 0; i < numberS; i++)
                 {
                     String tp = "";
@@ -1388,9 +1387,9 @@ namespace Terra
                     {
                         tp = BadPoint.Substring(i * 4, 4);
                     }
-                    tb[i] = int.Parse(tp);
+                    bad[i] = int.Parse(tp);
                 }
-                Badpoint = tb;
+                Badpoint = bad;
                 return true;
             }
             return false;
@@ -1402,29 +1401,29 @@ namespace Terra
             byte[] b = new byte[18];
             b[0] = 6;
             b[1] = 0x0F;
-            byte[] name = new byte[16];
-            // sed selects the same two string formats that getPowerCalicoeff parses, so a value
+            byte[] txt = new byte[16];
+            // isNew selects the same two string formats that getPowerCalicoeff parses, so a value
             // written here reads back the same way.
-            bool sed = (firmwareVersions[0] >= 251 && firmwareVersions[1] >= 156);
+            bool isNew = (firmwareVersions[0] >= 251 && firmwareVersions[1] >= 156);
             // "0" is expanded to the all-zero form of the current format, which getPowerCalicoeff
             // treats as no calibration.
             if (PowerCalicoeff.Equals("0"))
             {
-                if (sed)
+                if (isNew)
                     PowerCalicoeff = "0000000000000000";
                 else
                     PowerCalicoeff = "A000000000";
             }
-            name = System.Text.Encoding.ASCII.GetBytes(PowerCalicoeff);
-            int count = name.Length;
+            txt = System.Text.Encoding.ASCII.GetBytes(PowerCalicoeff);
+            int count = txt.Length;
             for (i = 0; i < count; i++)
-                b[i + 2] = name[i];
+                b[i + 2] = txt[i];
             i += 2;
             for (; i < 18; i++)
                 b[i] = 0;
             if (cmd.EP1Write(b, true))
             {
-                if (sed)
+                if (isNew)
                 {
                     if (PowerCalicoeff.Length >= 16)
                     {
@@ -1593,17 +1592,17 @@ namespace Terra
             // Byte 0 is the sign (odd means negative), byte 1 the whole degrees and byte 2 the
             // fraction digits. For example 1, 12, 5 gives "-12.5". A zero whole part with sign 1
             // gives "0.5", losing the sign.
-            String intS = (Math.Pow(-1.0, (double)Convert.ToInt32(st[0])) * Convert.ToInt32(st[1])).ToString();
+            String intS = (Math.Pow(-1.0, Convert.ToInt32(st[0])) * Convert.ToInt32(st[1])).ToString();
             String dot = ".";
             int m = Convert.ToInt32(st[2]);
-            String ab = intS + dot + m;
+            String temp = intS + dot + m;
             try
             {
-                return float.Parse(ab, CultureInfo.InvariantCulture);
+                return float.Parse(temp, CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
-                Utils.log("error: getCCDTECTemperature temp = " + ab);
+                Utils.log("error: getCCDTECTemperature temp = " + temp);
                 // -273 marks a reading that could not be parsed.
                 return -273f;
             }
@@ -1614,10 +1613,10 @@ namespace Terra
         /// <returns></returns>
         public override bool isCCDTECSuccess()
         {
-            float diff = getCCDTECTemperature();
+            float currentTemp = getCCDTECTemperature();
             // Compares against the last setpoint sent with setCCDTECTemperature; the field starts
             // at -10.
-            return Math.Abs((float)this.targetTemperature - diff) < 1;
+            return Math.Abs(this.targetTemperature - currentTemp) < 1;
         }
 
         /// <summary>
@@ -1732,7 +1731,7 @@ namespace Terra
             int length = 10;
             // A failed request counts as not ready; the response argument is not filled.
             byte[] reply = cmd.GetEP0Data(setupPack, length);
-            return reply != null && reply[4] == (byte)0xAA;
+            return reply != null && reply[4] == 0xAA;
         }
         /// <summary>
         /// 设置光谱检测关闭
@@ -1764,12 +1763,12 @@ namespace Terra
             b[1] = 20;
             if (!cmd.EP1Write(b, true))
                 return false;
-            byte[] ec = cmd.EP1Read(true);
+            byte[] reply = cmd.EP1Read(true);
             // A reply of 160 then 17 means supported and 160 then 0 means not; anything else falls
             // back to the firmware version string.
-            if (ec != null && ec[0] == 160 && ec[1] == (byte)17)
+            if (reply != null && reply[0] == 160 && reply[1] == 17)
                 return true;
-            if (ec != null && ec[0] == 160 && ec[1] == 00)
+            if (reply != null && reply[0] == 160 && reply[1] == 00)
                 return false;
             double firm = 0;
             if (firmwareVersion != null)
@@ -1967,8 +1966,8 @@ namespace Terra
             if (!cmd.EP1Write(b, true))
                 return 0;
             // Take(6).Skip(2) keeps reply bytes 2 through 5, the four-byte big-endian count.
-            byte[] ec = cmd.EP1Read(true).Take(6).Skip(2).ToArray();
-            int trigger = Utils.bytesToIntBigEndian(ec);
+            byte[] reply = cmd.EP1Read(true).Take(6).Skip(2).ToArray();
+            int trigger = Utils.bytesToIntBigEndian(reply);
             // Converts counts back to milliseconds at 48 counts per millisecond; only bytes 2 to 5
             // of the reply carry the value.
             return trigger * 1.0 / 48;
@@ -2044,8 +2043,8 @@ namespace Terra
             b[1] = 0x52;
             if (!cmd.EP1Write(b, true))
                 return 0;
-            byte[] ec = cmd.EP1Read(true).Take(6).Skip(2).ToArray();
-            int trigger = Utils.bytesToIntBigEndian(ec);
+            byte[] reply = cmd.EP1Read(true).Take(6).Skip(2).ToArray();
+            int trigger = Utils.bytesToIntBigEndian(reply);
             return trigger * 1.0 / 48;
 
         }
@@ -2058,8 +2057,8 @@ namespace Terra
             b[1] = 0x53;
             if (!cmd.EP1Write(b, true))
                 return 0;
-            byte[] ec = cmd.EP1Read(true).Take(6).Skip(2).ToArray();
-            int trigger = Utils.bytesToIntBigEndian(ec);
+            byte[] reply = cmd.EP1Read(true).Take(6).Skip(2).ToArray();
+            int trigger = Utils.bytesToIntBigEndian(reply);
             return trigger * 1.0 / 48;
         }
 
@@ -2071,8 +2070,8 @@ namespace Terra
             b[1] = 0x54;
             if (!cmd.EP1Write(b, true))
                 return 0;
-            byte[] ec = cmd.EP1Read(true).Take(6).Skip(2).ToArray();
-            int trigger = Utils.bytesToIntBigEndian(ec);
+            byte[] reply = cmd.EP1Read(true).Take(6).Skip(2).ToArray();
+            int trigger = Utils.bytesToIntBigEndian(reply);
             return trigger * 1.0 / 48;
         }
 
