@@ -193,7 +193,7 @@ namespace Terra
             Utils.log(badpoint);
             // The bad-point string holds 4-digit pixel indices with non-digits removed; e.g.
             // "01230456" gives [123, 456], and a trailing partial group is parsed as is.
-            int length = (int)Math.Ceiling((double)badpoint.Length/ (double)4);
+            int length = (int)Math.Ceiling(badpoint.Length / 4.0);
             // No digits gives a single zero entry, and this result is not cached.
             if (length == 0) { return new int[1]; }
             Badpoint = new int[length];
@@ -290,8 +290,7 @@ namespace Terra
             {
                 try
                 {
-                    Int32 dd = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(cmd.EP1Read(true)));
-                    return dd;
+                    return Convert.ToInt32(System.Text.Encoding.ASCII.GetString(cmd.EP1Read(true)));
                 }
                 catch
                 {
@@ -574,12 +573,12 @@ namespace Terra
             // loop receives the null array.
             if (calicoeff == null && Utils.checkCoeffs(calicoeff))
                 return null;
-            int num = getNumberOfPixels();
-            double[] w = new double[num];
-            for (int i = 0; i < num; i++)
-                w[i] = Utils.getWavelengthFromWavelengthCaliCoeff(i, calicoeff);
-            waveLength = w;
-            return w;
+            int pixels = getNumberOfPixels();
+            double[] wavelengths = new double[pixels];
+            for (int i = 0; i < pixels; i++)
+                wavelengths[i] = Utils.getWavelengthFromWavelengthCaliCoeff(i, calicoeff);
+            waveLength = wavelengths;
+            return wavelengths;
         }
 
         public override double[] getWavenumbers()
@@ -589,13 +588,13 @@ namespace Terra
             //判断YJCality有效性，若无效，则直接通过波长计算
             if (YJCalicoeff != null && Utils.checkCoeffs(YJCalicoeff))
             {
-                var num1 = getNumberOfPixels();
-                var w1 = new double[num1];
-                for (int i = 0; i < num1; i++)
-                    w1[i] = Math.Round(Utils.getWavelengthFromWavelengthCaliCoeff(i, YJCalicoeff)*100)/100;
-                waveNumber = w1;
-                Terra.utils.Utils.logToTxt("YJCalicoeff = " + string.Join( ",",YJCalicoeff ) + ", wm = " + w1[0] + " ~ " + w1[w1.Length-1]);
-                return w1;
+                var pixels = getNumberOfPixels();
+                var shifts = new double[pixels];
+                for (int i = 0; i < pixels; i++)
+                    shifts[i] = Math.Round(Utils.getWavelengthFromWavelengthCaliCoeff(i, YJCalicoeff)*100)/100;
+                waveNumber = shifts;
+                Terra.utils.Utils.logToTxt("YJCalicoeff = " + string.Join( ",",YJCalicoeff ) + ", wm = " + shifts[0] + " ~ " + shifts[shifts.Length-1]);
+                return shifts;
             }
 
             //若其他激发波长，则通过公式转换
@@ -1264,13 +1263,13 @@ namespace Terra
             buf[1] = 5;
             if (!cmd.EP1Write(buf, true))
                 return excitedWaveLength;
-            string dd = System.Text.Encoding.ASCII.GetString(cmd.EP1Read(true));
+            string reply = System.Text.Encoding.ASCII.GetString(cmd.EP1Read(true));
             int result = excitedWaveLength;
             try
             {
-                if (dd.Contains(','))
-                    result = int.Parse(dd.Split(',')[0]);
-                else result = int.Parse(dd);
+                if (reply.Contains(','))
+                    result = int.Parse(reply.Split(',')[0]);
+                else result = int.Parse(reply);
                 // The device may send "value,extra"; only the first field is used, and 0 is stored
                 // as 785. The returned value is the parsed value itself, which can be 0.
                 excitedWaveLength = result == 0 ? 785 : result;
@@ -1482,9 +1481,9 @@ namespace Terra
                 buf[i] = 0x00;
             if (cmd.EP1Write(buf,true))
             {
-                var t = (int)Math.Ceiling((double)BadPoint.Length / (double)4);
-                int[] bad = new int[t];
-                for (i = 0; i < t; i++)
+                var count = (int)Math.Ceiling(BadPoint.Length / 4.0);
+                int[] bad = new int[count];
+                for (i = 0; i < count; i++)
                 {
                     var temp = "";
                     if (BadPoint.Length < (i * 4 + 4))
@@ -1670,10 +1669,10 @@ namespace Terra
                 return -273;
             // The state is sign byte, integer part and decimal digit; e.g. 1, 10, 5 give "-10.5".
             // A decimal byte of 25 would read as .25.
-            var fo = Math.Pow(-1, Convert.ToDouble(states[0])) * Convert.ToInt32(states[1]);
+            var whole = Math.Pow(-1, Convert.ToDouble(states[0])) * Convert.ToInt32(states[1]);
             var dian = ".";
             var number = Convert.ToInt32(states[2]);
-            var temp = fo + dian + number;
+            var temp = whole + dian + number;
             float result;
             try
             {
