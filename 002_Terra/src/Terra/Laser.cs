@@ -60,11 +60,11 @@ namespace Terra
                 string fv = firmwareVersion.Substring(0, 11).Replace(".","");
                 if (fv.Contains("-"))
                 {
-                    string[] strr = fv.Split('-');
-                    if (strr.Length == 2) {
+                    string[] fvs = fv.Split('-');
+                    if (fvs.Length == 2) {
                         // Convert throws on non-numeric parts, which aborts the constructor.
-                        firmwareVersions[0] = Convert.ToInt32(strr[0]);
-                        firmwareVersions[1] = Convert.ToInt32(strr[1]);
+                        firmwareVersions[0] = Convert.ToInt32(fvs[0]);
+                        firmwareVersions[1] = Convert.ToInt32(fvs[1]);
                     }
                 }
             }
@@ -526,8 +526,6 @@ namespace Terra
                                ((response[1] & 0xff) << 16) |
                                ((response[2] & 0xff) << 8) |
                                ((response[3] & 0xff) << 0);
-                // If longTime and integrationRatio are both integers, this is integer division and
-                // the fraction is lost before the double conversion.
                 this.integrationTime = longTime / integrationRatio;
                 return this.integrationTime;
             }
@@ -984,7 +982,6 @@ namespace Terra
                 // Splits into 4-character points the same way getBadPoint does. Non-digit text
                 // makes int.Parse throw after the device has already been written.
                 int badCounts = (int)Math.Ceiling((float)(BadPoint.Length) / 4);
-                int[] temp = new int[count];
                 int[] badPoints = new int[badCounts];
                 for (index = 0; index < badCounts; index++)
                 {
