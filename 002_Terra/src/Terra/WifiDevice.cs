@@ -149,7 +149,7 @@ namespace Terra
 
             if (SendCommand(bytes))
             {
-                byte[] rets = readData2();
+                byte[] rets = readBytes();
                 if (rets != null && rets.Length >= 5)
                 {
                     // Reply bytes 3–4 hold the frame count big-endian, and byte 2 holds the
@@ -167,7 +167,7 @@ namespace Terra
             buffer[0] = 11;
             buffer[1] = 3;
             SendCommand(buffer);
-            byte[] rets = readData2();
+            byte[] rets = readBytes();
             // Ready when the hex dump of the reply contains "11", which also matches the opcode
             // byte 0x0B only if it is followed by 1 in the text.
             return rets != null && BitConverter.ToString(rets).Contains("11");
@@ -243,7 +243,7 @@ namespace Terra
         {
             byte[] buffer = new byte[3] { 3, 0, 0x63 };
             SendCommand(buffer);
-            return readData2();
+            return readBytes();
         }
 
         private int detectFrameCount = 1;
@@ -950,7 +950,7 @@ namespace Terra
         {
             byte[] buffer = new byte[2] { 5, 20 };
             SendCommand(buffer);
-            byte[] bytes = readData2();
+            byte[] bytes = readBytes();
             // A reply of A0 11 means supported; with no reply, firmware 2.4 or later counts as
             // supported.
             if (bytes != null && bytes.Length > 1)
@@ -981,7 +981,7 @@ namespace Terra
         {
             byte[] buffer = new byte[2] { 5, 19 };
             if (!SendCommand(buffer)) return null;
-            return readData2();
+            return readBytes();
         }
 
         public override bool setBadPoint(string badPoint)
@@ -1535,7 +1535,7 @@ namespace Terra
             {
                 SendCommand(com);
                 Thread.Sleep(3);
-                byte[] rets = readData2();
+                byte[] rets = readBytes();
                 if (rets != null)
                     Array.Copy(rets, 0, buffer, i * 16, Math.Min(rets.Length, 16));
                 com[1]++;
@@ -1613,8 +1613,7 @@ namespace Terra
             SendCommand(cmd);
             // Gives the device time to answer before the 500 ms receive timeout starts.
             Thread.Sleep(20);
-            string result = readData1(18);
-            return result;
+            return readText(18);
         }
 
         private bool SendCommand(byte[] cmd)
@@ -1640,7 +1639,7 @@ namespace Terra
             return true;
         }
 
-        private string readData1(int lenght = 16)
+        private string readText(int lenght = 16)
         {
             string result = "";
             try
@@ -1665,7 +1664,7 @@ namespace Terra
         }
 
 
-        private byte[] readData2()
+        private byte[] readBytes()
         {
             byte[] rs;
             try
