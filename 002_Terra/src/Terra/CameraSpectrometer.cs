@@ -295,7 +295,7 @@ namespace Terra
             readBuff = this.TxPacket(this.i2cRead(), 1);
             // The read is issued twice and only the second reply byte is kept.
             readBuff = this.TxPacket(this.i2cRead(), 1);
-            byte _temp = (byte)readBuff[0];
+            byte _temp = readBuff[0];
             TxPacket(this.i2cReadReg("04"), 0);
             readBuff = this.TxPacket(this.i2cRead(), 1);
             readBuff = this.TxPacket(this.i2cRead(), 1);
@@ -310,8 +310,8 @@ namespace Terra
         {
             float Tin = 0.0f;
             float Tout = 40.0f;
-            float camin1 = (float)camDACCal0;
-            float camout1 = (float)camDACCal40;
+            float camin1 = camDACCal0;
+            float camout1 = camDACCal40;
             // For example counts 1000 at 0 C and 3000 at 40 C give a gradient of -40 / -2000 =
             // 0.02 degrees per count and an intercept of 40 - 0.02 * 3000 = -20.
             TEC_DAC_gradient = (Tin - Tout) / (camin1 - camout1);
@@ -319,8 +319,8 @@ namespace Terra
 
             Tin = 0.0f;
             Tout = 40.0f;
-            camin1 = (float)camADCCal0;
-            camout1 = (float)camADCCal40;
+            camin1 = camADCCal0;
+            camout1 = camADCCal40;
             TEC_ADC_gradient = (Tin - Tout) / (camin1 - camout1);
             TEC_ADC_intercept = Tout - TEC_ADC_gradient * camout1;
         }
@@ -571,7 +571,7 @@ namespace Terra
 
             // The FIFO read timeout is the exposure in milliseconds plus the readout terms;
             // getSingleFrame uses it for each FIFO read.
-            timeout = (int)this.calcMaxDelayPerFrameMs((uint)Math.Ceiling(integrationTime), (uint)0);
+            timeout = (int)this.calcMaxDelayPerFrameMs((uint)Math.Ceiling(integrationTime), 0);
             return true;
         }
 
@@ -759,7 +759,7 @@ namespace Terra
                 }
                 txBuff[txLen - 1] = chkSum;
                 uint numTxBytes1 = 0;
-                FtStatus = FtdiUART.Write(txBuff, (int)txBuff.Length, ref numTxBytes1);
+                FtStatus = FtdiUART.Write(txBuff, txBuff.Length, ref numTxBytes1);
                 if (FtStatus != FTDI.FT_STATUS.FT_OK)
                     return buffer;
                 // Reads switch to a 20 ms timeout so a missing reply byte ends the wait quickly
@@ -775,7 +775,7 @@ namespace Terra
                     }
                     byte[] readBuffuart = new Byte[64];
                     uint ReadBytes1 = 0;
-                    FtStatus = FtdiUART.Read(readBuffuart, (uint)1, ref ReadBytes1);
+                    FtStatus = FtdiUART.Read(readBuffuart, 1, ref ReadBytes1);
                     if (FtStatus == FTDI.FT_STATUS.FT_OTHER_ERROR || FtStatus == FTDI.FT_STATUS.FT_IO_ERROR)
                     {
                         break;
@@ -853,7 +853,7 @@ namespace Terra
                 }
             }
             // Callers read data from buffer[0..rxLen-1]; the error code is left in buffer[127] and
-            // no caller shown checks it.
+            // no caller checks it.
             return buffer;
         }
 
@@ -883,11 +883,10 @@ namespace Terra
         /// </summary>
         private byte setFPGAregbit(int bit, String reg)
         {
-            int temp = 1;
             byte[] readBuff = new byte[128];
             TxPacket(this.i2cReadReg(reg), 0);
             readBuff = this.TxPacket(this.i2cRead(), 1);
-            readBuff[0] = (byte)(readBuff[0] | (byte)(temp << bit));
+            readBuff[0] = (byte)(readBuff[0] | (byte)(1 << bit));
             TxPacket(this.i2cWriteReg(reg, (readBuff[0]).ToString("X").PadLeft(2, '0')), 0);
             return readBuff[0];
         }
@@ -898,11 +897,10 @@ namespace Terra
         /// </summary>
         private byte resetFPGAregbit(int bit, String reg)
         {
-            int temp = 1;
             byte[] readBuff = new byte[128];
             TxPacket(this.i2cReadReg(reg), 0);
             readBuff = this.TxPacket(this.i2cRead(), 1);
-            readBuff[0] = (byte)(readBuff[0] & (byte)(0xff ^ (temp << bit)));
+            readBuff[0] = (byte)(readBuff[0] & (byte)(0xff ^ (1 << bit)));
             TxPacket(this.i2cWriteReg(reg, (readBuff[0]).ToString("X").PadLeft(2, '0')), 0);
             return readBuff[0];
         }
@@ -911,11 +909,11 @@ namespace Terra
         {
             // Frame-time estimate used as the FIFO timeout; each term is the sum of fixed clock
             // periods times the pixel or row counts of the current geometry and binning.
-            double tRowUs = (double)(Convert.ToDouble(32) / 1000000) * 1000;        //line period in us
-            double tPixUs = (double)(1 / (Convert.ToDouble(500) * 1000) * 1000);     //pixel period in us, freq=500kHz
-            double tClkUs = (double)(1 / (Convert.ToDouble(8) * 1000000) * 1000);       //clock period in us, freq=8MHz
-            double tExpUs = (double)exposureMs;                                     //Exposure time in us
-            double tFullReset = tPixUs * Convert.ToInt32(3048);                      //time for full chip reset         
+            double tRowUs = 32.0 / 1000000 * 1000;        //line period in us
+            double tPixUs = 1 / (500.0 * 1000) * 1000;     //pixel period in us, freq=500kHz
+            double tClkUs = 1 / (8.0 * 1000000) * 1000;       //clock period in us, freq=8MHz
+            double tExpUs = exposureMs;                                     //Exposure time in us
+            double tFullReset = tPixUs * 3048;                      //time for full chip reset         
             double tFlushRow = tRowUs * ySize;                                    //time to flush a row
             double tFvalBlank = tPixUs * (xSize / (xBin + 1)) * (ySize / (yBin + 1)); //time between end of frame and next start of frame
             double tRead = tRowUs * ySize;                                        //time to read full frame
@@ -997,7 +995,7 @@ namespace Terra
             uint framesize = (UInt32)frame.Length * 2;
             uint expectedBytes = 0;                                         //bytes expected to read
             uint bytesread = 0;                                             //bytes have read
-            uint magicNum = 0;
+            uint frameBytesRead = 0;
             uint inputSize = 0;                                             //bytes in the read buffer
             UInt32 CCDframe = 0;
 
@@ -1007,14 +1005,14 @@ namespace Terra
             bool msbLSB = false;
 
             Array.Clear(frame, 0, frame.Length);
-            while (magicNum < framesize)                                  //while bytes read less than framesize, read input buff 
+            while (frameBytesRead < framesize)                                  //while bytes read less than framesize, read input buff 
             {
-                inputSize = framesize - magicNum;
+                inputSize = framesize - frameBytesRead;
                 // Each read asks for at most 64 KiB, or just the remainder of the frame.
                 if (inputSize / readBuff.Length != 0) expectedBytes = (UInt32)readBuff.Length; else expectedBytes = inputSize;
                 FtStatus = FtdiFIFO.SetTimeouts((UInt32)timeout, 0);
 
-                FtStatus = FtdiFIFO.Read(readBuff, (UInt32)expectedBytes, ref bytesread);
+                FtStatus = FtdiFIFO.Read(readBuff, expectedBytes, ref bytesread);
                 if (FtStatus == FTDI.FT_STATUS.FT_OTHER_ERROR)
                     return null;
                 if (FtStatus == FTDI.FT_STATUS.FT_IO_ERROR)
@@ -1023,7 +1021,7 @@ namespace Terra
                 // returns null.
                 if (FtStatus == FTDI.FT_STATUS.FT_OK && bytesread == 0)
                     return null;
-                magicNum += Convert.ToUInt32(bytesread);
+                frameBytesRead += bytesread;
                 // Pairs are formed from bytes within this read only. The toggle carries across
                 // reads, so an odd byte count in one read shifts the pairing in the next.
                 for (int i = 0; i < bytesread && CCDframe < frame.Length; i++)
