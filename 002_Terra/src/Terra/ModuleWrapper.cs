@@ -476,11 +476,11 @@ namespace Terra
             {
                 // Convert.ToInt32 rounds halves to even, so the pixel used for height comparison
                 // may differ from the Math.Round index returned below.
-                int z = System.Convert.ToInt32(peak);
-                if (rawSpectrum[z] > maxValue)
+                int pixel = System.Convert.ToInt32(peak);
+                if (rawSpectrum[pixel] > maxValue)
                 {
                     peakValue = peak;
-                    maxValue = rawSpectrum[z];
+                    maxValue = rawSpectrum[pixel];
                 }
             }
 
@@ -496,12 +496,12 @@ namespace Terra
         private double getRayleighIntTime(double value, double intTime)
         {
             // Fixed exposure ladder, each step ×5, used to step down when the signal is too high.
-            double[] array = {0.0225, 0.04, 0.2, 1, 5, 25, 125, 625};
+            double[] steps = {0.0225, 0.04, 0.2, 1, 5, 25, 125, 625};
             double newTime = -1;
             // Gives up when the signal is already too weak at the maximum step, or clipped at the
             // 16-bit ceiling at the minimum step.
-            if ((value < LOWER_LIMIT && intTime >= array[array.Length - 1])
-                || (value >= (1 << 16) - 1 && intTime <= array[0]))
+            if ((value < LOWER_LIMIT && intTime >= steps[steps.Length - 1])
+                || (value >= System.UInt16.MaxValue && intTime <= steps[0]))
                 return -1;
             if (value < LOWER_LIMIT)
                 newTime = System.Math.Min(625,
@@ -509,10 +509,10 @@ namespace Terra
             if (value > UPPER_LIMIT)
             {
                 // Picks the largest ladder step below the current time. For example, 25 gives 5.
-                for (int i = array.Length - 1; i >= 0; i--)
-                    if (array[i] < intTime)
+                for (int i = steps.Length - 1; i >= 0; i--)
+                    if (steps[i] < intTime)
                     {
-                        newTime = array[i];
+                        newTime = steps[i];
                         break;
                     }
             }
