@@ -21,7 +21,7 @@ namespace wrench
             xx = xValues;
             // Math.Min caps dj at 1, so hunt is used next only when the bracket moves by at most
             // one interval.
-            dj = Math.Min(1, (int)Math.Pow((double)(n), 0.25));
+            dj = Math.Min(1, (int)Math.Pow(n, 0.25));
         }
 
         private double rawInterpolate(int j, double x)
@@ -219,7 +219,7 @@ namespace wrench
                     d[i] = hp * num;
                 }
                 /** The dy correction is only added onto y if we're not at a leaf node. */
-                if (((double)nearest) < 0.5 * ((double)(n - s + 1)))
+                if (nearest < 0.5 * (n - s + 1))
                 {
                     approx += c[nearest];
                 }

@@ -15,16 +15,16 @@ namespace wrench
     {
 
         /// <summary>
-        /// The locker that keydeep the read/write locker is mutually exclusive.
+        /// The one lock that every public helper takes.
         /// </summary>
-        private static object logLocker = new object();
+        private static object locker = new object();
 
         /// <summary>
         /// 根据坏点进行坏点处理
         /// </summary>
         public static double[] badPointHandle(double[] spectrum, int[] badPoints)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // A null spectrum or null bad-point list returns the input unchanged. Otherwise
                 // the spectrum is repaired in place, and the same array is returned.
@@ -61,7 +61,7 @@ namespace wrench
         /// </summary>
         public static double[] derivation(double[] spectrum, int order)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // Order 0 or less is rejected, because the result length is spectrum.Length -
                 // order.
@@ -98,7 +98,7 @@ namespace wrench
 		/// </summary>
         public static double snr(int startIndex, double[] spectrum)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // The spectrum is scanned in 1000 windows of 80 samples, starting at startIndex.
                 // The caller must supply at least startIndex + 1079 samples, or indexing throws.
@@ -157,7 +157,7 @@ namespace wrench
             // Returns the first index whose wave number is strictly greater than startWaveNumber.
             // It returns 0 both when that index is 0 and when no value exceeds it, so a caller
             // cannot tell the two apart.
-            lock (logLocker)
+            lock (locker)
             {
                 for (int ii = 0; ii < waveNumber.Length; ii++)
                 {
@@ -175,7 +175,7 @@ namespace wrench
         /// </summary>
         public static double[] diffSpectrum(double[] sample, double[] lib, double baselilne)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // The output has the sample's length. The native diff routine fills it in place.
                 double[] diffSpec = new double[sample.Length];
@@ -189,7 +189,7 @@ namespace wrench
         /// </summary>
         public double[] interpolatorForArray(double[] srcX, double[] srcY, double[] descX)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // Linearly resamples srcY from the srcX grid onto the descX points.
                 LinearInterpolator lInterpolator = new LinearInterpolator(srcX, srcY);
@@ -210,7 +210,7 @@ namespace wrench
         {
             // Resamples onto a fixed grid of 1501 points at 200 + 2*i, covering 200 to 3200 in
             // steps of 2.
-            lock (logLocker)
+            lock (locker)
             {
                 int POINTS = 1501;
                 double startNum = 200;
@@ -271,7 +271,7 @@ namespace wrench
         /// </summary>
         public static double[] interpolatorSpectrumSingle(double[] spectrum, double[] waveNumber, double gap, bool is1064)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 int POINTS = 3001;
                 double startNum = 200;
@@ -325,7 +325,7 @@ namespace wrench
         /// </summary>
         public static double[] normalizationSpectrum(double[] spectrum)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // The result is rescaled to run from 0 at the minimum to 1 at the maximum, rounded
                 // to 6 decimals. If every value is equal, this is 0/0 and every result is NaN.
@@ -358,7 +358,7 @@ namespace wrench
         /// </summary>
         public static int[] findPeaks(double[] spectrum, int fwhm, double baseline, double purePeakHeight)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 List<int> peakResult = new List<int>();
                 // A half-window below 1 is raised to 1, so at least the immediate neighbours are
@@ -475,7 +475,7 @@ namespace wrench
         /// </summary>
         public static double[] splinePeak(int[] peakIndex, double[] waveNumber, double[] sampleArr)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // A null peak list, which is what findPeaks returns when nothing is found, passes
                 // through as null.
@@ -548,7 +548,7 @@ namespace wrench
 
         public static double splineRayleighPeak(int peakIndex, double[] xData, double[] sampleArr)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // The sample positions are built from peakIndex, so xData must be on an index-like
                 // scale for spline(x) to be near the peak.
@@ -612,7 +612,7 @@ namespace wrench
         public static double calFWHM(double fwhmValue, double[] xData, double[] yData)
         {
 
-            lock (logLocker)
+            lock (locker)
             {
                 Interpolation spline = new Interpolation(xData, yData);//插值处理
                 int dataCnt = 100;
@@ -674,7 +674,7 @@ namespace wrench
         /// </summary>
         public static double[] removeFluorescence(double[] spectrum, int order)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // Null or empty input is returned as is.
                 if (spectrum == null || spectrum.Length == 0)
@@ -692,7 +692,7 @@ namespace wrench
         /// </summary>
         public static double[] getFluorescence(double[] spectrum, int order)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 if (spectrum == null || spectrum.Length == 0)
                 {
@@ -711,7 +711,7 @@ namespace wrench
         /// </summary>
         public static double[] waveletSmooth(double[] spectrum)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // If the smoother throws, the input array itself is returned, not a copy.
                 double[] resultSpectrum = new double[spectrum.Length];
@@ -732,7 +732,7 @@ namespace wrench
         /// </summary>
         public static double hqi(double[] sample, double[] lib, int[] shifts, int effectiveLength)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 return HQI.hqi(sample, lib, shifts, effectiveLength);
             }
@@ -743,7 +743,7 @@ namespace wrench
         /// </summary>
         public static double hqi(List<double[]> sampleShiftsAves, List<double> sampleShiftsMag, double[] libAve, double libMag)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 return HQI.hqi(sampleShiftsAves, sampleShiftsMag, libAve, libMag);
             }
@@ -754,7 +754,7 @@ namespace wrench
         /// </summary>
         public static double spectrumAveForHQI(double[] spectrum, double[] spectrumAves)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // Only the first spectrumAves.Length points are used. The spectrum must be at
                 // least that long.
@@ -793,7 +793,7 @@ namespace wrench
         /// </summary>
         public static double[] leastsquareFit(double[] sampleData, double[] standardData, int order)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 LeastSquareMethod leastSquareMethod = new LeastSquareMethod(sampleData, standardData, order);
                 return leastSquareMethod.getCoefficient();
@@ -804,7 +804,7 @@ namespace wrench
         /// </summary>
         public static double leastsquareFitR(double[] sampleData, double[] standardData, int order)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 LeastSquareMethod leastSquareMethod = new LeastSquareMethod(sampleData, standardData, order);
                 return leastSquareMethod.getR();
@@ -816,7 +816,7 @@ namespace wrench
         /// </summary>
         public static void iNLCorrect(double[] sample, double[] coff)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // The sample is corrected in place. A null coefficient array leaves it unchanged.
                 if (coff != null)
@@ -856,7 +856,7 @@ namespace wrench
         /// <returns></returns>
         public static double[] yAxisCorrect(double[] spectrumSample, double[] yAxisCoeffs)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // The input is returned unchanged when the coefficients are null, contain any
                 // zero, or are not exactly 6 long.
@@ -921,7 +921,7 @@ namespace wrench
         /// </summary>
         public static double interpolation(double[] x, double[] y, double z)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // Y starts at the x sample nearest to z. Each round of differences adds a
                 // correction to that starting value, as in Neville-style polynomial interpolation.
@@ -982,7 +982,7 @@ namespace wrench
         /// </summary>
         public static double getPeakWavelength(double[] spectrumRaw, double[] wavelength)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 if (spectrumRaw.Length < 4 || wavelength.Length < 4)
                 {
@@ -1011,7 +1011,7 @@ namespace wrench
         /// </summary>
         public static double[] getPeakWavelengthAndValue(double[] spectrumRaw, double[] wavelength)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 if (spectrumRaw.Length < 4 || wavelength.Length < 4)
                 {
@@ -1034,7 +1034,7 @@ namespace wrench
         /// </summary>
         public static double getCenterWavelength(double[] spectrumRaw, double[] wavelength)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // 荧光去除
                 double[] spectrum = removeFluorescence(spectrumRaw, 35);
@@ -1094,17 +1094,17 @@ namespace wrench
         /// </summary>
         public static double[] getCenterWavelengthAndValue(double[] spectrumRaw, double[] wavelength)
         {
-            lock (logLocker)
+            lock (locker)
             {
-                double pa = getCenterWavelength(spectrumRaw, wavelength);
+                double centerWavelength = getCenterWavelength(spectrumRaw, wavelength);
                 // The returned intensity is read from the spline of the raw, unprocessed spectrum
                 // at the computed wavelength.
                 Interpolation splineInterpolation = new Interpolation(wavelength, spectrumRaw);
-                double intensity = splineInterpolation.spline(pa);
+                double intensity = splineInterpolation.spline(centerWavelength);
 
                 return new double[]
                 {
-                    pa,
+                    centerWavelength,
                     intensity
                 };
             }
@@ -1115,7 +1115,7 @@ namespace wrench
         /// </summary>
         public static double getCentroidWavelength(double[] spectrumRaw, double[] wavelength)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 double[] spectrum = removeFluorescence(spectrumRaw, 35);
                 // 峰值波长
@@ -1189,15 +1189,15 @@ namespace wrench
         /// </summary>
         public static double[] getCentroidWavelengthAndValue(double[] spectrumRaw, double[] wavelength)
         {
-            lock (logLocker)
+            lock (locker)
             {
-                double pa = getCentroidWavelength(spectrumRaw, wavelength);
+                double centroidWavelength = getCentroidWavelength(spectrumRaw, wavelength);
                 Interpolation splineInterpolation = new Interpolation(wavelength, spectrumRaw);
-                double intensity = splineInterpolation.spline(pa);
+                double intensity = splineInterpolation.spline(centroidWavelength);
 
                 return new double[]
                 {
-                    pa,
+                    centroidWavelength,
                     intensity
                 };
             }
@@ -1208,7 +1208,7 @@ namespace wrench
         /// </summary>
         public static double getFWHM(double[] spectrumRaw, double[] wavelength)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 double[] spectrum = removeFluorescence(spectrumRaw, 35);
 
@@ -1396,7 +1396,7 @@ namespace wrench
         /// </summary>
         public static double[] smoothWithBoxcar(double[] spectrum, int shift)
         {
-            lock (logLocker)
+            lock (locker)
             {
                 // A shift of 0 returns the input array itself.
                 if (shift == 0)
