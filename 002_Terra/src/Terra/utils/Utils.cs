@@ -320,14 +320,14 @@ namespace Terra.utils
             // fail.
             if (coeffs != null && coeffs.Length != 0)
             {
-                int errorIndex = 0;
+                int zeroCount = 0;
                 for (int i = 0; i < coeffs.Length; i++)
                 {
                     if (coeffs[i] == 0)
-                        errorIndex++;
+                        zeroCount++;
                 }
 
-                if (errorIndex > 1)
+                if (zeroCount > 1)
                     result = false;
             }
             else
@@ -365,23 +365,23 @@ namespace Terra.utils
         /// <summary>
         /// 对字符串长度进行截取
         /// </summary>
-        /// <param name="sd"></param>
+        /// <param name="text"></param>
         /// <returns></returns>
-        public static string formatLength(string sd)
+        public static string formatLength(string text)
         {
             string str = "";
             // Caps the text at 16 characters. In E notation the mantissa is cut, and the exponent
             // is kept whole.
-            if (sd.Length > 16)
-                if (sd.Contains("E"))
+            if (text.Length > 16)
+                if (text.Contains("E"))
                 {
-                    string[] contents = sd.Split('E');
-                    str = sd.Substring(0, 16 - contents[1].Length - 1) + "E" + contents[1];
+                    string[] contents = text.Split('E');
+                    str = text.Substring(0, 16 - contents[1].Length - 1) + "E" + contents[1];
                 }
                 else
-                    str = sd.Substring(0, 16);
+                    str = text.Substring(0, 16);
             else
-                str = sd;
+                str = text;
             return str;
         }
 
