@@ -146,8 +146,8 @@ namespace Terra
         public delegate void MyEntrust(double[] spectrum);
 
         /// <summary>
-        /// Instance field on a class used only through static members; nothing shown here reads or
-        /// writes it.
+        /// Instance field on a class used only through static members; nothing reads or writes
+        /// it.
         /// </summary>
         public MyEntrust myEntrust;
 
@@ -575,7 +575,7 @@ namespace Terra
             }
             // -1 marks a missing device or a pixel out of range; it can never be a valid
             // wavelength.
-            return -1f;
+            return -1;
         }
 
         /// <summary>
@@ -612,7 +612,7 @@ namespace Terra
                 }
             }
             // -1 marks a missing device or a pixel out of range.
-            return -1f;
+            return -1;
         }
 
 

@@ -83,9 +83,9 @@ namespace Terra
 
         private static void spectrumLopper(Device device)
         {
-            bool b = true;
+            bool isLooping = true;
             device.setIntegrationTime(0.0025);
-            while (b)
+            while (isLooping)
             {
                 double[][] spectra = device.getSpectraFromFrameBuffer(true);
                 Console.WriteLine("spectra is null = " + (spectra == null));
@@ -105,7 +105,7 @@ namespace Terra
                 }
                    else
                 {
-                    b = false;
+                    isLooping = false;
                     Console.WriteLine("获取光谱异常");
                     DeviceWrapper.closeAllDevices();
                 }
@@ -115,14 +115,14 @@ namespace Terra
         private static void spectrumFromFrameLopper(Device device)
         {
             device.setFrameBufferNumber(100);
-            bool b = true;
+            bool isLooping = true;
 
-            while (b)
+            while (isLooping)
             {
-                double[][] spectra1 = device.getSpectraFromFrameBuffer(true);
+                double[][] spectra = device.getSpectraFromFrameBuffer(true);
 
-                Console.WriteLine("spectra size = " + spectra1.Length);
-                foreach (double[] s in spectra1)
+                Console.WriteLine("spectra size = " + spectra.Length);
+                foreach (double[] s in spectra)
                     Console.WriteLine("100 = " + s[100]);
             }
         }

@@ -56,7 +56,7 @@ namespace Terra
                         {
                             // Only the first four characters of the serial are kept. Spectrometer,
                             // Raman and Others entries are matched against this prefix, while
-                            // lasers (line 65) are matched against the full serial.
+                            // lasers are matched against the full serial.
                             targetSerialNumber = serialNumber.Substring(0, 4);
                         }
                         else
